@@ -1,0 +1,308 @@
+using System.IO.Compression;
+using System.Text;
+using System.Text.Json;
+using System.Threading.Channels;
+
+namespace ValdaTec.Flight;
+
+internal sealed partial class LandingInputWriter : IAsyncDisposable
+{
+    /// <summary>
+    /// The check in WriteRecordAsync counts the whole line, envelope and checksum included, so no
+    /// record that would cross this size is ever written in part.
+    /// </summary>
+    internal const long MaxFileBytes = 2147483648; // 2 GiB
+
+    private readonly Channel<Work> _queue;
+    private readonly FileStream _file;
+    private readonly Task _worker;
+    private readonly Task _timer;
+    private readonly int _batchSize;
+    private readonly Func<Task>? _beforeWrite;
+    /// <summary>
+    /// Only ever moves from 0 to 1, and only through Fail, so FailedChanged is raised at most once.
+    /// </summary>
+    private int _failed;
+    private long _accepted, _committed;
+
+    public bool Failed => Volatile.Read(ref _failed) != 0;
+    public event Action? FailedChanged;
+    public string? FailureReason { get; private set; }
+
+    private void Fail(string reason)
+    {
+        // The exchange decides which caller wins, so when several threads fail at once only the
+        // first reason is kept.
+        if (Interlocked.Exchange(ref _failed, 1) == 0)
+        {
+            FailureReason = reason;
+            // A throwing handler must not turn a recorded failure into an exception on the append
+            // or write path.
+            try { FailedChanged?.Invoke(); } catch { }
+        }
+    }
+
+    public long Accepted => Interlocked.Read(ref _accepted);
+    public long Committed => Interlocked.Read(ref _committed);
+
+    private readonly CancellationTokenSource _timerStop = new();
+    private string _checksum = "";
+
+    public LandingInputWriter(
+        string path,
+        int capacity = 4096,
+        int batchSize = 64,
+        Func<Task>? beforeWrite = null)
+    {
+        // The limit of 4096 keeps one batch at no more than 4096 inputs of up to 16384 bytes each
+        // before compression.
+        if (capacity < 1 || batchSize is < 1 or > 4096) throw new ArgumentOutOfRangeException();
+        _batchSize = batchSize;
+        _beforeWrite = beforeWrite;
+        // CreateNew throws if the path already exists, so an earlier recording is never
+        // overwritten or appended to.
+        _file = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.Read, 4096, true);
+        _queue = Channel.CreateBounded<Work>(new BoundedChannelOptions(capacity)
+        {
+            SingleReader = true,
+            SingleWriter = false,
+            FullMode = BoundedChannelFullMode.Wait
+        });
+        _worker = Task.Run(WriteLoop);
+        _timer = Task.Run(TimerLoop);
+    }
+
+    public bool TryAppend(object input)
+    {
+        if (Failed) return false;
+        // A Serialized input arrives as its exact wire text
+        // - re-serializing an equal value is not guaranteed: dictionary
+        // ordering or a future field would change the checksum chain after
+        // any recovery of that record.
+        string text;
+        int bytes;
+        try
+        {
+            // Serialization runs on the caller's thread, so the worker only ever handles strings
+            // whose size is already known.
+            text = input is Serialized pre ? pre.Json : RecoveryInput.SerializeBounded(input);
+        }
+        catch (Exception ex)
+        {
+            Fail("input not serializable: " + ex.Message);
+            return false;
+        }
+        bytes = Encoding.UTF8.GetByteCount(text);
+        // The limit is in UTF-8 bytes rather than characters; for example 6000 Cyrillic characters
+        // take 12000 bytes and pass.
+        if (bytes > 16384)
+        {
+            Fail($"input of {bytes} bytes exceeds 16384");
+            return false;
+        }
+        // TryWrite never waits. A full queue fails the whole writer instead of blocking the
+        // simulator thread or dropping one input unnoticed.
+        if (!_queue.Writer.TryWrite(new Work(text, null))) { Fail("input queue overflow"); return false; }
+        Interlocked.Increment(ref _accepted);
+        return true;
+    }
+
+    internal sealed record LandingCommit(long Count, string Checksum);
+
+    private sealed record Work(string? Input, TaskCompletionSource<LandingCommit>? Barrier, bool Close = false);
+
+    internal sealed record Serialized(string Json);
+
+    public async Task<LandingCommit> CommitAsync(CancellationToken ct = default)
+    {
+        if (Failed) throw new IOException("Landing input queue failed or overflowed");
+        var done = new TaskCompletionSource<LandingCommit>(TaskCreationOptions.RunContinuationsAsynchronously);
+        // WriteAsync waits while the queue is full, unlike TryAppend, so a commit is delayed
+        // rather than lost.
+        await _queue.Writer.WriteAsync(new Work(null, done), ct);
+        var commit = await done.Task.WaitAsync(ct);
+        // Checked again because the worker can fail after this barrier was already resolved by an
+        // earlier flush.
+        if (Failed) throw new IOException("Landing input queue failed or overflowed");
+        return commit;
+    }
+
+    // Commits once a second whenever inputs were accepted since the last commit.
+    private async Task TimerLoop()
+    {
+        long last = 0;
+        try
+        {
+            while (true)
+            {
+                await Task.Delay(TimeSpan.FromSeconds(1), _timerStop.Token);
+                // Comparing the totals, not a flag, means an idle second enqueues no barrier and
+                // writes no empty commit.
+                long accepted = Accepted;
+                if (accepted != last)
+                {
+                    await CommitAsync(_timerStop.Token);
+                    last = accepted;
+                }
+            }
+        }
+        catch (OperationCanceledException) when (_timerStop.IsCancellationRequested) { }
+        catch (Exception ex) { Fail("commit timer: " + ex.Message); }
+    }
+
+    // Objects are serialized and compressed as one Brotli block, then flushed as one JSON-framed data
+    // record plus one commit; reader counts only committed records.
+    //
+    // Wire, per committed batch:
+    //   {"record":{"record":"BASE64-of(brotli(JSON array of inputs))","count":N},"checksum":...}
+    //   {"record":{"written":N,"entirely":BOOL},"checksum":...}
+    private async Task WriteLoop()
+    {
+        var barriers = new List<TaskCompletionSource<LandingCommit>>();
+        long written = 0;
+        int sinceCommit = 0;
+        var pending = new List<string>(_batchSize);
+        try
+        {
+            // The worker is the only reader and the only code that touches _file and _checksum, so
+            // the checksum chain needs no lock.
+            await foreach (var item in _queue.Reader.ReadAllAsync())
+            {
+                if (item.Input is not null)
+                {
+                    // Awaited before each input is added, so the hook can slow the worker and let
+                    // the bounded queue fill.
+                    if (_beforeWrite is not null) await _beforeWrite();
+                    pending.Add(item.Input);
+                    written++;
+                    sinceCommit++;
+                }
+                if (item.Barrier is not null) barriers.Add(item.Barrier);
+                // A barrier or a close always writes a commit, even with no pending inputs, so
+                // every waiter gets an identity.
+                if (sinceCommit >= _batchSize || item.Barrier is not null || item.Close)
+                {
+                    if (pending.Count > 0)
+                    {
+                        using var compressed = new MemoryStream();
+                        using (var brotli = new BrotliStream(compressed, CompressionLevel.Fastest, true))
+                        {
+                            // Each entry is already valid JSON text, so joining them with commas
+                            // builds the array without parsing it again.
+                            var block = Encoding.UTF8.GetBytes("[" + string.Join(',', pending) + "]");
+                            await brotli.WriteAsync(block);
+                        }
+                        await WriteRecordAsync(JsonSerializer.Serialize(new
+                        {
+                            record = Convert.ToBase64String(compressed.ToArray()),
+                            count = pending.Count
+                        }));
+                        pending.Clear();
+                    }
+                    // The commit record carries the running total, not the batch size: batches of
+                    // 64 and then 10 give written 64, then 74.
+                    await WriteRecordAsync(JsonSerializer.Serialize(new { written, entirely = item.Close }));
+                    await _file.FlushAsync();
+                    // Flush(true) asks the OS to write through to the disk; only after it do
+                    // Committed and the barriers report the prefix.
+                    _file.Flush(true);
+                    Interlocked.Exchange(ref _committed, written);
+                    sinceCommit = 0;
+                    // One fsync covers every barrier in the batch; each
+                    // identity carries the committed record count and the
+                    // chain checksum AT that prefix.
+                    foreach (var b in barriers) b.TrySetResult(new LandingCommit(written, _checksum));
+                    barriers.Clear();
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            Fail("write: " + ex.Message);
+            // Completing with the exception makes later CommitAsync writes throw instead of
+            // waiting on a worker that has stopped.
+            _queue.Writer.TryComplete(ex);
+            foreach (var b in barriers) b.TrySetException(ex);
+            while (_queue.Reader.TryRead(out var w)) w.Barrier?.TrySetException(ex);
+        }
+        finally
+        {
+            await _file.DisposeAsync();
+        }
+    }
+
+    private static string Checksum(string previous, string payload)
+        => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(previous + payload)));
+
+    private async Task WriteRecordAsync(string payload)
+    {
+        var next = Checksum(_checksum, payload);
+        var line = Encoding.UTF8.GetBytes($"{{\"record\":{payload},\"checksum\":\"{next}\"}}\n");
+        // _file.Length counts bytes already buffered by the stream, so the check uses the full
+        // size even before a flush.
+        if (_file.Length + line.Length > MaxFileBytes)
+            throw new IOException("Landing input limit reached");
+        await _file.WriteAsync(line);
+        // The chain only moves forward once the write has been issued; a throw here leaves
+        // _checksum at the last written record.
+        _checksum = next;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        // Stop the timer before closing the channel: a commit enqueued into
+        // a completed channel would fail.
+        _timerStop.Cancel();
+        await _timer;
+        if (!Failed)
+        {
+            var done = new TaskCompletionSource<LandingCommit>(TaskCreationOptions.RunContinuationsAsynchronously);
+            // The Close item is written as a commit with entirely = true, which marks the
+            // recording as finished normally.
+            try { await _queue.Writer.WriteAsync(new Work(null, done, true)); await done.Task; }
+            catch (Exception ex) { Fail("close: " + ex.Message); }
+        }
+        _queue.Writer.TryComplete();
+        await _worker;
+        _timerStop.Dispose();
+    }
+
+    internal static (IReadOnlyList<JsonElement> Committed, bool Ambiguous, bool Corrupt, bool Entirely, IReadOnlyList<LandingCommit> Identities) ReadCommitted(string path)
+    {
+        var all = new List<JsonElement>();
+        long materializedBytes = 0;
+        var recovery = VisitCommitted(path, input =>
+        {
+            // Counts the raw JSON text length of each input, checked before it is cloned into
+            // memory.
+            materializedBytes += input.GetRawText().Length;
+            if (materializedBytes > 128 * 1024 * 1024)
+                throw new InvalidDataException("Landing materialized input limit reached");
+            all.Add(input.Clone());
+        });
+        // The committed count is authoritative.
+        if (all.Count > recovery.Committed)
+            all.RemoveRange(checked((int)recovery.Committed), all.Count - checked((int)recovery.Committed));
+        return (all, recovery.Ambiguous, recovery.Corrupt, recovery.Entirely, recovery.Identities);
+    }
+
+    internal static (long Committed, bool Ambiguous, bool Corrupt, bool Entirely, IReadOnlyList<LandingCommit> Identities) VisitCommitted(
+        string path, Action<JsonElement> visitor)
+    {
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        return VisitCommitted(stream, visitor);
+    }
+
+    // True when the file's committed prefix ENDS at exactly this identity:
+    // a longer, later committed prefix of the same recording must not admit
+    // it.
+    internal static bool VerifyCommit(string path, LandingCommit expected)
+    {
+        var committed = VisitCommitted(path, _ => { });
+        // A recording that ended normally is refused, and so is one whose committed count has
+        // since moved beyond expected.Count.
+        return !committed.Corrupt && !committed.Entirely
+            && committed.Committed == expected.Count
+            && committed.Identities.Contains(expected);
+    }
+}
