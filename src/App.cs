@@ -7,7 +7,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Platform;
 using Avalonia.Threading;
 using ValdaTec.Config;
-using ValdaTec.Services;
 using ValdaTec.Views;
 
 namespace ValdaTec;

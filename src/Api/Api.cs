@@ -3,7 +3,6 @@ using System.Text.Json.Serialization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ValdaTec.Controls;
 using ValdaTec.Localization;
-using ValdaTec.Models;
 
 namespace ValdaTec.Api;
 

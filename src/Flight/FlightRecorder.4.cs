@@ -1,11 +1,8 @@
 using System.Globalization;
 using System.Runtime.InteropServices;
 using ValdaTec.Api;
-using ValdaTec.Core;
 using ValdaTec.Sim;
 using System.Text.Json;
-using ValdaTec.Setup;
-using ValdaTec.Tracking;
 using ValdaTec.Localization;
 
 namespace ValdaTec.Flight;

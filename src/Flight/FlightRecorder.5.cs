@@ -7,7 +7,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using ValdaTec.Api;
-using ValdaTec.Infrastructure;
 using ValdaTec.Localization;
 using ValdaTec.Sim;
 

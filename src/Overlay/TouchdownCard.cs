@@ -1,6 +1,3 @@
-using ValdaTec.Alerts;
-using ValdaTec.Assignment;
-using ValdaTec.Common;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;

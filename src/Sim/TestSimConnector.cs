@@ -1,7 +1,5 @@
 using System.Timers;
 using ValdaTec.Localization;
-using ValdaTec.Models;
-using ValdaTec.Parsers;
 
 namespace ValdaTec.Sim;
 

@@ -13,7 +13,7 @@ public enum CheckSubmitState { None, Submitting, Queued, Failed }
 public enum CheckSource { None, Preview, Recording, Monitoring }
 
 /// <summary>行图标的种类。</summary>
-public enum CheckIconKind { Upcoming, Judged, Passed, Deviation, Remark, NotApplicable, Soft, None }
+public enum CheckIconKind { Upcoming, Judged, Passed, Deviation, Remark, NotApplicable, Soft, None, Clock }
 
 /// <summary>逐项检查阶段格的形态。</summary>
 public enum StageKind { Now, Past, PastGroup, Upcoming, Unseen, Plain, Whole }

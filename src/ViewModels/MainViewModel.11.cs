@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Avalonia.Media;
-using Microsoft.FlightSimulator.SimConnect;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ValdaTec.Api;
 using ValdaTec.Config;
@@ -9,36 +8,13 @@ using ValdaTec.Discord;
 using ValdaTec.Flight;
 using ValdaTec.Localization;
 using ValdaTec.Overlay;
-using ValdaTec.Services;
 using ValdaTec.Sim;
-using ValdaTec.Sim.XPlane;
-using ValdaTec.UI;
-using ValdaTec.Wasm;
+using ValdaTec.Sim.Wasm;
 
 namespace ValdaTec.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
-    [ObservableProperty] private string _trafficLiveries;
-
-    [ObservableProperty] private string? _trafficLiveriesTip;
-
-    [ObservableProperty] private string _trafficLiveriesHint;
-
-    [ObservableProperty] private bool _showUndelivered;
-
-    [ObservableProperty] private string _undeliveredText;
-
-    [ObservableProperty] private string _communityPathText;
-
-    [ObservableProperty] private string _wasmStatusText;
-
-    [ObservableProperty] private bool _wasmInstalled;
-
-    [ObservableProperty] private bool _wasmBusy;
-
-    [ObservableProperty] private bool _showWasmPrompt;
-
     // --- Home: авто-выкладка ---
 
     partial void OnOptAutoSubmitChanged(bool value)

@@ -12,9 +12,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ValdaTec.Api;
-using ValdaTec.Chart;
 using ValdaTec.Config;
-using ValdaTec.Data;
 using ValdaTec.Discord;
 using ValdaTec.Flight;
 using ValdaTec.Localization;
@@ -156,8 +154,6 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty] private string _flightKindText = "";
 
     [ObservableProperty] private string _landedText = "";
-
-    public record AwaitPill(string Text, bool Open, bool GateMiss);
 
     [ObservableProperty] private IReadOnlyList<AwaitPill> _awaitedBookings = Array.Empty<AwaitPill>();
 

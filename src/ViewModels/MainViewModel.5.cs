@@ -16,14 +16,10 @@ using CommunityToolkit.Mvvm.Input;
 using ValdaTec.Api;
 using ValdaTec.Localization;
 using ValdaTec.Overlay.InSim;
-using ValdaTec.Overlay.InSim.Contract;
-using ValdaTec.Services;
 using ValdaTec.Sim;
 using ValdaTec.Sim.Traffic;
-using ValdaTec.Updates;
-using ValdaTec.Screenshots;
+using ValdaTec.Update;
 using ValdaTec.Flight;
-using ValdaTec.Logbook;
 
 namespace ValdaTec.ViewModels;
 

@@ -3,14 +3,10 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ValdaTec.Api;
-using ValdaTec.Catalog;
 using ValdaTec.Config;
-using ValdaTec.Data;
 using ValdaTec.Flight;
 using ValdaTec.Localization;
-using ValdaTec.Recorder;
-using ValdaTec.Simulator;
-using ValdaTec.Updates;
+using ValdaTec.Update;
 
 namespace ValdaTec.ViewModels;
 

@@ -1,4 +1,3 @@
-using ValdaTec.Models;
 
 namespace ValdaTec.ViewModels;
 

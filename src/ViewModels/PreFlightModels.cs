@@ -3,34 +3,10 @@ using System.Collections.Generic;
 namespace ValdaTec.ViewModels
 {
     /// <summary>
-    /// Primary is the zero value, so any Tone left at its default is Primary.
-    /// </summary>
-    public enum Tone { Primary, Success, Warning, Error, Info, Neutral }
-
-    /// <summary>
     /// Pass is the zero value, so a default or uninitialised StageStatus reads as Pass, not
     /// Pending.
     /// </summary>
     public enum StageStatus { Pass, Warn, Fail, Pending }
-
-    /// <summary>
-    /// None is the zero value, so a default ExtraKind means no extra kind is set.
-    /// </summary>
-    public enum ExtraKind { None, Weight, Fuel }
-
-    public enum StageKind { Paperwork, AircraftReady }
-
-    /// <summary>
-    /// Members are numbered by position. Adding new icons after Drone keeps the numbers of the
-    /// existing ones unchanged.
-    /// </summary>
-    public enum CheckIconKind
-    {
-        Clock, Bag, Clipboard, Jet, Terminal, Navlist, Scale,
-        Sheet, Weather, Runway, Plane, Users, Balance, Fuel,
-        Map, Check, AlertTriangle, InfoCircle, QuestionCircle, XCircle,
-        Drone,
-    }
 
     /// <summary>One check row inside a stage.</summary>
     public sealed record CheckRowModel(

@@ -4,7 +4,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
-using ValdaTec.Overlay.Connect;
 
 namespace ValdaTec.Overlay.InSim;
 

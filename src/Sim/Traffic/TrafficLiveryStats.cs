@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using ValdaTec.Options;
 
 namespace ValdaTec.Sim.Traffic;
 

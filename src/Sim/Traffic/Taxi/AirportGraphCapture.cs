@@ -4,7 +4,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using ValdaTec.Sim.Traffic.AI;
 
 namespace ValdaTec.Sim.Traffic.Taxi;
 
