@@ -13,7 +13,7 @@ namespace ValdaTec.Overlay;
 public partial class OverlayView : UserControl
 {
     public const double CardWidth = 520;
-    public const double CardRadius = 20;
+    public static readonly CornerRadius CardRadius = new(20);
     /// <summary>
     /// Present waits this long plus 30 ms before removing old cards, so changing it moves both the
     /// fade and the removal.
