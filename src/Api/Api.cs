@@ -195,10 +195,10 @@ public sealed class UnfiledFlightDto : ObservableObject
 	/// </summary>
 	public IReadOnlyList<BookingCell> Cells =>
 	[
-		new BookingCell(Loc.T("pending.lbl.departure"), DepartureText, Strong: true, Elapsed: false),
-		new BookingCell(Loc.T("pending.lbl.arrival"), ArrivalText, Strong: false, Elapsed: false),
-		new BookingCell(Loc.T("flights.lbl.ete"), DurationText, Strong: false, Elapsed: false),
-		new BookingCell(Loc.T("pending.lbl.until"), FileUntilText, Strong: false, Elapsed: false),
+		new BookingCell(Loc.T("pending.lbl.departure"), DepartureText, IsFirst: true, IsWaiting: false),
+		new BookingCell(Loc.T("pending.lbl.arrival"), ArrivalText, IsFirst: false, IsWaiting: false),
+		new BookingCell(Loc.T("flights.lbl.ete"), DurationText, IsFirst: false, IsWaiting: false),
+		new BookingCell(Loc.T("pending.lbl.until"), FileUntilText, IsFirst: false, IsWaiting: false),
 	];
 
 	// Type over tail — and only the fields the server gave, so there is

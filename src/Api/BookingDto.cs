@@ -62,6 +62,7 @@ public sealed partial class BookingDto
     public string PaxText => Loc.T("flights.val.pax", ("count", PaxBooked ?? 0));
     public bool HasCargo => CargoBookedKg is > 0;
     public string CargoText => Loc.T("flights.val.cargo", ("count", CargoBookedKg ?? 0));
+    public bool HasLoad => LoadFactorPct is > 0;
     public string LoadText => Loc.T("flights.val.load", ("pct", LoadFactorPct ?? 0));
     public bool HasDistance => DistanceKm is > 0;
     public string DistanceText => Loc.T("flights.val.dist", ("count", DistanceKm ?? 0));

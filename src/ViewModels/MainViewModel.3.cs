@@ -379,7 +379,7 @@ public partial class MainViewModel : ObservableObject
             RelocalizeXPlaneModels();
             // A generic sim name is re-translated only when no sim source is configured. A
             // detected "MSFS" or "X-Plane" name is a fixed label and is left alone.
-            if (_config.SimSource == SimSource.None && _simName != "MSFS" && _simName != "X-Plane")
+            if (_config.SimSource == SimSource.Auto && _simName != "MSFS" && _simName != "X-Plane")
                 _simName = Loc.T("sim.generic");
             // While auto mode is off, the state text and the offline pill are rebuilt in the new
             // language. While it runs, the controller's own state text is taken instead, and the

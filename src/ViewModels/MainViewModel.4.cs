@@ -52,8 +52,8 @@ public partial class MainViewModel : ObservableObject
     {
         var l = Api.ApiClient.Link;
         // Both flags can be false together, for a link state that is neither Ok nor Down.
-        ServerOk = l == Api.ApiLink.Ok;
-        ServerDown = l == Api.ApiLink.Down;
+        ServerOk = l == Api.ApiLink.Healthy;
+        ServerDown = l == Api.ApiLink.Unavailable;
     }
 
     private void RecomputeState()
