@@ -247,6 +247,8 @@ public sealed class UnfiledFlightDto : ObservableObject
 public sealed class SceneryJobsDto
 {
 	[JsonPropertyName("jobs")] public List<SceneryJobDto> Jobs { get; set; } = new();
+	/// <summary>The backend's acceptance window is closed: it hands out no packages now.</summary>
+	[JsonPropertyName("acceptanceClosed")] public bool AcceptanceClosed { get; set; }
 }
 
 public sealed class SceneryInventoryReq

@@ -42,6 +42,100 @@ public sealed class SceneryInstaller {
         _limits = limits ?? ExtractLimits.Default;
     }
 
+    /// <summary>Установка одной задачи очереди: цель → клейм (DOWNLOADING) → закачка → распаковка →
+    /// размещение → реестр → INSTALLED. Любой сбой кончается отчётом FAILED со своим кодом.</summary>
+    public async Task<SceneryOutcome> InstallAsync(SceneryJobDto job, Action<SceneryProgress> progress, CancellationToken ct) {
+        // Адрес отчёта берёт Guid: задачу с другим id сервер не примет, отчитаться о ней нечем.
+        if (!Guid.TryParse(job.Id, out var id)) {
+            _log($"Сценарии: {job.Icao} — id задачи «{job.Id}» не Guid, пропускаю");
+            return new(SceneryResult.Failed, SceneryError.Failed);
+        }
+        await using var reporter = new SceneryJobReporter(_api, id, null, ReportMinInterval, ReportHeartbeat);
+        using var cancel = CancellationTokenSource.CreateLinkedTokenSource(ct, reporter.Lost.Token);
+        bool claimed = false;
+        string? staging = null;
+        try {
+            var target = _targets.Resolve(FamilyOf(job.Sim), job.Sim);
+            if (IsInstalled(job, target))
+                return new(SceneryResult.AlreadyInstalled, null, target,
+                    await SendFinalAsync(reporter, new SceneryJobReportReq { Status = "INSTALLED", Progress = 100 }));
+
+            var claim = await reporter.SendNowAsync(new SceneryJobReportReq { Status = "DOWNLOADING", Progress = 0 }, cancel.Token);
+            if (claim is ReportResult.Lost) return new(SceneryResult.Taken, null);
+            if (claim is ReportResult.NetError) return new(SceneryResult.Deferred, null);
+            claimed = true;
+            reporter.StartPump();
+            progress(new("DOWNLOADING", 0));
+
+            staging = Path.Combine(target.Dir, StagingPrefix + id.ToString("N"));
+            SweepStaleStaging(target.Dir, staging);
+            Directory.CreateDirectory(staging);
+            string archive = Path.Combine(staging, "archive.zip");
+            int shown = -1;
+            long bytes = await _downloader.DownloadAsync(job.Url, archive,
+                total => { if ((total ?? job.SizeBytes) is { } n) CheckSpace(target.Dir, n); },
+                (done, total) => {
+                    int pct = total is > 0 ? (int)(done * 100 / total.Value) : 0;
+                    if (pct == shown) return;
+                    shown = pct;
+                    reporter.Progress("DOWNLOADING", pct);
+                    progress(new("DOWNLOADING", pct));
+                }, cancel.Token);
+            _log($"Сценарии: {job.Icao} — скачан {SceneryDownloader.ForLog(job.Url)}, {Mb(bytes)}");
+
+            reporter.Progress("INSTALLING", 0);
+            progress(new("INSTALLING", 0));
+            string unpacked = Path.Combine(staging, "unpacked");
+            await Task.Run(() => _limits.Extract(archive, unpacked, cancel.Token), cancel.Token);
+            TryDelete(archive);
+            var roots = SceneryPackageFinder.Find(target.Family, unpacked);
+            if (roots.Count == 0)
+                throw new SceneryInstallException(SceneryError.NoPackage, "в архиве нет пакета " + target.Family);
+            var packages = roots.Select(r => new SceneryPackage(r, PackageName(r, unpacked, job))).ToList();
+            cancel.Token.ThrowIfCancellationRequested();
+
+            _placer.PlaceAll(packages, target.Dir, staging, (i, n) => {
+                reporter.Progress("INSTALLING", i * 100 / n);
+                progress(new("INSTALLING", i * 100 / n));
+            });
+            bool xp = target.Family == "xplane";
+            if (xp) {
+                var notes = SceneryPacksIni.Apply(target.Dir, packages.Select(p => p.Name).ToList());
+                _log("Сценарии: scenery_packs.ini — " + Clip(string.Join("; ", notes), 500));
+            }
+            Remember(job, target, packages);
+
+            var pending = await SendFinalAsync(reporter, new SceneryJobReportReq { Status = "INSTALLED", Progress = 100 });
+            progress(new("INSTALLED", 100));
+            _log($"Сценарии: {Describe(job)} установлен в {target.Dir}: {string.Join(", ", packages.Select(p => p.Name))}");
+            string body = Loc.T("scenery.toast.okBody", ("what", Describe(job)), ("folder", target.TargetPrefix));
+            if (xp && SafeRunning(XPlaneRunning)) body += " " + Loc.T("scenery.toast.restartXp");
+            _notifier.Show(Loc.T("scenery.toast.okTitle"), body);
+            return new(SceneryResult.Installed, null, target, pending);
+        } catch (Exception ex) {
+            // Сервер снял задачу (404/409) посреди установки — её взял другой клиент.
+            if (reporter.Lost.IsCancellationRequested) return new(SceneryResult.Taken, null);
+            if (ex is OperationCanceledException && ct.IsCancellationRequested)
+                ex = new SceneryInstallException(SceneryError.Cancelled, "установка отменена", ex);
+            return await FailAsync(job, reporter, ex, claimed);
+        } finally {
+            if (staging is not null) TryDeleteDir(staging);
+        }
+    }
+
+    /// <summary>Семейство симулятора из строки sim задачи: «MSFS 2024» → msfs, «X-Plane 12»/«XPLANE» → xplane.</summary>
+    internal static string? FamilyOf(string? sim) {
+        string s = new string((sim ?? "").Where(char.IsLetterOrDigit).ToArray()).ToUpperInvariant();
+        return s.StartsWith("MSFS", StringComparison.Ordinal) ? "msfs"
+            : s.StartsWith("XP", StringComparison.Ordinal) ? "xplane" : null;
+    }
+
+    /// <summary>Пакет уже стоит в этой установке: запись реестра есть и все её папки на месте.</summary>
+    private bool IsInstalled(SceneryJobDto job, SceneryTarget target) =>
+        Registry is not null && SceneryRegistry.NormalizeId(job.PackageId) is { } pid &&
+        Registry.All().Any(e => e.PackageId == pid && SceneryTargets.SamePath(e.Dir, target.Dir) &&
+            e.Folders.Count > 0 && e.Folders.All(f => Directory.Exists(Path.Combine(e.Dir, f))));
+
     /// <summary>Любой отказ, до клейма или после: отчёт об ошибке и уведомление.</summary>
     private async Task<SceneryOutcome> FailAsync(SceneryJobDto job, SceneryJobReporter reporter,
         Exception ex, bool claimed) {
