@@ -1,0 +1,48 @@
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using ValdaTec.Stubs.ApiServer;
+
+namespace ValdaTec.Tests;
+
+/// <summary>The backend stand-in (stubs/ApiServer) started in-process on a free loopback port
+/// with a state file in a temporary folder, removed again on dispose.</summary>
+public sealed class StandIn : IAsyncDisposable
+{
+    readonly WebApplication _app;
+    readonly string _dir;
+
+    StandIn(WebApplication app, string dir) { _app = app; _dir = dir; Origin = StandInServer.Address(app); }
+
+    public static async Task<StandIn> StartAsync()
+    {
+        var dir = Directory.CreateTempSubdirectory("standin-").FullName;
+        var app = StandInServer.Build(["--urls", "http://127.0.0.1:0"], Path.Combine(dir, "state.json"));
+        await app.StartAsync();
+        return new StandIn(app, dir);
+    }
+
+    /// <summary>e.g. http://127.0.0.1:41234</summary>
+    public string Origin { get; }
+
+    /// <summary>What config.json's BaseUrlOverride would hold.</summary>
+    public string BaseUrl => Origin + "/api/v1";
+
+    /// <summary>Approves a link code through the stand-in's page form, as the pilot would.</summary>
+    public async Task ApproveAsync(string code, string pilotName = "")
+    {
+        using var http = new HttpClient();
+        using var answer = await http.PostAsync(Origin + "/link/approve",
+            new FormUrlEncodedContent(new Dictionary<string, string> { ["code"] = code, ["pilotName"] = pilotName }));
+        answer.EnsureSuccessStatusCode();
+    }
+
+    /// <summary>An API key of an already linked pilot (the seed's pilot when no name is given).</summary>
+    public string NewKey(string? pilotName = null) => _app.Services.GetRequiredService<Store>().IssueKey(pilotName);
+
+    public async ValueTask DisposeAsync()
+    {
+        await _app.StopAsync();
+        await _app.DisposeAsync();
+        try { Directory.Delete(_dir, recursive: true); } catch (IOException) { }
+    }
+}
