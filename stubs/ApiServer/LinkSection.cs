@@ -28,12 +28,12 @@ static class LinkSection
             {
                 var link = store.S.Links.Find(l => l.PollToken == pollToken);
                 if (link == null) return Err(404, "LINK_NOT_FOUND", "Unknown link request");
-                if (link.ApiKey != null && store.S.Keys.ContainsKey(link.ApiKey))
-                {
-                    var user = store.S.Users.Find(u => u.Id == link.UserId)!;
-                    return Results.Json(new { status = "APPROVED", apiKey = link.ApiKey, pilotName = user.Name, callsign = user.Callsign });
-                }
-                return Results.Json(new { status = link.ExpiresAt < DateTime.UtcNow ? "EXPIRED" : "PENDING" });
+                if (link.ApiKey == null)
+                    return Results.Json(new { status = link.ExpiresAt < DateTime.UtcNow ? "EXPIRED" : "PENDING" });
+                // The key is handed out on every poll until it is unlinked.
+                if (!store.S.Keys.ContainsKey(link.ApiKey)) return Results.Json(new { status = "EXPIRED" });
+                var user = store.S.Users.Find(u => u.Id == link.UserId)!;
+                return Results.Json(new { status = "APPROVED", apiKey = link.ApiKey, pilotName = user.Name, callsign = user.Callsign });
             }
         });
 

@@ -66,9 +66,8 @@ static class SessionSection
                 var recoveryId = b.Str("recoverySessionId");
                 if (recoveryId != null && (open == null || open.Id != recoveryId || !SameTime(open, b.Time("recoveryStartedAt"))))
                     return Err(409, "RECOVERY_MISMATCH", "The flight attempt to recover is no longer open");
-                var resume = b.Bool("resume") ?? b.Str("resume") is { Length: > 0 } r && r is not ("false" or "new");
                 var startedOver = false;
-                if (open != null && (recoveryId != null || resume))
+                if (open != null && (recoveryId != null || b.Bool("resume") == true))
                 {
                     open.Status = "ACTIVE";
                     open.EndReason = null;

@@ -126,7 +126,7 @@ public sealed class Store
         PhotosDir = Path.Combine(dir, "photos");
         DiagnosticsDir = Path.Combine(dir, "diagnostics");
         DownloadsDir = downloadsDir;
-        Seed = JsonNode.Parse(File.ReadAllText(seedFile)) as JsonObject
+        Seed = JsonNode.Parse(File.ReadAllText(seedFile), documentOptions: new() { CommentHandling = JsonCommentHandling.Skip }) as JsonObject
             ?? throw new InvalidDataException("seed.json must hold an object");
         S = File.Exists(StateFile)
             ? JsonSerializer.Deserialize<State>(File.ReadAllText(StateFile), Json) ?? new State()
