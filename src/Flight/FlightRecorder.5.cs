@@ -695,7 +695,7 @@ public sealed partial class FlightRecorder : IDisposable
         Phase phase = _phase.Current;
         string key = km >= TeleportFlightKm
             ? "rec.teleport.flight"
-            : phase is Phase.Approach or Phase.Final
+            : phase is Phase.InitialApproach or Phase.Approach
                 ? "rec.teleport.glideslope"
                 : "rec.teleport.nudge";
         Log?.Invoke(Loc.T(key, ("km", km.ToString(km >= 100 ? "N0" : "0.#", Loc.Culture))));

@@ -241,7 +241,7 @@ public sealed class PhaseTracker
                 // The reason records whether the destination range took part in the decision or
                 // was absent.
                 if (f.AltitudeAglFt < ApproachAglFt && !f.OnGround && WithinApproachRange(f)) Advance(Phase.Approach, tSec,
-                    RangeToDestNm(f) is not null ? PhaseChangeReason.LowBelowAglThenNearDestination : PhaseChangeReason.LowBelowAglWithoutDestination);
+                    RangeToDestNm(f) is not null ? PhaseChangeReason.LowNearDestination : PhaseChangeReason.LowWithoutDestinationContext);
                 else if (f.OnGround) { HasLanded = true; Advance(Phase.Rollout, tSec, PhaseChangeReason.OnGroundAtDestination); }
                 else if (LevelledBackHigh(f, tSec)) Force(Phase.Cruise, tSec, PhaseChangeReason.LevelledBackHigh);
                 break;

@@ -537,6 +537,8 @@ public sealed partial class RuleEvaluator
     }
 
     public double LiveTime => _curT;
+    /// <summary>The sim is paused or slewing: frames arrive but are not judged.</summary>
+    public bool IsPaused => _pausedAtRaw is not null;
     public bool IsFinalized => _checksFinalized;
 
     /// <summary>Why a check holds NotApplicable — null when it does not.</summary>
@@ -958,6 +960,16 @@ public sealed partial class RuleEvaluator
     public double? OverspeedLimitKt =>
         _overspeedLimit is { } limit && string.Equals(limit.Title, _profiledTitle, StringComparison.Ordinal)
             ? limit.Kt : null;
+
+    /// <summary>Takes the model's overspeed limit the server knows for <paramref name="title"/>;
+    /// null clears it. Refused (false) without a title or for a value no aircraft flies at.</summary>
+    public bool SetOverspeedLimit(string title, double? kt)
+    {
+        if (string.IsNullOrEmpty(title) || kt is { } v && !(double.IsFinite(v) && v is >= 50 and <= 700)) return false;
+        _overspeedLimit = kt is { } limit ? (title, limit) : null;
+        _expected = BuildExpected();
+        return true;
+    }
 
     private void ApplyProfile()
     {

@@ -11,6 +11,8 @@ public sealed class RunwayExitTracker
     public string? VacatedReason { get; private set; }
     public string? VacatedKind { get; private set; }
     public double VacatedLateralM { get; private set; }
+    /// <summary>A touchdown was noted and no liftoff has reset it since.</summary>
+    public bool HasTouchdown => _tdT is not null;
     private const double LateralExitM = 60.0;
     private const double HeadingExitDeg = 40.0;
     private const double HeadingHoldSec = 5.0;
