@@ -13,7 +13,7 @@ public static class BookedStartRequest
 
     public const double ReconnectMaxKm = 10;
 
-    public static StartBookedReq From(string bookingId, SimFrame? f, string resume, string clientVersion)
+    public static StartBookedReq From(string bookingId, SimFrame? f, bool resume, string clientVersion)
     {
         var r = new StartBookedReq { BookingId = bookingId, ClientVersion = clientVersion, Resume = resume };
         if (f is null) return r;
@@ -33,7 +33,8 @@ public static class BookedStartRequest
         if (f is null || b.ActiveSessionSilentSec is not { } silent) return false;
         var fr = FreeStartRequest.FromFrame(f, "");
         // Airborne or position-unknown starts never wait.
-        if (fr.OnGround != true || fr.Lat is not { } lat || fr.Lon is not { } lon) return false;
+        if (!fr.OnGround || AirborneGate.IsLoaderStub(f)) return false;
+        double lat = fr.Lat, lon = fr.Lon;
         // Age is checked before position, so an old session waits even without a last-seen
         // position.
         if (silent > SilentResumeMaxSec) return true;
