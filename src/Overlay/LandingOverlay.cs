@@ -68,6 +68,8 @@ public sealed class LandingOverlay
 	int? _showingLandingT;
 	InSimPlateHost? _inSim;
 	bool _simShowing;
+	/// The card on show, as a way to build it again, and when its hold ends (RedrawNow).
+	(Func<Control> Make, DateTime Until)? _onShow;
 
 	/// The two sources that feed the card, each with its own dedupe state.
 	sealed class Channel
@@ -228,8 +230,7 @@ public sealed class LandingOverlay
 
 	public void ShowGate(GateCall c)
 	{
-		Present(new GateView(OverlayCards.Gate(c)),
-		        TimeSpan.FromSeconds(_touchdownSec));
+		Show(() => new GateView(OverlayCards.Gate(c)), TimeSpan.FromSeconds(_touchdownSec));
 		// Set after Present, since presenting does not touch this field.
 		_showingLandingT = null;
 	}
@@ -237,14 +238,34 @@ public sealed class LandingOverlay
 	public void ShowTouchdown(LandingGroup g)
 	{
 		var card = OverlayCards.Touchdown(g);
-		Present(new TouchdownView(card), TimeSpan.FromSeconds(_touchdownSec));
+		Show(() => new TouchdownView(card), TimeSpan.FromSeconds(_touchdownSec));
 		_showingLandingT = card.LandingT;
 	}
 
 	public void ShowSummary(PreviewDto p)
 	{
-		Present(new SummaryView(OverlayCards.Summary(p)), TimeSpan.FromSeconds(SummarySec));
+		Show(() => new SummaryView(OverlayCards.Summary(p)), TimeSpan.FromSeconds(SummarySec));
 		_showingLandingT = null;
+	}
+
+	void Show(Func<Control> make, TimeSpan hold)
+	{
+		_onShow = (make, DateTime.UtcNow + hold);
+		Present(make(), hold);
+	}
+
+	/// <summary>
+	/// Draws the card on show again, so a plate whose add-ons were just put in place shows it now.
+	/// Without refresh only a card already on the plate is redrawn; with it the card is presented
+	/// again for the rest of its hold, wherever it can show.
+	/// </summary>
+	public void RedrawNow(bool refresh)
+	{
+		if (_onShow is not { } shown || (_phase == Phase.Hidden && !_simShowing)) return;
+		var left = shown.Until - DateTime.UtcNow;
+		if (left <= TimeSpan.Zero) return;
+		if (_simShowing) _inSim?.Show(shown.Make(), _opacityLevel, left, Motion.Reduced);
+		else if (refresh && _phase != Phase.Exiting) Present(shown.Make(), left);
 	}
 
 	void Present(Control content, TimeSpan hold)

@@ -31,17 +31,17 @@ public static class OverlayCards
         // Load, its tone and its marker all fall back together when LoadFactor is null: no text,
         // Neutral tone, marker at 0.
         return new TouchdownCard(
-            Rate: "−" + fpm.ToString(System.Globalization.CultureInfo.InvariantCulture),
-            RateTone: LandingVerdict.FpmTone(fpm),
-            RatePos: LandingVerdict.MarkerX(LandingVerdict.FpmPos(fpm)),
-            Load: g.LoadFactor?.ToString("0.00", Loc.Numbers),
-            LoadTone: g.LoadFactor is { } gv ? LandingVerdict.GTone(gv) : VerdictTone.Neutral,
-            LoadPos: g.LoadFactor is { } lf ? LandingVerdict.MarkerX(LandingVerdict.GPos(lf)) : 0,
-            Phrase: key,
-            Reason: (phrase ?? LandingVerdict.Phrase)(key),
+            FpmText: "−" + fpm.ToString(System.Globalization.CultureInfo.InvariantCulture),
+            FpmTone: LandingVerdict.FpmTone(fpm),
+            FpmMarkerX: LandingVerdict.MarkerX(LandingVerdict.FpmPos(fpm)),
+            GText: g.LoadFactor?.ToString("0.00", Loc.Numbers),
+            GTone: g.LoadFactor is { } gv ? LandingVerdict.GTone(gv) : VerdictTone.Neutral,
+            GMarkerX: g.LoadFactor is { } lf ? LandingVerdict.MarkerX(LandingVerdict.GPos(lf)) : 0,
+            PhraseKey: key,
+            Phrase: (phrase ?? LandingVerdict.Phrase)(key),
             Details: Details(g),
-            Chip: g.Bounced ? Loc.T("overlay.touchdowns", ("count", g.Touchdowns)) : null,
-            Arrived: g.T);
+            TouchdownsText: g.Bounced ? Loc.T("overlay.touchdowns", ("count", g.Touchdowns)) : null,
+            LandingT: g.T);
     }
 
     /// <summary>Airspeed, pitch and bank at touchdown, middot-separated.</summary>
@@ -92,10 +92,10 @@ public static class OverlayCards
             return new GateCard(
                 Tone: VerdictTone.Danger,
                 Stabilized: false,
-                Headline: Loc.T("overlay.gate.unstable"),
-                Action: string.Join("\n", c.Misses.Select(m => Fix(m, r))),
+                Title: Loc.T("overlay.gate.unstable"),
+                Decision: string.Join("\n", c.Misses.Select(m => Fix(m, r))),
                 Details: Loc.T("overlay.gate.fixBy", fl, ("vmc", (500).ToString(System.Globalization.CultureInfo.InvariantCulture))),
-                Arrived: c.Seq);
+                Seq: c.Seq);
         }
 
         // Stabilized, or final approach. The action is the number that matters.
@@ -135,10 +135,10 @@ public static class OverlayCards
         return new GateCard(
             Tone: c.Stabilized ? VerdictTone.Success : c.Final ? VerdictTone.Warning : VerdictTone.Danger,
             Stabilized: c.Stabilized,
-            Headline: Loc.T(c.Stabilized ? "overlay.gate.stable" : "overlay.gate.unstable"),
-            Action: action,
+            Title: Loc.T(c.Stabilized ? "overlay.gate.stable" : "overlay.gate.unstable"),
+            Decision: action,
             Details: string.Join(" · ", bits),
-            Arrived: c.Seq);
+            Seq: c.Seq);
     }
 
     /// <summary>One miss shown as its fix, not the analyser's reading.</summary>
@@ -192,9 +192,9 @@ public static class OverlayCards
         // A blank grade shows a dash but still gets GradeTone's Neutral.
         return new SummaryCard(
             Grade: string.IsNullOrWhiteSpace(p.Grade) ? "—" : p.Grade!.Trim().ToUpperInvariant(),
-            Tone: GradeTone(p.Grade),
+            GradeTone: GradeTone(p.Grade),
             Score: p.ScoreTotal.ToString(System.Globalization.CultureInfo.InvariantCulture),
-            Facts: string.Join(" · ", facts));
+            Details: string.Join(" · ", facts));
     }
 
     /// <summary>

@@ -49,7 +49,7 @@ internal static class OverlayMotion
     }
 
     /// <summary>Glide to full opacity and the resting pose, with slack. Runs off whatever <see cref="Hold"/> set.</summary>
-    public static void Play(Visual v, ITransform to, int ms, int delayMs)
+    public static void Play(Visual v, ITransform to, int ms, int delayMs = 0)
     {
         // The same duration, delay and easing drive both the transform and the opacity, so the
         // slide and the fade finish together.

@@ -100,13 +100,13 @@ public partial class TouchdownView : UserControl, IOverlayCard
         {
             var bar = new Rectangle
             {
-                Width = segments[i].Width,
+                Width = segments[i].W,
                 Height = 4,
                 RadiusX = 2, RadiusY = 2,
                 Fill = OverlayPalette.Segment[i],
                 Opacity = i == active ? 1 : 0.3,
             };
-            Canvas.SetLeft(bar, segments[i].Left);
+            Canvas.SetLeft(bar, segments[i].X);
             Canvas.SetTop(bar, 3);
             canvas.Children.Add(bar);
         }

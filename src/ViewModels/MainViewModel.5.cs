@@ -611,14 +611,12 @@ public partial class MainViewModel : ObservableObject
             try { note = LandingPlateInstaller.EnsureAll(manualCommunity); }
             catch (Exception ex) { note = ex.Message; }
             if (note.Length > 0) CrashLog.Note("Плашка посадки: " + note);
-            GlassCockpitInstaller.Reconcile(manualCommunity);
             XPlaneTrafficPlugin.Ensure(manualXp);
             // The optional delay runs after the installs and before the redraw.
             if (delay > TimeSpan.Zero) await Task.Delay(delay);
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
                 _overlay.RedrawNow(refresh: _auto?.IsInSession != true);
-                if (!string.IsNullOrEmpty(_sessionPhases.MissingReason)) EnsureSessionAddon();
             });
             if (note.Length > 0 && announce) LogLine(Loc.T("log.plateFailed", ("note", note)));
         });

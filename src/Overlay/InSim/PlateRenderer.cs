@@ -21,14 +21,14 @@ public sealed class PlateRenderer
     /// <param name="content">Готовое содержимое карточки; оболочка строится внутри</param>
     public PlateImage Render(Control content, int opacityLevel)
     {
-        var glass = OverlayPalette.GlassFor(opacityLevel, reduced: false);
+        var glass = OverlayPalette.GlassFor(opacityLevel, blurAvailable: false);
         // The margin is also passed into PlateImage, so clients know how much transparent padding
         // surrounds the card.
         double margin = 40;
 
         var overlay = new OverlayView { IsHitTestVisible = false };
         overlay.SetMaterial(glass);
-        overlay.Present(content, update: false);
+        overlay.Present(content, animate: false);
 
         // The padding gives the overlay's glass room around the card inside the image; the margin
         // is measured in DIP.
