@@ -73,7 +73,7 @@ public sealed partial class FlightRecorder : IDisposable
                 if (File.Exists(path))
                 {
                     var header = RecoveryJournal.ReadHeader(path);
-                    using var journal = RecoveryJournal.Open(path, header.Item1, header.Item2, header.Item3, header.Item4, header.Item5);
+                    using var journal = RecoveryJournal.Open(path, header.SessionId, header.BaseUrl, header.IsFree, header.Seq, header.OwnerId);
                     journal.Discard();
                 }
             }

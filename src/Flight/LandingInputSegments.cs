@@ -30,7 +30,7 @@ internal sealed class LandingInputSegments
         /// Skip(1) drops the "meta" header, matching what Visit passes to its visitor.
         /// </summary>
         public IReadOnlyList<JsonElement> Entries =>
-            LandingInputWriter.ReadCommitted(Path).Entries.Skip(1).ToArray();
+            LandingInputWriter.ReadCommitted(Path).Committed.Skip(1).ToArray();
 
         public bool Visit(Action<JsonElement> visitor)
         {
@@ -48,8 +48,8 @@ internal sealed class LandingInputSegments
             });
             // Returns true only when the file has no trailing partial write and no damage. Entries
             // already passed to the visitor are not rolled back when it returns false.
-            return !committed.FinalPartial &&
-                !committed.Damaged;
+            return !committed.Ambiguous &&
+                !committed.Corrupt;
         }
 
         internal bool Visit(Stream stream, Action<JsonElement> visitor)
@@ -64,8 +64,8 @@ internal sealed class LandingInputSegments
                 }
                 visitor(value);
             });
-            return !committed.FinalPartial &&
-                !committed.Damaged;
+            return !committed.Ambiguous &&
+                !committed.Corrupt;
         }
     }
 
@@ -155,7 +155,7 @@ internal sealed class LandingInputSegments
             });
             // A previous segment with no header is accepted only if it is completely empty. A file
             // that has commits or bytes but no readable header is rejected.
-            if (previousMeta is null && (previousCommit.Count > 0 ||
+            if (previousMeta is null && (previousCommit.Committed > 0 ||
                 new FileInfo(files[index]).Length > 0)) return false;
             if (previousMeta is JsonElement meta && (!Supported(meta) ||
                 meta.GetProperty("sessionId").GetString() != sessionId ||
@@ -173,9 +173,9 @@ internal sealed class LandingInputSegments
         });
         // The current segment must be complete, and its commit count must equal the recorded
         // count. The exact (count, checksum) commit must also be present.
-        return metaValue is JsonElement element && !current.FinalPartial && !current.Damaged &&
-            current.Count == evidence.Count &&
-            current.Commits.Contains(new LandingInputWriter.LandingCommit(evidence.Count, evidence.Checksum)) &&
+        return metaValue is JsonElement element && !current.Ambiguous && !current.Corrupt &&
+            current.Committed == evidence.Count &&
+            current.Identities.Contains(new LandingInputWriter.LandingCommit(evidence.Count, evidence.Checksum)) &&
             Supported(element) &&
             element.GetProperty("sessionId").GetString() == sessionId &&
             element.GetProperty("startedTicks").GetInt64() == startedUtc.ToUniversalTime().Ticks &&
@@ -281,7 +281,7 @@ internal sealed class LandingInputSegments
             // damaged only when the file ends in a partial write.
             if (metaValue is null)
             {
-                result.Add(new Segment(files[index], false, committed.FinalPartial, null,
+                result.Add(new Segment(files[index], false, committed.Ambiguous, null,
                     FileChecksum(files[index])));
                 continue;
             }
@@ -298,7 +298,7 @@ internal sealed class LandingInputSegments
             itemContext = hasItemContext && itemContextValue.ValueKind != JsonValueKind.Null
                 ? JsonSerializer.Deserialize<SessionContext>(itemContextValue)
                 : null;
-            result.Add(new Segment(files[index], committed.Closed, committed.FinalPartial,
+            result.Add(new Segment(files[index], committed.Entirely, committed.Ambiguous,
                 itemContext, FileChecksum(files[index])));
         }
         return result;

@@ -286,11 +286,114 @@ internal sealed partial class LandingInputWriter : IAsyncDisposable
         return (all, recovery.Ambiguous, recovery.Corrupt, recovery.Entirely, recovery.Identities);
     }
 
-    internal static (long Committed, bool Ambiguous, bool Corrupt, bool Entirely, IReadOnlyList<LandingCommit> Identities) VisitCommitted(
-        string path, Action<JsonElement> visitor)
+    /// <summary>
+    /// What a reader found: Committed inputs, whether a tail follows the last commit (a torn line
+    /// or data with no commit after it), whether the chain broke, whether the last commit closed
+    /// the file entirely, and every commit with the chain checksum after its line.
+    /// </summary>
+    internal sealed record CommittedRead(long Committed, bool Ambiguous, bool Corrupt, bool Entirely,
+        IReadOnlyList<LandingCommit> Identities);
+
+    internal static CommittedRead VisitCommitted(string path, Action<JsonElement> visitor)
     {
         using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         return VisitCommitted(stream, visitor);
+    }
+
+    /// <summary>
+    /// Reads the stream from its start and leaves it open, since callers hash and visit the same
+    /// stream more than once. Inputs reach the visitor only once a commit line covers them; the
+    /// first line that breaks the checksum chain or does not decode ends the read as corrupt.
+    /// </summary>
+    internal static CommittedRead VisitCommitted(Stream stream, Action<JsonElement> visitor)
+    {
+        // Every line the writer finished ends in "\n"; a last line without one is a torn append.
+        bool torn = false;
+        if (stream.Length > 0) { stream.Seek(-1, SeekOrigin.End); torn = stream.ReadByte() != '\n'; }
+        stream.Seek(0, SeekOrigin.Begin);
+        var commits = new List<LandingCommit>();
+        var pending = new List<JsonDocument>();
+        long committed = 0, pendingCount = 0;
+        bool entirely = false, corrupt = false;
+        string checksum = "";
+        try
+        {
+            using var reader = new BoundedLineReader(stream);
+            string? line = ReadLineOrNull(reader, ref corrupt);
+            while (line is not null && !corrupt)
+            {
+                string? next = ReadLineOrNull(reader, ref corrupt);
+                if (torn && next is null && !corrupt) break;
+                JsonDocument? batch = null;
+                (long Written, bool Entirely)? commit = null;
+                try
+                {
+                    using var envelope = JsonDocument.Parse(line);
+                    var record = envelope.RootElement.GetProperty("record");
+                    var expected = Checksum(checksum, record.GetRawText());
+                    if (envelope.RootElement.GetProperty("checksum").GetString() != expected)
+                        throw new InvalidDataException("Landing input checksum mismatch");
+                    if (record.TryGetProperty("written", out var written))
+                        commit = (written.GetInt64(), record.GetProperty("entirely").GetBoolean());
+                    else
+                        batch = Decode(record.GetProperty("record").GetString()!, record.GetProperty("count").GetInt32());
+                    checksum = expected;
+                }
+                catch (Exception ex) when (ex is JsonException or InvalidDataException or FormatException
+                    or KeyNotFoundException or InvalidOperationException or IOException)
+                {
+                    corrupt = true;
+                    break;
+                }
+                if (batch is not null) { pending.Add(batch); pendingCount += batch.RootElement.GetArrayLength(); }
+                else if (commit is { } c)
+                {
+                    // The commit carries the running total, so it must cover exactly what came before.
+                    if (c.Written != committed + pendingCount) { corrupt = true; break; }
+                    foreach (var doc in pending)
+                    {
+                        foreach (var input in doc.RootElement.EnumerateArray()) visitor(input);
+                        doc.Dispose();
+                    }
+                    pending.Clear();
+                    pendingCount = 0;
+                    committed = c.Written;
+                    entirely = c.Entirely;
+                    commits.Add(new LandingCommit(committed, checksum));
+                }
+                line = next;
+            }
+            return new CommittedRead(committed, torn || pending.Count > 0, corrupt, entirely, commits);
+        }
+        finally { foreach (var doc in pending) doc.Dispose(); }
+    }
+
+    private static string? ReadLineOrNull(BoundedLineReader reader, ref bool corrupt)
+    {
+        try { return reader.ReadLine(); }
+        catch (InvalidDataException) { corrupt = true; return null; }
+    }
+
+    // One data record: the Brotli block of a JSON array holding exactly `count` inputs. The
+    // decompressed size is held to what the writer can produce (4096 inputs of 16384 bytes).
+    private static JsonDocument Decode(string data, int count)
+    {
+        if (count is < 1 or > 4096) throw new InvalidDataException("Invalid landing input count");
+        using var brotli = new BrotliStream(new MemoryStream(Convert.FromBase64String(data)), CompressionMode.Decompress);
+        using var block = new MemoryStream();
+        var buffer = new byte[81920];
+        for (int read; (read = brotli.Read(buffer)) > 0;)
+        {
+            if (block.Length + read > 2 + 4096L * 16385) throw new InvalidDataException("Landing input block too large");
+            block.Write(buffer, 0, read);
+        }
+        var doc = JsonDocument.Parse(block.ToArray());
+        if (doc.RootElement.ValueKind != JsonValueKind.Array || doc.RootElement.GetArrayLength() != count)
+        {
+            doc.Dispose();
+            throw new InvalidDataException("Landing input count mismatch");
+        }
+        return doc;
     }
 
     // True when the file's committed prefix ENDS at exactly this identity:

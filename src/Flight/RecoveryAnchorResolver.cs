@@ -24,7 +24,7 @@ internal static class RecoveryAnchorResolver
         return api.WithRecoveryAnchorKey(key =>
         {
             // Only anchors that read as valid and match the running simulator are considered.
-            var anchors = store.ReadAll(api.BaseUrl, key, api.VerifiedOwnerId).Where(result => result.Status == AnchorReadStatus.Valid && result.Value is not null).Select(result => result.Value!).Where(anchor => anchor.Simulator == simulator).ToArray();
+            var anchors = store.ReadAll(api.BaseUrl, key, api.VerifiedOwnerId).Where(result => result.Status == RecoveryAnchorStore.ReadStatus.Valid && result.Value is not null).Select(result => result.Value!).Where(anchor => anchor.Simulator == simulator).ToArray();
             var descriptors = new List<RecoveryAnchorSelection.DurableWalDescriptor>();
             foreach (var anchor in anchors)
             {
@@ -38,7 +38,7 @@ internal static class RecoveryAnchorResolver
                     // and owner before the journal is opened.
                     if (header.SessionId != anchor.SessionId || header.BaseUrl != anchor.ServerUrl || header.IsFree != anchor.IsFree || !Guid.TryParse(header.OwnerId, out var headerOwner) || headerOwner != Guid.Parse(anchor.OwnerId))
                         throw new InvalidDataException("Cached anchor and recovery journal do not match");
-                    using var journal = RecoveryJournal.Open(path, header.SessionId, header.BaseUrl, header.IsFree, header.Status, header.OwnerId);
+                    using var journal = RecoveryJournal.Open(path, header.SessionId, header.BaseUrl, header.IsFree, header.Seq, header.OwnerId);
                     var identity = journal.Identity ?? throw new InvalidDataException("Recovery journal has no durable flight identity");
                     // Age runs from the last observed sim second after the start; with none
                     // recorded it runs from the start itself.

@@ -118,6 +118,57 @@ internal sealed partial class RecoveryAnchorStore
         return results;
     }
 
+    /// <summary>
+    /// Reads one anchor file: the envelope Save writes, its MAC under the credential key, the
+    /// anchor's own name (the hash of its payload), then its server and, when given, its owner.
+    /// </summary>
+    internal ReadResult Read(string fileName, string serverUrl, ReadOnlySpan<byte> credentialKey,
+        string? expectedOwnerId)
+    {
+        Check(credentialKey);
+        if (!ValidName(fileName)) return new(fileName, ReadStatus.Invalid);
+        string path = Path.Combine(_directory, fileName);
+        if (!File.Exists(path)) return new(fileName, ReadStatus.Missing);
+        byte[] bytes;
+        using (var input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+        {
+            if (input.Length > MaxFileBytes) return new(fileName, ReadStatus.Invalid);
+            bytes = new byte[input.Length];
+            input.ReadExactly(bytes);
+        }
+        Envelope envelope;
+        byte[] payload, mac;
+        try
+        {
+            envelope = JsonSerializer.Deserialize<Envelope>(bytes, Json) ?? throw new JsonException();
+            if (envelope.Version != Version) return new(fileName, ReadStatus.UnsupportedVersion);
+            payload = Convert.FromBase64String(envelope.Payload);
+            mac = Convert.FromHexString(envelope.Mac);
+        }
+        catch (Exception ex) when (ex is JsonException or FormatException or ArgumentNullException)
+        {
+            return new(fileName, ReadStatus.Invalid);
+        }
+        if (!CryptographicOperations.FixedTimeEquals(mac, HMACSHA256.HashData(credentialKey, payload)))
+            return new(fileName, ReadStatus.Untrusted);
+        Anchor anchor;
+        try
+        {
+            anchor = JsonSerializer.Deserialize<Anchor>(payload, Json) ?? throw new JsonException();
+            // A stored anchor is always in normal form and named after its own payload.
+            if (Normalize(anchor) != anchor || NameOf(payload) != fileName)
+                return new(fileName, ReadStatus.Invalid);
+        }
+        catch (Exception ex) when (ex is JsonException or ArgumentException)
+        {
+            return new(fileName, ReadStatus.Invalid);
+        }
+        if (anchor.ServerUrl != NormalizeServer(serverUrl)
+            || expectedOwnerId is not null && anchor.OwnerId != NormalizeId(expectedOwnerId))
+            return new(fileName, ReadStatus.WrongContext, anchor);
+        return new(fileName, ReadStatus.Valid, anchor);
+    }
+
     // несколько за одну жизнь и один-два процесса — 1024 с запасом, но не бесконечно
     internal const int MaxAnchors = 1024;
     private static int _tooManyNoted;

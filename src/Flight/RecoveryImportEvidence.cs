@@ -82,11 +82,11 @@ internal sealed class RecoveryImportEvidence : IDisposable
                 // A closed source must be clean, untorn and well formed. Its record count must
                 // match, and its commit list must contain the recorded count and checksum.
                 if (!header
-                    || !visited.clean
-                    || visited.malformed
-                    || visited.torn
-                    || visited.count != segment.Count
-                    || !visited.commits.Contains(
+                    || !visited.Entirely
+                    || visited.Corrupt
+                    || visited.Ambiguous
+                    || visited.Committed != segment.Count
+                    || !visited.Identities.Contains(
                         new LandingInputWriter.LandingCommit(segment.Count, segment.Checksum)))
                     throw new InvalidDataException("Import source evidence changed");
             }
@@ -131,7 +131,7 @@ internal sealed class RecoveryImportEvidence : IDisposable
             });
             if (!sawHeader
                 || (predecessor is not null && !sawLink)
-                || visitedTail.malformed)
+                || visitedTail.Corrupt)
                 throw new InvalidDataException("Live import source is incomplete");
             foreach (var segment in canonicalSegments.Skip(firstCanonical))
             {
@@ -235,11 +235,11 @@ internal sealed class RecoveryImportEvidence : IDisposable
                 if (item.TryGetProperty("deviceConfig", out _))
                     token(item);
             });
-            if (visited.malformed)
+            if (visited.Corrupt)
                 throw new InvalidDataException("Damaged import input needs support");
             // Unclean or torn files mark the count as possibly incomplete and do not fail the
             // import.
-            unknown |= !visited.clean || visited.torn;
+            unknown |= !visited.Entirely || visited.Ambiguous;
         }
     }
 

@@ -377,7 +377,7 @@ internal sealed class RecoveryJournal : IDisposable
             // The capture counts as empty only if its first committed item is its own identity,
             // every other item is a device config, and the file is closed, uncorrupted and without
             // a torn tail.
-            var (_, closed, corrupt, tailPresent, _) = LandingInputWriter.VisitCommitted(file, item =>
+            var (_, tailPresent, corrupt, closed, _) = LandingInputWriter.VisitCommitted(file, item =>
             {
                 if (first)
                 {

@@ -108,8 +108,8 @@ internal static class RecoveryService
             {
                 var h = RecoveryJournal.ReadHeader(file);
                 // Journals of another server are left untouched and do not count as failures.
-                if (!string.Equals(h.Server, api.BaseUrl, StringComparison.Ordinal)) continue;
-                using var sessionLease = await LockSessionAsync(h.Server, h.Session, ct);
+                if (!string.Equals(h.BaseUrl, api.BaseUrl, StringComparison.Ordinal)) continue;
+                using var sessionLease = await LockSessionAsync(h.BaseUrl, h.SessionId, ct);
                 var references = await RecoverOneAsync(api, file, ct, rejected, undelivered, pass);
                 // Null references mean the journal is still needed. If removal fails, the
                 // inert-check mark is dropped so the next pass checks the journal at once.
@@ -199,7 +199,7 @@ internal static class RecoveryService
         {
             if (!File.Exists(path)) return false;
             var h = RecoveryJournal.ReadHeader(path);
-            using var j = RecoveryJournal.Open(path, h.Session, h.Server, h.Free, h.LogNo, h.Owner);
+            using var j = RecoveryJournal.Open(path, h.SessionId, h.BaseUrl, h.IsFree, h.Seq, h.OwnerId);
             return !j.Terminal && j.Completion != null;
         }
         catch (Exception)
@@ -231,11 +231,11 @@ internal static class RecoveryService
         PassOwner? pass)
     {
         var h = RecoveryJournal.ReadHeader(path);
-        if (!string.Equals(h.Server, api.BaseUrl, StringComparison.Ordinal)
-            || !Guid.TryParse(h.Owner, out var owner))
+        if (!string.Equals(h.BaseUrl, api.BaseUrl, StringComparison.Ordinal)
+            || !Guid.TryParse(h.OwnerId, out var owner))
             return Pending("journal still needed");
         // The owner is passed in canonical "D" form whatever form the header held.
-        using var j = RecoveryJournal.Open(path, h.Session, h.Server, h.Free, h.LogNo, owner.ToString("D"));
+        using var j = RecoveryJournal.Open(path, h.SessionId, h.BaseUrl, h.IsFree, h.Seq, owner.ToString("D"));
         var refs = RecoveryCleanup.UnconfirmedReferences(j);
 
         // A terminal journal that was not discarded has nothing left to file. Only its references
@@ -277,7 +277,7 @@ internal static class RecoveryService
         TrackerMeDto me;
         try
         {
-            state = await api.GetSessionStateAsync(h.Session, ct);
+            state = await api.GetSessionStateAsync(h.SessionId, ct);
             me = account is not null
                 ? new TrackerMeDto { UserId = account }
                 : await api.GetMeAsync(ct);
@@ -290,11 +290,11 @@ internal static class RecoveryService
         var sameAccount = accountFence == api.AuthenticationGeneration
             && Guid.TryParse(me.UserId, out var ownerId) && ownerId == owner
             && Guid.TryParse(state.UserId, out var stateId) && stateId == owner
-            && state.Id == h.Session && state.IsFree == h.Free;
+            && state.Id == h.SessionId && state.IsFree == h.IsFree;
         // The file name is built from the session and its start time. A different start time under
         // the same session number means a different flight.
         var sameIdentity = state.StartedAt is DateTime started && Path.GetFileName(path).Equals(
-            RecoveryJournal.FileName(h.Session, started), StringComparison.OrdinalIgnoreCase);
+            RecoveryJournal.FileName(h.SessionId, started), StringComparison.OrdinalIgnoreCase);
         // Only open journals update the idle mark. It is set only for an idle journal of the same
         // account and flight that the server reports as ABANDONED, and is cleared otherwise.
         if (!closed)
@@ -303,7 +303,7 @@ internal static class RecoveryService
                 && state.Status == "ABANDONED");
         // A paid flight whose booking was cancelled after abandonment has nothing to file, and the
         // journal is removed.
-        if (sameAccount && BookingCancelledForGood(state, h.Free))
+        if (sameAccount && BookingCancelledForGood(state, h.IsFree))
             return new Delivery(DeliveryStatus.NothingToFile, null, refs, null);
         if (closed)
         {
@@ -327,7 +327,7 @@ internal static class RecoveryService
         // FailureBackoff.
         if (!sameAccount || !sameIdentity || state.NextSeq is not int)
             throw new InvalidDataException("Recovery session identity mismatch");
-        if (!h.Free)
+        if (!h.IsFree)
         {
             // A completed session may carry a BOOKED or COMPLETED booking. An active or abandoned
             // one needs BOOKED.
@@ -344,7 +344,7 @@ internal static class RecoveryService
             && (!j.RecoveredPartialTail
                 || j.CompletionEvidence?.GapAcknowledged == true
                     && j.CompletionEvidence.JournalGapProof == j.JournalGapProof)
-            ? LandingInputSegments.LockVerifiedEvidence(path, h.Session,
+            ? LandingInputSegments.LockVerifiedEvidence(path, h.SessionId,
                 state.StartedAt!.Value, j.Completion.Simulator, j.CompletionEvidence)
             : null;
         bool activated = activation != null;
@@ -361,13 +361,13 @@ internal static class RecoveryService
                 return Pending(activated ? "track tail not delivered" : "landing evidence not verified");
             j.Completion.RecoveryStartedAt = state.StartedAt;
             j.Completion.RecoveryNextSeq = j.NextSeq;
-            return await FileFromJournalAsync(api, path, (h.Session, h.Free),
+            return await FileFromJournalAsync(api, path, (h.SessionId, h.IsFree),
                 state.StartedAt!.Value, j, refs, undelivered, ct);
         }
         if (state.Status is not ("ACTIVE" or "ABANDONED"))
             return Pending($"session {state.Status}");
         if (state.Status == "ABANDONED"
-            && !ClosedButRecoverable(state, h.Free))
+            && !ClosedButRecoverable(state, h.IsFree))
             return Pending($"session abandoned: {state.EndReason}");
         // The server's NextSeq may equal the journal's, or be one higher when a prepared batch
         // reached the server but its acknowledgement was not recorded. Example: with journal
@@ -380,7 +380,7 @@ internal static class RecoveryService
         if (j.SkipIntent != null)
         {
             await TrackSkipDecision.SendApprovedAsync(j,
-                (seq, hash, token) => api.TrackSkipConfirmAsync(h.Session, seq,
+                (seq, hash, token) => api.TrackSkipConfirmAsync(h.SessionId, seq,
                     state.StartedAt!.Value, hash, token), ct);
             pendingAcks = j.Pending();
         }
@@ -413,7 +413,7 @@ internal static class RecoveryService
         uploader.RecoveryStartedAt = state.StartedAt;
         // The uploader is started and stopped at once, so only the final flush below sends the
         // tail.
-        uploader.Start(h.Session, j.NextSeq);
+        uploader.Start(h.SessionId, j.NextSeq);
         uploader.Stop();
         await uploader.FlushAsync(final: true, ct);
         // Only a batch still prepared after a 413 or a 400 BAD_BATCH is reported. Its hash lets a
@@ -421,7 +421,7 @@ internal static class RecoveryService
         if (!ct.IsCancellationRequested && j.Prepared is { } rejectedBatch
             && uploader.LastError is ApiException tr
             && (tr.StatusCode == 413 || tr.StatusCode == 400 && tr.Code == "BAD_BATCH"))
-            rejected?.Invoke(new RejectedBatch(api, path, h.Session, state.StartedAt!.Value,
+            rejected?.Invoke(new RejectedBatch(api, path, h.SessionId, state.StartedAt!.Value,
                 rejectedBatch.Seq, BatchHash(rejectedBatch),
                 tr.StatusCode == 413 ? RejectionKind.TooLarge : RejectionKind.BadBatch, tr.Message, ct));
         var (restPoints, restEvents, restSop) = j.Pending();
@@ -439,7 +439,7 @@ internal static class RecoveryService
 
         j.Completion.RecoveryStartedAt = state.StartedAt;
         j.Completion.RecoveryNextSeq = j.NextSeq;
-        return await FileFromJournalAsync(api, path, (h.Session, h.Free),
+        return await FileFromJournalAsync(api, path, (h.SessionId, h.IsFree),
             state.StartedAt!.Value, j, refs, undelivered, ct);
     }
 
@@ -462,20 +462,20 @@ internal static class RecoveryService
     /// и сообщает о нём; прочие ошибки пробрасываются для повтора. Отказ неясного рода становится
     /// окончательным, если длится дольше <see cref="UnknownRefusalFinalAfter"/>.
     private static async Task<Delivery> FileFromJournalAsync(ApiClient api, string path,
-        (string Session, bool Free) h, DateTime startedAt, RecoveryJournal journal,
+        (string SessionId, bool IsFree) h, DateTime startedAt, RecoveryJournal journal,
         IReadOnlyList<string> references, Action<UndeliveredReport>? undelivered, CancellationToken ct)
     {
         try
         {
-            var pirep = h.Free
-                ? await api.CompleteFreeAsync(h.Session, journal.Completion!, ct)
-                : await api.CompleteAsync(h.Session, journal.Completion!, ct);
+            var pirep = h.IsFree
+                ? await api.CompleteFreeAsync(h.SessionId, journal.Completion!, ct)
+                : await api.CompleteAsync(h.SessionId, journal.Completion!, ct);
             // The server has already accepted the report. A failure to mark the journal is only
             // logged, and the returned references still lead to its removal.
             try { journal.Done(); }
             catch (Exception jex)
             {
-                CrashLog.Note($"служба восстановления: отчёт {Short(h.Session)} принят сервером, " +
+                CrashLog.Note($"служба восстановления: отчёт {Short(h.SessionId)} принят сервером, " +
                               $"а пометка «подан» в журнал не записалась ({jex.GetType().Name}: {jex.Message}) — " +
                               $"журнал снимается без неё");
             }
@@ -510,13 +510,13 @@ internal static class RecoveryService
             // The report is written to the backup first. The refusal record and the callback
             // follow only after the backup succeeds.
             var backup = FlightBackup.AppendUndelivered(
-                Path.GetDirectoryName(path)!, h.Session, startedAt, journal.Completion!, status,
+                Path.GetDirectoryName(path)!, h.SessionId, startedAt, journal.Completion!, status,
                 (ex as ApiException)?.Code, ex.Message);
             lock (FirstRefusal) FirstRefusal.Remove(path);
-            CrashLog.Note($"служба восстановления: отчёт {Short(h.Session)} не принят сервером окончательно — " +
+            CrashLog.Note($"служба восстановления: отчёт {Short(h.SessionId)} не принят сервером окончательно — " +
                           $"{(ex is ApiException ai ? ai.StatusCode.ToString() : ex.GetType().Name)} " +
                           $"{((ex as ApiException)?.Code ?? "без кода")}: {ex.Message}");
-            var gave = new UndeliveredReport(h.Session, startedAt, h.Free,
+            var gave = new UndeliveredReport(h.SessionId, startedAt, h.IsFree,
                 ex.Message, (ex as ApiException)?.Code, backup);
             undelivered?.Invoke(gave);
             return new Delivery(DeliveryStatus.Refused, null,
@@ -698,11 +698,11 @@ internal static class RecoveryService
         RejectedBatch issue, CancellationToken ct)
     {
         var h = RecoveryJournal.ReadHeader(issue.Path);
-        if (h.Session != issue.SessionId || h.Server != issue.Api.BaseUrl
+        if (h.SessionId != issue.SessionId || h.BaseUrl != issue.Api.BaseUrl
             || !string.Equals(Path.GetFileName(issue.Path),
                 RecoveryJournal.FileName(issue.SessionId, issue.StartedAt), StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("Recovery issue identity changed");
-        if (!Guid.TryParse(h.Owner, out var owner))
+        if (!Guid.TryParse(h.OwnerId, out var owner))
             throw new InvalidDataException("Recovery owner is unavailable");
         var generation = issue.Api.AuthenticationGeneration;
         var state = await issue.Api.GetSessionStateAsync(issue.SessionId, ct);
@@ -711,14 +711,14 @@ internal static class RecoveryService
         var invalid = generation != issue.Api.AuthenticationGeneration
             || !Guid.TryParse(me.UserId, out var meId) || meId != owner
             || !Guid.TryParse(state.UserId, out var stateId) || stateId != owner
-            || state.Id != issue.SessionId || state.IsFree != h.Free
+            || state.Id != issue.SessionId || state.IsFree != h.IsFree
             || state.StartedAt != issue.StartedAt || state.NextSeq is null
             || state.Status is not ("ACTIVE" or "ABANDONED");
         if (invalid
-            || state.Status == "ABANDONED" && !ClosedButRecoverable(state, h.Free)
-            || !h.Free && state.BookingStatus != "BOOKED")
+            || state.Status == "ABANDONED" && !ClosedButRecoverable(state, h.IsFree)
+            || !h.IsFree && state.BookingStatus != "BOOKED")
             throw new InvalidDataException("Recovery issue is no longer valid");
-        var j = RecoveryJournal.Open(issue.Path, h.Session, h.Server, h.Free, h.LogNo, owner.ToString("D"));
+        var j = RecoveryJournal.Open(issue.Path, h.SessionId, h.BaseUrl, h.IsFree, h.Seq, owner.ToString("D"));
         // The prepared batch must keep its sequence and hash, and the server may be at most one
         // sequence ahead.
         if (j.Terminal || j.SkipIntent != null || j.Prepared is not { } prepared

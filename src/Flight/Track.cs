@@ -55,7 +55,7 @@ internal static class UnconfirmedArchive
             if (!entry.TryGetProperty("unconfirmed", out var meta)) throw new InvalidDataException("Missing unconfirmed identity");
             identity = ReadIdentity(meta);
         });
-        if (identity is null || committed.IncompleteTail
+        if (identity is null || committed.Ambiguous
             || identity.SessionId.Length == 0 || identity.Simulator.Length == 0
             || !string.Equals(identity.BaseUrl, api.BaseUrl, StringComparison.Ordinal))
             throw new InvalidDataException("Unconfirmed archive identity is invalid");
@@ -75,7 +75,7 @@ internal static class UnconfirmedArchive
             || (!identity.IsFree && state.BookingStatus != "BOOKED"))
             throw new InvalidDataException("Unconfirmed archive no longer matches the session");
         // EvidenceGap is always true for an identity validated this way.
-        return new Validated(identity, state, committed.Count, EvidenceGap: true);
+        return new Validated(identity, state, committed.Committed, EvidenceGap: true);
     }
 
     /// <summary>Validates the complete predecessor-linked chain before recovery or upload material.</summary>
@@ -120,11 +120,11 @@ internal static class UnconfirmedArchive
                 link = (evidence.GetProperty("file").GetString() ?? "", evidence.GetProperty("digest").GetString() ?? "",
                     evidence.GetProperty("Count").GetInt64(), evidence.GetProperty("Checksum").GetString() ?? "");
             });
-            if (!contents.CleanClose || contents.IncompleteTail || contents.Poisoned || contents.Commits.Count == 0)
+            if (!contents.Entirely || contents.Ambiguous || contents.Corrupt || contents.Identities.Count == 0)
                 throw new InvalidDataException("Unconfirmed segment is incomplete");
             await using var file = new FileStream(current, FileMode.Open, FileAccess.Read, FileShare.Read, 81920, true);
             var digest = Convert.ToHexString(await SHA256.HashDataAsync(file, ct));
-            var final = contents.Commits[^1];
+            var final = contents.Identities[^1];
             // The evidence a later segment recorded about its predecessor must still match that
             // file's name, SHA-256 digest, final commit count and checksum, so a predecessor
             // replaced or edited after its successor was written is rejected.
@@ -200,9 +200,9 @@ internal static class UnconfirmedArchive
                 });
                 // Replay fails if a segment's commit count or last checksum differs from what the
                 // chain check recorded for it.
-                if (!contents.CleanClose || contents.IncompleteTail || contents.Poisoned
-                    || contents.Count != chain[i].Count || contents.Commits.Count == 0
-                    || contents.Commits[^1].Checksum != chain[i].Checksum)
+                if (!contents.Entirely || contents.Ambiguous || contents.Corrupt
+                    || contents.Committed != chain[i].Count || contents.Identities.Count == 0
+                    || contents.Identities[^1].Checksum != chain[i].Checksum)
                     throw new InvalidDataException("Unconfirmed segment changed during replay");
             }
             // Flush runs only after every segment passed its checks; any exception before this

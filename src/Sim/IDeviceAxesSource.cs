@@ -1,3 +1,5 @@
+using ValdaTec.Hardware;
+
 namespace ValdaTec.Sim;
 
 /// <summary>One enabled device axis in a controls capture, as sampled (key = <c>VID:PID:U|R</c> hex).</summary>
