@@ -135,6 +135,18 @@ public sealed class TrackEventDto
     /// <summary>Seconds since the start of the recording.</summary>
     [JsonPropertyName("t")] public double T { get; set; }
     [JsonPropertyName("type")] public string Type { get; set; } = "";
+    /// <summary>Phase entered (PHASE) or flown (FUEL_RISE_AIR).</summary>
+    [JsonPropertyName("phase")] [JsonIgnore(Condition = Skip)] public string? Phase { get; set; }
+    /// <summary>Length of a position jump (TELEPORT).</summary>
+    [JsonPropertyName("km")] [JsonIgnore(Condition = Skip)] public double? Km { get; set; }
+    /// <summary>Fuel before and after a rise in the air (FUEL_RISE_AIR).</summary>
+    [JsonPropertyName("fromKg")] [JsonIgnore(Condition = Skip)] public double? FromKg { get; set; }
+    [JsonPropertyName("toKg")] [JsonIgnore(Condition = Skip)] public double? ToKg { get; set; }
+    /// <summary>Recovery fallback: the place, its reason code, the tracker version and a sanitized detail.</summary>
+    [JsonPropertyName("where")] [JsonIgnore(Condition = Skip)] public string? Where { get; set; }
+    [JsonPropertyName("reason")] [JsonIgnore(Condition = Skip)] public string? Reason { get; set; }
+    [JsonPropertyName("version")] [JsonIgnore(Condition = Skip)] public string? Version { get; set; }
+    [JsonPropertyName("detail")] [JsonIgnore(Condition = Skip)] public string? Detail { get; set; }
 }
 
 public sealed class TrackAckDto

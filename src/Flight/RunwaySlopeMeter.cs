@@ -17,7 +17,7 @@ public sealed record RunwaySlope(double Slope, double RollM, int Samples, double
     /// </summary>
     private const double KtToFtPerMin = 101.2686;
     /// <summary>
-    /// E.g. slope 0.01 at 100 kt gives about 1013 fpm of terrain change.
+    /// E.g. slope 0.01 at 100 kt gives about 101 fpm of terrain change.
     /// </summary>
     public double TerrainFpm(double gsKt) => Slope * gsKt * KtToFtPerMin;
 }
