@@ -241,7 +241,7 @@ public static partial class CheckScreenComposer
             string? flight = _in.FlightLine;
             if (_in.Source == CheckSource.Monitoring)
                 return string.Join(" · ", new[] { T("checks.sub.monitoring"), _in.AircraftType, T("checks.sub.thisAircraft") }.Where(x => !string.IsNullOrEmpty(x)));
-            if (_in.Source == CheckSource.Training || !_in.AircraftKnown)
+            if (_in.Source == CheckSource.None || !_in.AircraftKnown)
                 return flight is null ? T("checks.sub.defaultLimits") : flight + " · " + T("checks.sub.defaultLimitsShort");
             // The order matters: a filed result wins over any submit state, and a finished but not
             // filed flight with no submit state falls through to the plain finished text.

@@ -335,11 +335,11 @@ public partial class MainViewModel : ObservableObject
 
         if (_previewBoard is { } pv && _previewRules is { } pr && _simConnected)
         {
-            return ObserveByState(CheckSource.Candidate, pv.Read(), pr.Limits, FlightLine(), default, null, null, false, now, false, null);
+            return ObserveByState(CheckSource.Preview, pv.Read(), pr.Limits, FlightLine(), default, null, null, false, now, false, null);
         }
 
         // 接続待ち
-        return ObserveByState(CheckSource.Idle, null, (_previewRules ?? DefaultRules).Limits, FlightLine(), default, null, null, false, now, false, null);
+        return ObserveByState(CheckSource.None, null, (_previewRules ?? DefaultRules).Limits, FlightLine(), default, null, null, false, now, false, null);
     }
 
     /// <summary>置き換える行の集合。候補段階は予約の方針から、記録中は社の宣言の写しから</summary>
@@ -351,7 +351,7 @@ public partial class MainViewModel : ObservableObject
         var r = src switch
         {
             CheckSource.Recording => snapshot?.Replaces,
-            CheckSource.Idle or CheckSource.Candidate when booking?.SopPolicy is { } p && SopShown(p.Policy) => p.Replaces,
+            CheckSource.None or CheckSource.Preview when booking?.SopPolicy is { } p && SopShown(p.Policy) => p.Replaces,
             _ => null,
         };
         // An empty set of replacements becomes null, so callers test for null only.
@@ -373,7 +373,7 @@ public partial class MainViewModel : ObservableObject
         StripText = s.Text;
         StripIsMonitoring = s.Kind == StripKind.Monitoring;
         StripSummaryIdle = s.Idle;
-        StripHasButton = s.Kind is StripKind.Approval or StripKind.Review;
+        StripHasButton = s.Kind is StripKind.Deviation or StripKind.Remark;
         StripHasChip = s.Chip is not null;
         if (s.Chip is { } c)
         {

@@ -41,7 +41,7 @@ public partial class RowVm : ObservableObject
     {
         Icon = m.Icon;
         Title = m.Title;
-        TitleTone = m.Icon == CheckIconKind.None ? Tone.Secondary : Tone.Primary;
+        TitleTone = m.Icon == CheckIconKind.None ? Tone.Secondary : Tone.Text;
 
         Note = m.Note;
         NoteTone = m.NoteTone;

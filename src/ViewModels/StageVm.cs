@@ -112,11 +112,9 @@ public partial class StageVm : ObservableObject, IFoldable
         IsNow = m.Kind == StageKind.Now;
         IsUnseen = m.Kind == StageKind.Unseen;
         IsWhole = m.Kind == StageKind.Whole;
-        // Station and Plain stay plain, so their names are marked by NameStrong below instead of
-        // by colour.
-        NameTone = m.Kind is StageKind.Now or StageKind.Next or StageKind.Later
-            or StageKind.Runway ? Tone.Blue : Tone.Plain;
-        TextTone = m.Kind == StageKind.Unseen ? Tone.Amber : Tone.Blue;
+        // Plain stays plain, so its name is marked by NameStrong below instead of by colour.
+        NameTone = m.Kind is StageKind.Now ? Tone.Accent : Tone.Text;
+        TextTone = m.Kind == StageKind.Unseen ? Tone.Warning : Tone.Accent;
         // A null field hides its part of the card, while an empty string still shows it.
         HasPass = m.PassText != null;
         HasRemark = m.RemarkText != null;
@@ -128,9 +126,8 @@ public partial class StageVm : ObservableObject, IFoldable
 
         IsBand = m.Kind == StageKind.Plain;
         // The band's name is the section heading: strong, not blue.
-        NameStrong = m.Kind == StageKind.Station || m.Kind == StageKind.Plain;
-        HasChevron = m.Kind is StageKind.Now or StageKind.Next or StageKind.Later
-            or StageKind.Runway or StageKind.Whole;
+        NameStrong = m.Kind == StageKind.Plain;
+        HasChevron = m.Kind is StageKind.Now or StageKind.Whole;
 
         (RightIcon, RightText) = m.Kind switch
         {

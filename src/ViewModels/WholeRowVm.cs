@@ -30,9 +30,9 @@ public partial class WholeRowVm : ObservableObject
         HasValue = m.Value is not null;
         Status = m.Status;
         StatusTone = m.StatusTone;
-        // Status shows only when it is non-null and the icon is Success, Warning or Error; a row
+        // Status shows only when it is non-null and the icon is Passed, Deviation or Remark; a row
         // with a status string but any other icon keeps it hidden.
         HasStatus = m.Status is not null
-                    && (m.Icon is CheckIconKind.Success or CheckIconKind.Warning or CheckIconKind.Error);
+                    && (m.Icon is CheckIconKind.Passed or CheckIconKind.Deviation or CheckIconKind.Remark);
     }
 }
