@@ -18,7 +18,7 @@ public sealed record MsfsInstall(string Label, string CommunityPath, string Pack
 public static class CommunityLocator
 {
     /// <summary>Подписи и каталоги, где ищется <c>UserCfg.opt</c></summary>
-    private static IEnumerable<(string Label, string UserCfg)> Candidates()
+    internal static IEnumerable<(string Label, string UserCfg)> Candidates()
     {
         var local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         var roaming = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
