@@ -13,10 +13,11 @@ public sealed class StandIn : IAsyncDisposable
 
     StandIn(WebApplication app, string dir) { _app = app; _dir = dir; Origin = StandInServer.Address(app); }
 
-    public static async Task<StandIn> StartAsync()
+    /// <summary>A <paramref name="seedFile"/> replaces the stand-in's own seed.json.</summary>
+    public static async Task<StandIn> StartAsync(string? seedFile = null)
     {
         var dir = Directory.CreateTempSubdirectory("standin-").FullName;
-        var app = StandInServer.Build(["--urls", "http://127.0.0.1:0"], Path.Combine(dir, "state.json"));
+        var app = StandInServer.Build(["--urls", "http://127.0.0.1:0"], Path.Combine(dir, "state.json"), seedFile);
         await app.StartAsync();
         return new StandIn(app, dir);
     }
