@@ -4,6 +4,7 @@
 using System.Buffers.Binary;
 using System.IO.Pipes;
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -11,6 +12,7 @@ namespace ValdaTec.Stubs.Discord;
 
 public sealed class DiscordStandIn : IDisposable
 {
+    private static readonly JsonSerializerOptions Readable = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
     private readonly CancellationTokenSource _stop = new();
     private readonly TextWriter _out;
 
@@ -83,7 +85,7 @@ public sealed class DiscordStandIn : IDisposable
                         if (cmd == "SET_ACTIVITY")
                         {
                             var activity = msg?["args"]?["activity"];
-                            Print(activity is null ? "CLEAR" : "ACTIVITY " + activity.ToJsonString());
+                            Print(activity is null ? "CLEAR" : "ACTIVITY " + activity.ToJsonString(Readable));
                             reply["evt"] = null;
                             reply["data"] = activity?.DeepClone();
                         }
