@@ -23,11 +23,13 @@ static class ScenerySection
                     var last = st.Notes.LastOrDefault(n => n.Kind == "scenery-report" && n.Ref == seed.Str("id") && n.UserId == Me(c).Id);
                     if (last != null && Final.Contains(last.Data.Str("status")?.ToUpperInvariant())) continue;
                     var job = seed.DeepClone().AsObject();
-                    // A url that starts with "/" is served by this stand-in (e.g. /downloads/...).
-                    if (job.Str("url") is { } url && url.StartsWith('/')) job["url"] = Origin(c.Request) + url;
+                    // A url that starts with "/" is served by this stand-in (e.g. /scenery/NAME.zip), over
+                    // https under the host name the program's downloader accepts.
+                    if (job.Str("url") is { } url && url.StartsWith('/')) job["url"] = SceneryDownloads.Origin(c) + url;
                     jobs.Add(job);
                 }
-                return Results.Json(new { jobs });
+                // The seed's "sceneryAcceptanceClosed": true says the backend takes no installs now.
+                return Results.Json(new { jobs, acceptanceClosed = store.Seed.Bool("sceneryAcceptanceClosed") == true });
             }
         });
 

@@ -27,6 +27,7 @@ public static class StandInServer
         stateFile ??= builder.Configuration["state"]
             ?? (Environment.GetEnvironmentVariable("STUB_STATE_FILE") is { Length: > 0 } env ? env : Path.Combine(Dir, "state.json"));
         var store = new Store(stateFile, seedFile ?? Path.Combine(Dir, "seed.json"), Path.Combine(Dir, "downloads"));
+        SceneryDownloads.UseHttps(builder, Path.GetDirectoryName(store.StateFile)!);
         builder.Services.AddSingleton(store);
         var app = builder.Build();
 
@@ -44,12 +45,13 @@ public static class StandInServer
         AccountSection.Map(tracker, store);
         ScenerySection.Map(tracker, store);
         TrafficSection.Map(app, tracker, store);
+        SceneryDownloads.Map(app, store);
         return app;
     }
 
-    /// <summary>The address the started application listens on, e.g. http://127.0.0.1:5080.</summary>
+    /// <summary>The http address the started application listens on, e.g. http://127.0.0.1:5080.</summary>
     public static string Address(WebApplication app) =>
-        app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First(a => a.StartsWith("http:"));
 
     internal static IResult Err(int status, string code, string message) =>
         Results.Json(new { message, code }, statusCode: status);

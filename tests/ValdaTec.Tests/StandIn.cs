@@ -1,3 +1,4 @@
+using System.Security.Cryptography.X509Certificates;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using ValdaTec.Stubs.ApiServer;
@@ -17,7 +18,7 @@ public sealed class StandIn : IAsyncDisposable
     public static async Task<StandIn> StartAsync(string? seedFile = null)
     {
         var dir = Directory.CreateTempSubdirectory("standin-").FullName;
-        var app = StandInServer.Build(["--urls", "http://127.0.0.1:0"], Path.Combine(dir, "state.json"), seedFile);
+        var app = StandInServer.Build(["--urls", "http://127.0.0.1:0", "--downloadsPort", "0"], Path.Combine(dir, "state.json"), seedFile);
         await app.StartAsync();
         return new StandIn(app, dir);
     }
@@ -27,6 +28,14 @@ public sealed class StandIn : IAsyncDisposable
 
     /// <summary>What config.json's BaseUrlOverride would hold.</summary>
     public string BaseUrl => Origin + "/api/v1";
+
+    /// <summary>Where the stand-in serves scenery archives from (GET /scenery/NAME).</summary>
+    public string SceneryDir => Path.Combine(_dir, "scenery");
+
+    /// <summary>The certificate of its https address, made for the host name downloads.example.</summary>
+    public X509Certificate2 DownloadsCertificate => X509CertificateLoader.LoadCertificateFromFile(Path.Combine(_dir, SceneryDownloads.Host + ".crt"));
+
+    public Store Store => _app.Services.GetRequiredService<Store>();
 
     /// <summary>Approves a link code through the stand-in's page form, as the pilot would.</summary>
     public async Task ApproveAsync(string code, string pilotName = "")
