@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Net;
 using ValdaTec.Config;
+using ValdaTec.Flight;
 using ValdaTec.Localization;
 using ValdaTec.Sim;
 using XPlaneStub;
@@ -52,10 +53,18 @@ public class XPlaneSimConnectorTests
         conn.FrameReceived += frames.Enqueue;
         conn.BurstFrameReceived += bursts.Enqueue;
         conn.RunFrameReceived += runs.Enqueue;
+        // The phase tracker on the stand-in's clock, as the frames run in simulated time.
+        var tracker = new PhaseTracker();
+        var phases = new List<Phase> { tracker.Current };
+        tracker.Changed += (_, to, _, _) => phases.Add(to);
+        conn.FrameReceived += f => tracker.Update(f, sim.Flight.T);
         await conn.ConnectAsync(CancellationToken.None);
         Assert.True(conn.IsConnected);
         await Until(() => sim.Flight.Phase == FlightPhase.Done && frames.LastOrDefault()?.EngineRunning == false, 30);
 
+        Assert.Equal([Phase.Preflight, Phase.TaxiOut, Phase.Takeoff, Phase.InitialClimb, Phase.Climb, Phase.Cruise,
+            Phase.InitialApproach, Phase.Approach, Phase.Rollout, Phase.TaxiIn, Phase.Done], phases);
+        Assert.True(tracker.HasLanded);
         var all = frames.ToArray();
         Assert.Equal(Uuee.Lat, all[0].Lat, 0.05);
         Assert.Equal(Uuee.Lon, all[0].Lon, 0.05);
