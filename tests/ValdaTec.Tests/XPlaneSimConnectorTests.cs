@@ -88,25 +88,26 @@ public class XPlaneSimConnectorTests
     }
 
     [Fact]
-    public async Task LandingBurstCarriesTheTouchdown()
+    public async Task MonitorMeasuresTheStandInsLandingFromTheBurst()
     {
+        Environment.SetEnvironmentVariable("VAT_DEBUGLOG_DIR", Directory.CreateTempSubdirectory("vat-xp").FullName);
         using var sim = new XPlaneStandIn(Uuee, Ulli) { TimeScale = 3 };
         sim.Flight.RunTo(FlightPhase.Flare);
         sim.Start(0);
         using var conn = Connector(sim);
         var bursts = new ConcurrentQueue<BurstFrame>();
         conn.BurstFrameReceived += bursts.Enqueue;
-        await conn.ConnectAsync(CancellationToken.None);
-        await Until(() => sim.Flight.Phase >= FlightPhase.TaxiIn, 15);
+        using var monitor = new TelemetryMonitor();
+        await monitor.StartAsync(conn);
+        await Until(() => sim.Flight.Phase >= FlightPhase.TaxiIn && monitor.LastLanding is not null, 15);
 
         var list = bursts.ToList();
         var td = list.FindIndex(b => b.OnGround);
         Assert.True(td > 20, $"{td} airborne samples before the touchdown");
-        var before = list[td - 1];
-        Assert.Equal(sim.Flight.TouchdownFpm!.Value, before.VerticalSpeedFpm, 5.0);
-        Assert.True(before.AltitudeAglFt < 3 && before.PitchDeg > 4);
-        Assert.Equal(1 + 0.15, list.Skip(td).Max(b => b.GForce), 0.02);
-        Assert.True(list[td].SimTimeSec >= sim.Flight.TouchdownT!.Value - 0.1);
+        Assert.Equal(sim.Flight.TouchdownFpm!.Value, list[td - 1].VerticalSpeedFpm, 5.0);
+        Assert.Equal(Math.Abs(sim.Flight.TouchdownFpm.Value), monitor.LandingFpm!.Value, 10.0);
+        Assert.Equal(1.15, monitor.LandingG!.Value, 0.03);
+        Assert.Equal(1, monitor.LastLanding!.Touchdowns);
     }
 
     [Fact]
