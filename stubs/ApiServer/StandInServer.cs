@@ -17,7 +17,8 @@ public static class StandInServer
 
     /// <summary>
     /// The state file is, first to last: the argument, --state, STUB_STATE_FILE, state.json beside
-    /// the sources. Without --urls the server listens on http://127.0.0.1:5080.
+    /// the sources. Without --urls the server listens on http://127.0.0.1:5080; it adds an https
+    /// address for scenery archives (SceneryDownloads).
     /// </summary>
     public static WebApplication Build(string[] args, string? stateFile = null, string? seedFile = null)
     {
