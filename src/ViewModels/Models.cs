@@ -28,3 +28,10 @@ public sealed record StripModel(StripKind Kind, string Word, string Text, string
 /// DeviationSeconds is already a formatted string, so the badge shows it as given.
 /// </summary>
 public sealed record BadgeModel(string DeviationSeconds, int Remarks);
+
+/// <summary>
+/// A question the confirm dialog asks (discard, restart, unlink): its title and text, the label
+/// of the yes button, and the commands that confirm or cancel.
+/// </summary>
+public sealed record ConfirmPrompt(string Title, string Text, string Yes,
+    CommunityToolkit.Mvvm.Input.IRelayCommand Confirm, CommunityToolkit.Mvvm.Input.IRelayCommand Cancel);
