@@ -103,9 +103,9 @@ public sealed class TelemetryDto
 /// <summary>The aircraft's live pose that other pilots' traffic shows (LivePoseBuilder).</summary>
 public sealed class LivePoseDto
 {
-    [JsonPropertyName("hdgTrue")] public double HdgTrue { get; set; }
-    [JsonPropertyName("bank")] public double Bank { get; set; }
-    [JsonPropertyName("pitch")] public double Pitch { get; set; }
+    [JsonPropertyName("hdgTrue")] public double? HdgTrue { get; set; }
+    [JsonPropertyName("bank")] public double? Bank { get; set; }
+    [JsonPropertyName("pitch")] public double? Pitch { get; set; }
     [JsonPropertyName("aglFt")] public double? AglFt { get; set; }
     [JsonPropertyName("flaps")] public double? Flaps { get; set; }
     [JsonPropertyName("spoilers")] public double? Spoilers { get; set; }

@@ -192,6 +192,201 @@ public sealed partial class FlightRecorder : IDisposable
     }
 
     /// <summary>
+    /// Заводит один захват: часы и контекст сеанса, файлы рейса (debug-лог, резервная копия,
+    /// журнал восстановления с сегментом ввода или, пока сервер запись не подтвердил,
+    /// неподтверждённый ввод), ручку и слушателей, затем подписку на коннектор. Ступень догонки
+    /// (_staging) получает только состояние — без файлов и подписки.
+    /// </summary>
+    private void StartCapture(ISimConnector connector, bool ownsConnection, SessionStateDto? state,
+        SopSnapshotDto? sessionSop = null, DateTime? journalStartedAtUtc = null, string? ownerId = null,
+        bool importOpen = false, bool cached = false)
+    {
+        var sessionId = _sessionId ?? throw new InvalidOperationException("No session to capture");
+        _connector = connector;
+        _ownsConnection = ownsConnection;
+        _startedUtc = (journalStartedAtUtc ?? state?.StartedAt ?? DateTime.UtcNow).ToUniversalTime();
+        _resumeSeq = state?.NextSeq ?? 0;
+        _sessionOwnerId = Guid.TryParse(ownerId ?? state?.UserId, out var owner) ? owner.ToString("D") : null;
+        _captureBelongsToInterruptedImport = importOpen;
+        lock (_lock)
+        {
+            _sessionViolations = [.. state?.Violations ?? []];
+            _runwaysIcao = state?.ArrivalIcao;
+            ResumedAfterFlight = _resumeSeq > 0 && SessionAlreadyFlew(state);
+            // A cached start has no server state, but is by its nature a flight already under way.
+            _seedPhaseOnResume = _resumeSeq > 0 || cached;
+            _seedAfterFlight = ResumedAfterFlight;
+            if (_resumeSeq > 0 && state?.FlownSec is { } flown && flown > 0)
+            {
+                _simClock.Seed(flown);
+                _simClockSeeded = true;
+            }
+            _landing.CorrectXPlaneVsLag = connector.SimKey == "XPLANE";
+            _landing.ValidateMsfsTouchdownLoad = connector.SimKey == "MSFS";
+            _landing.Log = TouchdownLog;
+            _landing.TouchdownCaptured = TouchdownRecord;
+            _rules.Runway = _runway;
+            _rules.Teleport = _teleport;
+            _rules.Trace = _trace;
+            ApplyRecoveryContext(new LandingInputSegments.SessionContext(state?.ArrivalElevationFt,
+                state?.DepartureIcao, state?.ArrivalLat, state?.ArrivalLon, state?.PlannedCruiseAltFt, 0, false, false));
+            _fuel.Seed(state);
+            var sop = sessionSop ?? state?.SopSnapshot;
+            _sopEnabled = CanCaptureSop(state, sop);
+            _sopSnapshot = _sopEnabled ? sop!.Freeze() : null;
+            _sopSampler = new SopSampler(state?.SopSamplesCount ?? 0);
+            _sopLive = _sopEnabled ? new SopLiveEvaluator(_sopSnapshot!, state?.SopAssessment, _resumeSeq > 0) : null;
+            if (_sopLive != null) _sopLive.Departure = _rules.DepartureRunway;
+        }
+        _teleport.Jumped += OnTeleport;
+        _teleport.Moved += OnMoved;
+        _phase.Changed += OnPhaseChanged;
+        // Before any file of this flight exists: the clock's fresh-start rule looks for them.
+        AlignRecordingClock(state);
+        if (_staging) return;
+
+        _debugLog = new DebugFlightLog("main");
+        _backup = new FlightBackup(sessionId, _startedUtc);
+        var journalPath = Path.Combine(FlightBackup.Dir, RecoveryJournal.FileName(sessionId, _startedUtc));
+        if (cached || state?.StartedAt is null || _sessionOwnerId is null)
+            StartUnconfirmedCapture(journalPath, connector.SimKey);
+        else
+            OpenRecoveryJournal(journalPath, state, connector.SimKey);
+        ConfigureLiveCallbacks(_backup);
+        var device = DeviceFactoryForTest?.Invoke(ControlsLog)
+            ?? (DeviceAxesFile.Load() is { Enabled: true } axes && WinMmDeviceAxes.Start() is { } source
+                ? new DeviceStick(source, axes, ControlsLog, ControlsWarn, false)
+                : null);
+        if (device != null) SetDeviceForTest(device);
+
+        connector.FrameReceived += OnFrame;
+        connector.BurstFrameReceived += OnBurst;
+        connector.ControlsReceived += OnControls;
+        connector.RunFrameReceived += OnRun;
+        connector.CrashDetected += OnCrash;
+
+        if (_seedPhaseOnResume)
+        {
+            ResumedAt = DateTime.UtcNow;
+            if (state != null) Log?.Invoke(Loc.T("rec.resumed", ("minutes", FlownMinutes), ("points", state.PointsCount)));
+        }
+        if (RecoveryIdentityUnconfirmed) Log?.Invoke(Loc.T("rec.identityPending"));
+        // A cached start announces its files once the connector is up (ActivateCachedCapture).
+        if (cached) return;
+        if (_debugLog.FilePath is { } log) Log?.Invoke(Loc.T("rec.debugLog", ("path", log)));
+        if (_backup.FilePath is { } backupPath) Log?.Invoke(Loc.T("rec.backup", ("path", backupPath)));
+    }
+
+    /// <summary>
+    /// Confirmed start: the attempt's journal is opened (or created), bound to this flight and
+    /// cut to what the server still lacks; a resume marks its restart gap. Anything that does not
+    /// fit starts the recording without a journal.
+    /// </summary>
+    private void OpenRecoveryJournal(string journalPath, SessionStateDto state, string simulator)
+    {
+        var sessionId = _sessionId!;
+        RecoveryJournal? journal = null;
+        try
+        {
+            journal = RecoveryJournal.Open(journalPath, sessionId, _api.BaseUrl, _isFree, _resumeSeq, _sessionOwnerId);
+            if (journal.SessionId != sessionId || journal.BaseUrl != _api.BaseUrl || journal.IsFree != _isFree
+                || journal.OwnerId != _sessionOwnerId)
+                throw new InvalidDataException("Recovery journal belongs to another recording");
+            journal.BindFlightIdentity(_startedUtc, _bookingId, simulator);
+            var (points, events, sop) = UndeliveredAtStart(journal, _resumeSeq)
+                ?? throw new InvalidDataException("Recovery journal does not match the server's track");
+            journal.BeginCapture();
+            var context = new LandingInputSegments.SessionContext(state.ArrivalElevationFt, state.DepartureIcao,
+                state.ArrivalLat, state.ArrivalLon, state.PlannedCruiseAltFt, _simClock.Seconds, _blockOff,
+                _resumeSeq == 0 || _simClockSeeded, _resumeSeq, state.FuelStartKg, _sopSnapshot, _sopEnabled,
+                state.SopSamplesCount, state.SopAssessment, state.FuelEndKg, ResumedAfterFlight);
+            var inputs = LandingInputSegments.Open(journalPath, sessionId, _startedUtc, simulator, context);
+            // An earlier segment or a server already holding track means the evidence has a hole
+            // where the tracker was not running.
+            if (inputs.HasGap || _resumeSeq > 0)
+            {
+                journal.AddGap(new RecoveryGapIntervalDto
+                {
+                    Id = Guid.NewGuid(), Reason = "restart", FromSec = journal.LastObservedSec,
+                    ObservedAtSec = GapObservedAt(journal.LastObservedSec, _startedUtc),
+                });
+                RecoveryEvidenceGap = true;
+            }
+            inputs.Writer.FailedChanged += OnRecoveryInputFailed;
+            lock (_lock)
+            {
+                _sampler.Requeue(points);
+                _detector.Requeue(events);
+                if (_sopEnabled) _sopSampler.Requeue(sop);
+                _recovery = journal;
+                _recoveryWriter = new RecoveryJournalWriter(journal, RecoveryWriteFailed);
+                _recoveryInputs = inputs;
+                _recordInputs = true;
+            }
+            SaveConfirmedAnchor(_startedUtc, simulator);
+        }
+        catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException
+                                       or System.Text.Json.JsonException)
+        {
+            SkipJournalAtStart(journal, ex);
+        }
+    }
+
+    /// <summary>
+    /// Unconfirmed start: sim input goes to a capture of its own, named in the attempt's journal
+    /// when there is one, until a catch-up proves the recording against the server.
+    /// </summary>
+    private void StartUnconfirmedCapture(string journalPath, string simulator)
+    {
+        var name = "unconfirmed-" + Guid.NewGuid().ToString("N") + ".jsonl";
+        var path = Path.Combine(FlightBackup.Dir, name);
+        var writer = new LandingInputWriter(path, 4096, 64, UnconfirmedBeforeWriteForTest);
+        writer.FailedChanged += OnRecoveryInputFailed;
+        writer.TryAppend(UnconfirmedHeader(simulator, null));
+        lock (_lock)
+        {
+            RecoveryIdentityUnconfirmed = true;
+            _unconfirmedStartAnchor = _startedUtc;
+            _unconfirmedSimulator = simulator;
+            UnconfirmedInputPath = path;
+            _unconfirmedInputs = writer;
+            _recordInputs = true;
+        }
+        try
+        {
+            if (!File.Exists(journalPath)) return;
+            var (session, url, free, seq, owner) = RecoveryJournal.ReadHeader(journalPath);
+            using var journal = RecoveryJournal.Open(journalPath, session, url, free, seq, owner);
+            if (journal.Identity is not null && journal.CaptureActive && !journal.Terminal && journal.Completion is null)
+                journal.RegisterPendingCapture(_captureId, name);
+        }
+        catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException)
+        {
+            CrashLog.Write("RecoveryJournal", ex);
+        }
+    }
+
+    /// <summary>The first record of every unconfirmed capture file: whose recording it is and,
+    /// after a rotation, the file before it.</summary>
+    private object UnconfirmedHeader(string simulator, string? previous) => new
+    {
+        unconfirmed = new
+        {
+            formatVersion = LandingInputSegments.InputFormatVersion,
+            rulesBehavior = LandingInputSegments.RulesBehaviorVersion,
+            expectedStart = _startedUtc,
+            ownerId = _sessionOwnerId,
+            captureId = _captureId,
+            isFree = _isFree,
+            bookingId = _bookingId,
+            sessionId = _sessionId,
+            baseUrl = _api.BaseUrl,
+            simulator,
+            previous,
+        },
+    };
+
+    /// <summary>
     /// Кэшированная запись прерванного импорта, так и не получившая данных: захват
     /// останавливается, а её пустой ввод забывается в журнале и удаляется с диска.
     /// </summary>
@@ -254,7 +449,7 @@ public sealed partial class FlightRecorder : IDisposable
                 throw new SubmissionPendingException(delivery.Why);
             // An accepted submission means this flight is already filed, and the PIREP goes up
             // with the exception.
-            if (delivery.Status == RecoveryService.DeliveryStatus.Accepted)
+            if (delivery.Status == RecoveryService.DeliveryStatus.Filed)
                 throw new FlightFiledAtStartException(delivery.Pirep);
             // The state is re-read because the delivery changed the session on the server.
             state = await AdoptSessionAsync(sessionId, ct);   // состояние после доставки

@@ -8,8 +8,8 @@ public sealed partial class FlightRecorder : IDisposable
     /// <summary>
     /// The pilot or an opted-in account chose to end without the rejected
     /// part of the track. The safety context remains in the trace and the
-    /// completion's Warnings. Returns false until StopAndComplete created the
-    /// uploader.
+    /// completion's Warnings. Returns false until uploads started (no
+    /// uploader yet).
     /// </summary>
     /// <param name="nextFlight">
     /// Automatic start of the next flight — same terminal treatment, but
@@ -17,8 +17,8 @@ public sealed partial class FlightRecorder : IDisposable
     /// </param>
     internal bool ApproveRejectedTrackLoss(bool nextFlight = false)
     {
-        // Both must hold: the track was rejected and StopAndComplete has already built the
-        // uploader; otherwise nothing is approved or traced.
+        // Both must hold: the track was rejected and the uploader exists; otherwise nothing is
+        // approved or traced.
         if (!LegacyTrackRejected || _uploader is not { } uploader) return false;
         uploader.RejectedLossApproved = true;
         var (tp, ev, sop) = uploader.Held;

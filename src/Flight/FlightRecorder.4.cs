@@ -25,12 +25,12 @@ public sealed partial class FlightRecorder : IDisposable
         }
         if (_unconfirmedStartAnchor is { } delivered)
         {
-            var journalPath = Path.Combine(FlightBackup.Dir, RecoveryJournal.FileName(sessionId, delivered));
+            var heldPath = Path.Combine(FlightBackup.Dir, RecoveryJournal.FileName(sessionId, delivered));
             // A submission already stored in the journal wins over resuming capture: it is
             // delivered (or left pending) and this recorder stops.
-            if (RecoveryService.HoldsUndeliveredSubmission(journalPath))
+            if (RecoveryService.HoldsUndeliveredSubmission(heldPath))
             {
-                var held = await RecoveryService.DeliverHeldAsync(_api, journalPath, ct, undelivered: Undelivered);
+                var held = await RecoveryService.DeliverHeldAsync(_api, heldPath, ct, undelivered: Undelivered);
                 CrashLog.Note($"подача из журнала {sessionId[..Math.Min(8, sessionId.Length)]} при догонке: {held.Status}" + (held.Why is null ? "" : " — " + held.Why));
                 Exception ended = held.Status switch
                 {
@@ -136,6 +136,10 @@ public sealed partial class FlightRecorder : IDisposable
                 stage._sessionAuthenticationGeneration = _sessionAuthenticationGeneration;
                 stage.FreeSession = FreeSession;
                 stage.StartedOver = StartedOver;
+                // The stage keeps this recording's clock, so its own times fall on the same axis.
+                stage._clockAnchorUtc = _clockAnchorUtc;
+                stage._clockStamp = _clockStamp;
+                stage.TimestampForTest = TimestampForTest;
                 // Queues are drained before requeueing the journal's pending items, so each item
                 // is present once.
                 stage._sampler.Drain();
@@ -154,57 +158,62 @@ public sealed partial class FlightRecorder : IDisposable
                 // segments; a different name means segments changed on disk since they were
                 // counted.
                 if (canonical.SegmentName != importName) throw new InvalidDataException("Canonical import boundary changed");
+                // Every item a replayed sampler or detector yields is imported under the import's
+                // manifest, numbered per generation; the callbacks read both through the closure.
                 var outputOrdinal = 0L;
                 var targetJournal = journal;
-                // The callbacks read outputOrdinal through the closure, so resetting it per
-                // generation changes where later records are tagged.
-                stage._sampler.Saved = seconds => targetJournal.RecordEvidenceBoundary(seconds, outputOrdinal);
-                stage._detector.Emitted = track => targetJournal.RecordTrack(track, outputOrdinal);
-                stage._sopSampler.Saved = feed => targetJournal.RecordSop(feed, outputOrdinal);
+                stage._sampler.Saved = point => targetJournal.ImportPoint(manifest, outputOrdinal++, point);
+                stage._detector.Emitted = track => targetJournal.ImportEvent(manifest, outputOrdinal++, track);
+                stage._sopSampler.Saved = feed => targetJournal.ImportSop(manifest, outputOrdinal++, feed);
                 var tree = new RecoveryReplayTree(stage.ReplayStageInputForTest, 4096);
-                var buffered = 0;
                 var canonicalWriter = canonical.Writer;
+                // Replayed groups are written again into the canonical segment, as the stage
+                // dispatches them, so it holds the same inputs as the captures it imports.
+                stage._recoveryInputs = canonical;
+                stage._recordInputs = true;
                 void EmitGap<T>(T marker)
                 {
-                    canonicalWriter.Append(marker);
-                    buffered++;
+                    if (!canonicalWriter.TryAppend(marker!)) throw new IOException("Canonical import segment failed");
                 }
-                if (baselineGapId is { } closedRestartGapId) EmitGap(new { gap = new { version = 1, id = closedRestartGapId, reason = "restart" } });
-                List<RecoveryInput> inputGroup = [];
-                void ReplayInput(RecoveryInput input) => inputGroup.Add(input);
-                void FlushInputGroup()
+                if (baselineGapId is { } closedRestartGapId) EmitGap(new { recoveryBreak = new { v = 1, id = closedRestartGapId, reason = "restart" } });
+                void ReplayInput(RecoveryInput input) => tree.Accept(input);
+                void FlushInputGroup() => tree.Finish();
+                // A device layout in the recording applies from there on: earlier inputs are
+                // replayed first, and the layout is kept in the canonical segment too.
+                void ReplayDevice(DeviceAxesFile? config)
                 {
-                    if (inputGroup.Count == 0) return;
-                    // Inputs with the same tick are merged into one, keeping the first input's
-                    // fields and the union of device files, deduplicated by ordinal.
-                    var tickInput = inputGroup[0] with { Devices = [.. inputGroup.SelectMany(item => item.Devices ?? []).DistinctBy(file => file.Ordinal)] };
-                    tree.Append(tickInput, () => { });
-                    inputGroup.Clear();
+                    tree.Finish();
+                    stage.ConfigureStageDeviceForTest(config!);
+                    stage.QueueRecoveryInput(new { deviceConfig = config }, false);
                 }
                 double? restartFrom = null;
                 var restartGapId = Guid.NewGuid();
                 if (interruptedEvidence is not null)
                 {
                     var tokenIndex = 0L;
-                    var priorReplay = new RecoveryInputReplay(input => inputGroup.Add(input), file => inputGroup[^1] = inputGroup[^1] with { Devices = [.. (inputGroup[^1].Devices ?? []), file] });
+                    var priorReplay = new RecoveryInputReplay(input =>
+                    {
+                        // Within one capture the numbering only rises; a number at or below the
+                        // previous one is a new recorder's, so the landing measured ahead of it
+                        // is amended and a new tree starts. The first input never triggers this.
+                        if (tokenIndex > 0 && input.Sequence <= tokenIndex)
+                        {
+                            tree.Finish();
+                            tree = new RecoveryReplayTree(stage.ReplayStageInputForTest, 4096);
+                            stage.AmendFutureLandingForRestart(input.Sequence != tokenIndex);
+                        }
+                        tokenIndex = input.Sequence;
+                        tree.Accept(input);
+                    }, ReplayDevice);
                     stage._replayingInputs = true;
                     try
                     {
-                        interruptedEvidence.VisitUnion(element =>
-                        {
-                            var input = RecoveryReplayCodec.Deserialize<RecoveryInput>(element);
-                            // Inside the lookahead window after the previous token, an input is
-                            // taken as a continuation; a jump outside it, or a repeated sequence,
-                            // marks a restart, and the landing already computed ahead of it is
-                            // amended. The first input (token index 0) never triggers this.
-                            if (tokenIndex > 0 && !(input.Seq > tokenIndex && input.Seq <= tokenIndex + LandingLagTimestamp.LookaheadTicks(stage._rules.Value))) stage.AmendFutureLandingForRestart(input.Seq != tokenIndex);
-                            tokenIndex = input.Seq;
-                            priorReplay.Add(input);
-                        });
+                        interruptedEvidence.VisitUnion(priorReplay.Visit);
                         priorReplay.Flush();
                         tree.Finish();
                     }
                     finally { stage._replayingInputs = false; }
+                    restartFrom = stage._lastEvidenceFrameTime;
                     while (true)
                     {
                         var pending = journal.PendingCaptures.FirstOrDefault() ?? throw new InvalidDataException("Missing registered capture");
@@ -245,40 +254,42 @@ public sealed partial class FlightRecorder : IDisposable
                         var nextImportName = Path.GetFileName(journalPath) + ".landing." + importStart.ToString("D8", CultureInfo.InvariantCulture) + ".jsonl";
                         if (canonical.SegmentName != nextImportName) throw new InvalidDataException("Import generation boundary changed");
                         canonicalWriter = canonical.Writer;
-                        buffered = 0;
-                        EmitGap(new { gap = new { version = 1, id = restartGapId, reason = "restart" } });
+                        stage._recoveryInputs = canonical;
+                        EmitGap(new { recoveryBreak = new { v = 1, id = restartGapId, reason = "restart" } });
                         tree = new RecoveryReplayTree(stage.ReplayStageInputForTest, 4096);
                         // The loop runs once per registered capture, oldest first, and ends only
                         // at the one owned by the live pump. The live tail is then replayed from
                         // the archive after the loop, not from evidence.
                         if (isCurrent) break;
-                        var registeredReplay = new RecoveryInputReplay(input => inputGroup.Add(input), file => inputGroup[^1] = inputGroup[^1] with { Devices = [.. (inputGroup[^1].Devices ?? []), file] });
+                        var registeredReplay = new RecoveryInputReplay(ReplayInput, ReplayDevice);
                         stage._replayingInputs = true;
                         try
                         {
-                            nextEvidence.VisitUnion(element => registeredReplay.Add(RecoveryReplayCodec.Deserialize<RecoveryInput>(element)));
+                            nextEvidence!.VisitUnion(registeredReplay.Visit);
                             registeredReplay.Flush();
                             tree.Finish();
                         }
                         finally { stage._replayingInputs = false; }
+                        restartFrom = stage._lastEvidenceFrameTime;
                         // Each restart boundary needs its own id, and the one just written is
                         // already in the journal, so a fresh id is drawn only once that generation
                         // has been replayed.
                         restartGapId = Guid.NewGuid();
                     }
                 }
-                await UnconfirmedArchive.ReplayIntoStageAsync(_api, boundary.ClosedPath, ReplayInput, ct, file => inputGroup[^1] = inputGroup[^1] with { Devices = [.. (inputGroup[^1].Devices ?? []), file] });
+                await UnconfirmedArchive.ReplayIntoStageAsync(_api, boundary.ClosedPath, ReplayInput, ct, ReplayDevice);
                 FlushInputGroup();
-                tree.Finish();
-                AbstractEvent? checkpoint = null;
+                RecoveryJournal.ImportCheckpoint? checkpoint = null;
                 var activeStage = stage;
                 var decision = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
                 Task? activation = null;
                 LandingInputWriter? closing = null;
                 var replayDevice = stage._device; var liveDevice = _device;
                 var adoptDevice = replayDevice is not null && liveDevice is not null && replayDevice.CanAdoptLiveSource(liveDevice);
-                TouchControlDeviceSource? oldReplaySource = null;
-                IDisposable? deviceToDispose = null;
+                // The live stick carries on in the stage and the replayed one is dropped; when the
+                // two ended in different layouts, the live one's layout is written down first.
+                ReplayDeviceAxesSource? oldReplaySource = liveDevice is null ? null : stage._stagedDeviceSource;
+                IDisposable? deviceToDispose = liveDevice is null ? null : replayDevice;
                 stage._recovery = journal;
                 stage._recoveryInputs = canonical;
                 stage._recoveryWriter = new RecoveryJournalWriter(journal, stage.RecoveryWriteFailed, 4096);
@@ -294,17 +305,42 @@ public sealed partial class FlightRecorder : IDisposable
                 // succeed and invoke the publish callback; otherwise nothing was handed over and
                 // the stage is torn down below.
                 if (!_inputRouter.FinishCatchup(ReplayInput,
-                        () => { FlushInputGroup(); tree.Finish(); checkpoint = null; },
+                        () =>
+                        {
+                            FlushInputGroup();
+                            // What is replayed so far becomes the generation's checkpoint; an input
+                            // buffered after it reopens the import, and the next boundary sets it anew.
+                            var committed = canonicalWriter.CommitAsync(ct).GetAwaiter().GetResult();
+                            checkpoint = new RecoveryJournal.ImportCheckpoint(canonical.SegmentName, committed.Count, committed.Checksum);
+                            journal.PrepareImport(manifest, checkpoint);
+                        },
                         stage.DispatchRecoveryInput,
                         () =>
                         {
                             published = true;
-                            // The clock starts only once activation is approved; a failure after
-                            // publishing sets the result to false, so the clock stays stopped.
-                            activation = decision.Task.ContinueWith(approved => { if (approved.Result) _inputRouter.StartClock(); }, TaskContinuationOptions.ExecuteSynchronously);
+                            // The pump stops capturing for itself: its last tail is closed below.
+                            lock (_lock) { closing = _unconfirmedInputs; _unconfirmedInputs = null; _recordInputs = false; }
+                            (stage._sampler.Saved, stage._sopSampler.Saved, stage._detector.Emitted) = callbacks;
+                            if (liveDevice is not null)
+                            {
+                                _device = null;
+                                stage._device = liveDevice;
+                                stage._stagedDeviceSource = null;
+                                liveDevice.SnapshotRead = captureDevice;
+                                if (!adoptDevice) stage.QueueRecoveryInput(new { deviceConfig = liveDevice.Configuration }, false);
+                            }
+                            stage._staging = false;
+                            _routingOwner = stage;
+                            // Journal writes from here queue behind the import's activation, which
+                            // runs only once the decision below approves it.
+                            activation = stage._recoveryWriter!.QueueActivation(manifest, checkpoint!, decision.Task);
                         }) || !published || activation is null) throw new IOException("Catch-up buffer could not be published");
                 try
                 {
+                    // The controller takes the stage in this pump's place and retires the pump,
+                    // which stays only as the connector's subscriber and the router's owner.
+                    if (ReplaceRecorder?.Invoke(this, activeStage, () => { lock (_lock) _retiredPump = true; }) != true)
+                        throw new InvalidOperationException("The recovery controller did not take the caught-up recording");
                     // From here the old recorder's telemetry and uploader are released, and the
                     // new stage owns uploads.
                     _telemetry.Stop();
@@ -368,6 +404,134 @@ public sealed partial class FlightRecorder : IDisposable
             }
         }
         finally { interruptedEvidence?.Dispose(); committedImportEvidence?.Dispose(); }
+    }
+
+    /// <summary>
+    /// Opens a catch-up: the server must still say this capture's session and owner; then, in
+    /// one step on the router, the capture rotates to a new tail file and the router starts
+    /// buffering, so the tail and the buffer hold the same inputs. The closed file is proven in
+    /// the tail and, when the journal registered this capture, the journal learns the new tail.
+    /// </summary>
+    private async Task<UnconfirmedBoundary> BeginUnconfirmedCatchupAsync(CancellationToken ct)
+    {
+        var sessionId = _sessionId ?? throw new InvalidOperationException("No session");
+        var anchor = _unconfirmedStartAnchor ?? throw new InvalidDataException("No start anchor");
+        var closedPath = UnconfirmedInputPath ?? throw new InvalidDataException("No input segment");
+        var simulator = _unconfirmedSimulator ?? throw new InvalidDataException("No simulator");
+        await (_unconfirmedInputs ?? throw new InvalidDataException("No input segment")).CommitAsync(ct);
+        SessionStateDto state;
+        try { state = (await UnconfirmedArchive.ValidateIdentityAsync(_api, closedPath, ct)).State; }
+        catch (InvalidDataException ex)
+        {
+            var mismatch = SessionMismatch();
+            CrashLog.Write("RecoveryCatchup", ex);
+            throw mismatch;
+        }
+        var tailName = "unconfirmed-" + Guid.NewGuid().ToString("N") + ".jsonl";
+        var tailPath = Path.Combine(FlightBackup.Dir, tailName);
+        var tail = new LandingInputWriter(tailPath, 4096, 64, UnconfirmedBeforeWriteForTest);
+        if (!tail.TryAppend(UnconfirmedHeader(simulator, Path.GetFileName(closedPath))))
+        {
+            await tail.DisposeAsync();
+            throw new IOException("Unconfirmed tail could not be started");
+        }
+        LandingInputWriter? closed = null;
+        try
+        {
+            _inputRouter.BeginCatchup(() =>
+            {
+                lock (_lock)
+                {
+                    if (CatchupBoundaryProblem(sessionId, anchor, closedPath, ct) is { } problem)
+                        throw new InvalidDataException("Catch-up boundary moved: " + problem);
+                    closed = _unconfirmedInputs;
+                    _unconfirmedInputs = tail;
+                    UnconfirmedInputPath = tailPath;
+                }
+            });
+        }
+        catch
+        {
+            await tail.DisposeAsync();
+            throw;
+        }
+        try
+        {
+            tail.FailedChanged += OnRecoveryInputFailed;
+            closed!.FailedChanged -= OnRecoveryInputFailed;
+            await closed.DisposeAsync();
+            if (closed.Failed) throw new IOException("Unconfirmed segment could not be closed: " + closed.FailureReason);
+            string digest;
+            await using (var file = new FileStream(closedPath, FileMode.Open, FileAccess.Read, FileShare.Read, 81920, true))
+                digest = Convert.ToHexString(await System.Security.Cryptography.SHA256.HashDataAsync(file, ct));
+            var final = LandingInputWriter.VisitCommitted(closedPath, _ => { }).Identities[^1];
+            if (!tail.TryAppend(new { previousEvidence = new { file = Path.GetFileName(closedPath), digest, final.Count, final.Checksum } }))
+                throw new IOException("Unconfirmed tail could not prove its predecessor");
+            var journalPath = Path.Combine(FlightBackup.Dir, RecoveryJournal.FileName(sessionId, anchor));
+            if (File.Exists(journalPath))
+            {
+                var (session, url, free, seq, owner) = RecoveryJournal.ReadHeader(journalPath);
+                using var journal = RecoveryJournal.Open(journalPath, session, url, free, seq, owner);
+                if (journal.PendingCaptures.Any(c => c.CaptureId == _captureId))
+                    journal.RegisterPendingCaptureTail(_captureId, tailName);
+            }
+        }
+        catch
+        {
+            _inputRouter.AbortCatchup();
+            throw;
+        }
+        return new UnconfirmedBoundary(closedPath, state);
+    }
+
+    /// <summary>
+    /// The import descriptor of a capture an earlier recorder left registered in the journal: its
+    /// closed files as sources and its last file as the live tail, with the identity its files
+    /// carry, which must be this attempt's.
+    /// </summary>
+    private async Task<(RecoveryJournal.ImportDescriptor, UnconfirmedArchive.Identity?)> DescribePendingCaptureAsync(
+        RecoveryJournal.PendingCapture pending, SessionStateDto state, int importStart, CancellationToken ct)
+    {
+        var tailName = pending.Tail ?? pending.Root;
+        UnconfirmedArchive.Identity? identity = null;
+        string? previous = null;
+        LandingInputWriter.VisitCommitted(Path.Combine(FlightBackup.Dir, tailName), item =>
+        {
+            if (identity is not null) return;
+            var meta = item.GetProperty("unconfirmed");
+            identity = UnconfirmedArchive.ReadIdentity(meta);
+            if (meta.TryGetProperty("previous", out var value) && value.ValueKind == JsonValueKind.String)
+                previous = value.GetString();
+        });
+        if (identity is null || identity.CaptureId != pending.CaptureId || identity.OwnerId != _sessionOwnerId
+            || identity.SessionId != _sessionId || identity.BaseUrl != _api.BaseUrl || identity.IsFree != _isFree
+            || identity.BookingId != _bookingId || identity.ExpectedStart != state.StartedAt?.ToUniversalTime()
+            || identity.Simulator != _connector?.SimKey)
+            throw new InvalidDataException("Registered capture belongs to another attempt");
+        var sources = previous is null
+            ? []
+            : (await UnconfirmedArchive.ValidateChainAsync(_api, Path.Combine(FlightBackup.Dir, previous), ct))
+                .Select(segment => new RecoveryJournal.ImportSource(Path.GetFileName(segment.Path), segment.Digest, segment.Count, segment.Checksum))
+                .ToArray();
+        var manifest = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(
+            $"{pending.CaptureId}:{_sessionId}:{state.StartedAt!.Value.ToUniversalTime().Ticks}")));
+        return (new RecoveryJournal.ImportDescriptor(manifest, sources, tailName, importStart), identity);
+    }
+
+    /// <summary>
+    /// A replayed capture whose numbering starts again was restarted in between: the landing
+    /// measured up to there must not run on into the next inputs. A real restart breaks the whole
+    /// state as at any recovery gap; a repeated number only cuts the landing.
+    /// </summary>
+    private void AmendFutureLandingForRestart(bool restarted)
+    {
+        if (!restarted)
+        {
+            _landing.BreakSegment("повтор ввода после перезапуска", Elapsed);
+            return;
+        }
+        BreakForRecoveryGap();
+        RecoveryEvidenceGap = true;
     }
 
     internal bool TryApproveRecoveryGap(string expectedProof)

@@ -183,14 +183,14 @@ public sealed partial class FlightRecorder : IDisposable
             // The first filter lets control fall through to the code below only when there are
             // device reads that can be dropped; a group without device reads that fails
             // serialization is queued as a plain object instead.
-            return new LandingInputWriter.Serialized(RecoveryInput.SerializeBounded(new { inputs = group.ToArray() }));
+            return new LandingInputWriter.Serialized(RecoveryInput.SerializeBounded(new { rawGroup = group.ToArray() }));
         }
         catch (Exception) when (group.Any(input => input.DeviceReads is { Count: > 0 }))
         {
         }
         catch (Exception)
         {
-            return new { inputs = group.ToArray() };
+            return new { rawGroup = group.ToArray() };
         }
 
         // The count is taken before the reads are cleared so that the note reports how many were
@@ -206,7 +206,7 @@ public sealed partial class FlightRecorder : IDisposable
         // lose their reads.
         if (Interlocked.Exchange(ref _deviceReadsDroppedNoted, 1) == 0)
             CrashLog.Note($"показания пульта не влезли в запись входов ({reads} чтений) — вход записан без них");
-        return new { inputs = group.ToArray() };
+        return new { rawGroup = group.ToArray() };
     }
 
     private void CaptureDeviceSnapshot(DeviceAxesSnapshot snapshot)
@@ -256,7 +256,7 @@ public sealed partial class FlightRecorder : IDisposable
         {
             _device?.Dispose();
             _device = device;
-            QueueRecoveryInput(new { device = device.Configuration }, false);
+            QueueRecoveryInput(new { deviceConfig = device.Configuration }, false);
             device.SnapshotRead = CaptureDeviceSnapshot;
         }
     }

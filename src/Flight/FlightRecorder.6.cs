@@ -218,11 +218,14 @@ public sealed partial class FlightRecorder : IDisposable
             CrashLog.Write("Telemetry", ex);
     }
 
+    /// <summary>Mach numbers from this on are no reading of an aircraft and are not sent.</summary>
+    private const double MaxMach = 10.0;
+
     internal static void AddAirData(TelemetryDto dto, SimFrame f)
     {
         if (!AirborneGate.LooksAirborne(f)) return;
         if (double.IsFinite(f.IasKt) && f.IasKt >= 0) dto.IasKt = Math.Round(f.IasKt);
-        if (f.Mach is { } mach && double.IsFinite(mach) && mach > 0 && mach < FrameHoleSec)
+        if (f.Mach is { } mach && double.IsFinite(mach) && mach > 0 && mach < MaxMach)
             dto.Mach = Math.Round(mach, 3);
     }
 
@@ -266,7 +269,7 @@ public sealed partial class FlightRecorder : IDisposable
         {
             // The flush is queued for recovery and the landing settled even when the server is
             // already closing, so a replay sees the same state.
-            QueueRecoveryInput(new { LandingFlushed = true, SpoilersArmed = _latest?.SpoilersArmed }, immediate: true);
+            QueueRecoveryInput(new { settle = true, spoilers = _latest?.SpoilersArmed }, afterStop: true);
             _landing.Settle();
         }
         if (_serverClosure is not null) return;
@@ -363,7 +366,7 @@ public sealed partial class FlightRecorder : IDisposable
             if (runways is not null)
             {
                 // Runways are queued as recovery input, so a replayed session sees the same data.
-                QueueRecoveryInput(new { Runways = runways }, immediate: false);
+                QueueRecoveryInput(new { Runways = runways }, afterStop: false);
                 _simRunways = runways;
             }
             _trace.Add(Elapsed, "sim", runways is not null
@@ -456,7 +459,7 @@ public sealed partial class FlightRecorder : IDisposable
         {
             if (_captureStopped) return;
             // Queued before it is applied, so a replay reproduces the same profile decisions.
-            QueueRecoveryInput(new { Category = c?.Category, Wtc = c?.Wtc, Title = title, OverspeedIasKt = c?.OverspeedIasKt }, immediate: false);
+            QueueRecoveryInput(new { Category = c?.Category, Wtc = c?.Wtc, Title = title, OverspeedIasKt = c?.OverspeedIasKt }, afterStop: false);
             ReportAircraftMismatch(c?.Mismatch, t);
             ApplyWakeCategory(c?.Wtc, t);
             ApplyOverspeedLimit(title, c?.OverspeedIasKt, t);

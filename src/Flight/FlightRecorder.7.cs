@@ -27,6 +27,62 @@ public sealed partial class FlightRecorder : IDisposable
         }
     }
 
+    /// <summary>
+    /// Ends the flight and files it: capture stops, the landing settles, the track's tail goes
+    /// up, and the report built from what was measured is journaled as the pilot's submission
+    /// (so a crash before the answer still files it from the journal), then sent. A tail the
+    /// server has not taken leaves the journaled submission waiting (SubmissionPendingException).
+    /// </summary>
+    public async Task<PirepResultDto> StopAndComplete(SubmitSource source = SubmitSource.Manual, CancellationToken ct = default)
+    {
+        if (_sessionId is null) throw new InvalidOperationException(Loc.T("rec.noSession"));
+        if (RecoveryIdentityUnconfirmed) throw new InvalidOperationException(Loc.T("rec.identityPending"));
+        StopCapture();
+        await FlushLandingAsync();
+        var uploader = _uploader;
+        if (uploader is not null) await uploader.FlushAsync(true, ct);
+        if (LegacyTrackRejected) throw new InvalidOperationException(Loc.T("rec.trackRejected"));
+        var dto = BuildCompleteDto();
+        if (_recovery is { } journal && !_completionJournaled)
+        {
+            if (_recoveryWriter is { } writer) await writer.BarrierAsync(ct);
+            RecoveryJournal.EvidenceCommit? evidence = null;
+            if (_recoveryInputs is { } inputs)
+            {
+                var commit = await inputs.Writer.CommitAsync(ct);
+                evidence = new RecoveryJournal.EvidenceCommit(inputs.SegmentName, commit.Count, commit.Checksum,
+                    inputs.PriorEvidence(), HasApprovedRecoveryGap, journal.JournalGapProof);
+            }
+            if (journal.AllGaps() is { Count: > 0 } gaps)
+                dto.RecoveryGapSummary = new RecoveryGapSummaryDto { HasGaps = true, Intervals = [.. gaps] };
+            dto.RecoveryStartedAt = _startedUtc;
+            dto.RecoveryNextSeq = journal.NextSeq;
+            journal.Submit(dto, evidence, source, _approvedGapProof);
+            _completedEvidence = evidence;
+            _completionJournaled = true;
+        }
+        _completeDto = dto;
+        if (uploader is { Undelivered: true }) throw new SubmissionPendingException(Loc.T("rec.trackPending"));
+        PirepResultDto pirep;
+        try { pirep = await SubmitAsync(dto, ct); }
+        catch (Exception ex) when (ex is not OperationCanceledException
+                                   && RecoveryService.Classify(ex) == RecoveryService.CompleteOutcome.Final)
+        {
+            NoteSubmissionRefusedForGood(ex);
+            throw;
+        }
+        if (_completionJournaled)
+        {
+            try { _recovery?.Done(); }
+            catch (Exception ex) { CrashLog.Write("RecoveryJournal", ex); }
+        }
+        DeleteHeldRejection();
+        _active = false;
+        Log?.Invoke(Loc.T(_isFree ? "rec.freeCompleted" : "rec.completed",
+            ("score", pirep.ScoreTotal), ("grade", pirep.Grade), ("xp", pirep.XpAwarded)));
+        return pirep;
+    }
+
     private Task<PirepResultDto> SendCompleteAsync(CompleteDto dto, CancellationToken ct) =>
         _isFree ? _api.CompleteFreeAsync(_sessionId, dto, ct) : _api.CompleteAsync(_sessionId, dto, ct);
 
@@ -195,7 +251,7 @@ public sealed partial class FlightRecorder : IDisposable
 
     internal static readonly TimeSpan ClosureRecheck = TimeSpan.FromSeconds(60);
     internal static readonly TimeSpan RecoverableThrottle = TimeSpan.FromSeconds(30);
-    private static readonly ConcurrentQueue<(string Session, string Path)> CarriedFallbacks = new();
+    private static readonly ConcurrentQueue<(string Where, string Reason)> CarriedFallbacks = new();
     /// <summary>
     /// Each stamped input gets the next sequence number. The parent sequence is kept only when the
     /// routed clock owner is the current routing owner, otherwise it is 0.

@@ -343,9 +343,9 @@ public sealed partial class FlightRecorder : IDisposable
         _routingOwner = this;
         _pump = this;
         _inputRouter = new RecoveryInputRouter<RecoveryInput>(DispatchRecoveryInput, recoveryBufferCapacity,
-            RecoveryInput.Snapshot, StageRecoveryInput, RecoveryInput.CompleteSnapshot);
+            RecoveryInput.Snapshot, Stamped, RecoveryInput.CompleteSnapshot);
         _telemetry.Elapsed += OnTelemetryTick;
-        _checkJournal = new CheckJournal(_rules, NoteCheckJournal);
+        _checkJournal = new CheckJournal(_rules, ReplayLog);
         Board = new CheckBoard(_rules, null);
     }
 
