@@ -50,4 +50,50 @@ public class FlightRecorderTests
         var filed = (await api.GetHistoryAsync(null)).Items.Single();
         Assert.Equal((pirep.Id, 150, pirep.Grade), (filed.Id, filed.LandingRateFpm, filed.Grade));
     }
+
+    [Fact]
+    public async Task RestartMidFlightResumesFromTheAnchorAndCatchesUpIntoTheSameSession()
+    {
+        await using var server = await StandIn.StartAsync();
+        var api = new ApiClient();
+        api.Configure(server.BaseUrl, server.NewKey());
+        await api.GetMeAsync();
+        using var sim = new TestSimConnector();
+        var first = Recorder(api);
+        await first.StartAsync(MoscowToPulkovo, sim, ownsConnection: false);
+        Fly(sim, 0, 30);
+        await first.Uploader!.FlushAsync(true);
+        var sessionId = first.SessionId!;
+        var journal = first.JournalForTest!.FilePath;
+        first.Dispose();   // the tracker goes down in the climb
+        await RecoveryJournalWriter.WaitClosedAsync(journal, default);
+        await LandingInputSegments.WaitClosedAsync(journal, default);
+
+        // Restarted, it resumes from the anchor on disk without asking the server first.
+        var anchor = RecoveryAnchorResolver.Find(api, FlightBackup.Dir, sim.SimKey).Anchor!;
+        _now = 0;
+        var resumed = Recorder(api);
+        var current = resumed;
+        resumed.ReplaceRecorder = (old, next, retire) => { current = next; retire(); return true; };
+        await resumed.StartFromConfirmedAnchorAsync(anchor, sim);
+        resumed.ActivateCachedCapture();
+        Assert.True(resumed.RecoveryIdentityUnconfirmed);
+        Fly(sim, 30.5, 50);
+        await resumed.SendTelemetryTickAsync();   // the server confirms: the caught-up recording takes over
+
+        Assert.NotSame(resumed, current);
+        Assert.False(current.RecoveryIdentityUnconfirmed);
+        Fly(sim, 50.5, 85);
+        Assert.True(current.TryApproveRecoveryGap(current.RecoveryGapApprovalProof!));
+        var pirep = await current.StopAndComplete();
+
+        Assert.Equal(sessionId, current.SessionId);
+        Assert.Equal(150, current.LandingFpm);
+        var state = await api.GetSessionStateAsync(sessionId);
+        Assert.Equal("COMPLETED", state.Status);
+        var filed = (await api.GetHistoryAsync(null)).Items.Single();
+        Assert.Equal((pirep.Id, Guid.Parse(sessionId), 150), (filed.Id, filed.SessionId!.Value, filed.LandingRateFpm));
+        current.Dispose();
+        resumed.Dispose();
+    }
 }
