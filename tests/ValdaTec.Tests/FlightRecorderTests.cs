@@ -51,6 +51,44 @@ public class FlightRecorderTests
         Assert.Equal((pirep.Id, 150, pirep.Grade), (filed.Id, filed.LandingRateFpm, filed.Grade));
     }
 
+    sealed class Axes(Func<DeviceAxesSnapshot> read) : IDeviceAxesSource
+    {
+        public DeviceAxesSnapshot Read() => read();
+        public void Dispose() { }
+    }
+
+    [Fact]
+    public void StickLearnsTheAxisThatFollowsTheSimStickAndAReplayOfItsReadsEndsTheSame()
+    {
+        DeviceAxis[] axes = [new("044F:B10A/X", "044F:B10A", "Stick", 'X'), new("044F:B10A/Y", "044F:B10A", "Stick", 'Y')];
+        double pitch = 0;
+        var reads = new List<DeviceAxesSnapshot>();
+        // Y is the pitch axis, pushed forward for nose down; X only jitters.
+        var live = new DeviceStick(new Axes(() => new(axes, [Math.Sin(pitch * 7) * 0.05, -pitch])), new DeviceAxesFile(), _ => { }, null, false)
+            { SnapshotRead = reads.Add };
+        ControlsSample Sample(int i)
+        {
+            pitch = Math.Sin(i / 10.0) * 0.8;
+            return new(new ControlInputs { SimStickPitch = pitch }, null, null, false);
+        }
+        for (var i = 0; i < 60; i++) live.Feed(i, Sample(i), pilotInput: false);   // autopilot: nothing is learned
+        Assert.Empty(live.Configuration.Axes);
+        for (var i = 0; i < DeviceStick.LearnSamples; i++) live.Feed(i, Sample(i), pilotInput: true);
+
+        var learned = Assert.Single(live.Configuration.Axes);
+        Assert.Equal(("044F:B10A/Y", StickRole.Pitch, -1, AxisRef.SimStick), (learned.Key, learned.Role, learned.Sign, learned.Ref));
+        pitch = 0.5;
+        var filled = live.Fill(0, new ControlInputs { StickPitch = 0.1, StickRoll = 0.2 })!;
+        Assert.Equal((0.5, 0.2, ControlInputs.DeviceBitPitch), (filled.StickPitch!.Value, filled.StickRoll!.Value, filled.FromDevice));
+
+        var replayed = new Queue<DeviceAxesSnapshot>(reads);
+        var replay = new DeviceStick(new Axes(replayed.Dequeue), new DeviceAxesFile(), _ => { }, null, true);
+        for (var i = 0; i < 60; i++) replay.Feed(i, Sample(i), pilotInput: false);
+        for (var i = 0; i < DeviceStick.LearnSamples; i++) replay.Feed(i, Sample(i), pilotInput: true);
+        Assert.True(replay.CanAdoptLiveSource(live));
+        Assert.Empty(replayed.Skip(1));   // the replay read as often as the live stick, bar the Fill
+    }
+
     [Fact]
     public async Task RestartMidFlightResumesFromTheAnchorAndCatchesUpIntoTheSameSession()
     {
@@ -89,6 +127,9 @@ public class FlightRecorderTests
 
         Assert.Equal(sessionId, current.SessionId);
         Assert.Equal(150, current.LandingFpm);
+        // The climb before the restart and the part flown while unconfirmed were replayed into
+        // it: one altitude bucket every 5 s from the departure field on, none missing.
+        Assert.Equal((600, 18), (current.AltProfile[0], current.AltProfile.Count));
         var state = await api.GetSessionStateAsync(sessionId);
         Assert.Equal("COMPLETED", state.Status);
         var filed = (await api.GetHistoryAsync(null)).Items.Single();
