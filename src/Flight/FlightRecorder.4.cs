@@ -420,13 +420,9 @@ public sealed partial class FlightRecorder : IDisposable
         var simulator = _unconfirmedSimulator ?? throw new InvalidDataException("No simulator");
         await (_unconfirmedInputs ?? throw new InvalidDataException("No input segment")).CommitAsync(ct);
         SessionStateDto state;
+        // A capture the server no longer vouches for will not be vouched for by retrying.
         try { state = (await UnconfirmedArchive.ValidateIdentityAsync(_api, closedPath, ct)).State; }
-        catch (InvalidDataException ex)
-        {
-            var mismatch = SessionMismatch();
-            CrashLog.Write("RecoveryCatchup", ex);
-            throw mismatch;
-        }
+        catch (InvalidDataException) { throw SessionMismatch(); }
         var tailName = "unconfirmed-" + Guid.NewGuid().ToString("N") + ".jsonl";
         var tailPath = Path.Combine(FlightBackup.Dir, tailName);
         var tail = new LandingInputWriter(tailPath, 4096, 64, UnconfirmedBeforeWriteForTest);
