@@ -42,7 +42,8 @@ public sealed partial class FlightRecorder : IDisposable
         var uploader = _uploader;
         if (uploader is not null) await uploader.FlushAsync(true, ct);
         if (LegacyTrackRejected) throw new InvalidOperationException(Loc.T("rec.trackRejected"));
-        var dto = BuildCompleteDto();
+        // A retry after the submission was journaled sends that same report again.
+        var dto = _completionJournaled && _completeDto is { } journaled ? journaled : BuildCompleteDto();
         if (_recovery is { } journal && !_completionJournaled)
         {
             if (_recoveryWriter is { } writer) await writer.BarrierAsync(ct);

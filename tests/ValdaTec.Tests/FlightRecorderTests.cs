@@ -51,6 +51,40 @@ public class FlightRecorderTests
         Assert.Equal((pirep.Id, 150, pirep.Grade), (filed.Id, filed.LandingRateFpm, filed.Grade));
     }
 
+    [Fact]
+    public async Task SubmissionThatCannotGoUpIsJournaledAndFiledLaterFromTheJournal()
+    {
+        await using var server = await StandIn.StartAsync();
+        var api = new ApiClient();
+        var key = server.NewKey();
+        api.Configure(server.BaseUrl, key);
+        using var sim = new TestSimConnector();
+        var recorder = Recorder(api);
+        await recorder.StartAsync(MoscowToPulkovo, sim, ownsConnection: false);
+        Fly(sim, 0, 85);
+        var journal = recorder.JournalForTest!.FilePath;
+
+        using (var closed = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0))
+        {
+            closed.Start();
+            var nowhere = $"http://127.0.0.1:{((System.Net.IPEndPoint)closed.LocalEndpoint).Port}/api/v1";
+            closed.Stop();
+            api.Configure(nowhere, key);   // the server is gone when the pilot files
+            await Assert.ThrowsAsync<SubmissionPendingException>(() => recorder.StopAndComplete());
+        }
+        recorder.Dispose();
+        await RecoveryJournalWriter.WaitClosedAsync(journal, default);
+        await LandingInputSegments.WaitClosedAsync(journal, default);
+
+        api.Configure(server.BaseUrl, key);
+        var delivery = await RecoveryService.DeliverHeldAsync(api, journal, default);
+        Assert.Equal(RecoveryService.DeliveryStatus.Filed, delivery.Status);
+        var state = await api.GetSessionStateAsync(recorder.SessionId!);
+        Assert.Equal("COMPLETED", state.Status);
+        Assert.True(state.PointsCount > 0);
+        Assert.Equal(150, (await api.GetHistoryAsync(null)).Items.Single().LandingRateFpm);
+    }
+
     sealed class Axes(Func<DeviceAxesSnapshot> read) : IDeviceAxesSource
     {
         public DeviceAxesSnapshot Read() => read();
