@@ -58,16 +58,16 @@ public partial class MainViewModel : ObservableObject
         var frame = a.Latest;
         var engines = !held && frame is not null
             && (frame.EngineRunning || frame.EngineAt(1) || frame.EngineAt(2) || frame.EngineAt(3) || frame.EngineAt(4));
-        // Held without the sim, the snapshot reports engine start as seen, engines as off and
+        // Held without the sim, the snapshot reports the shutdown as seen, engines as off and
         // ground speed as zero, so the countdown can still run after the simulator is gone.
         var snap = new AutoSubmitSnapshot(
             AwaitingSubmit: a.State == AutoState.AwaitingSubmit,
-            EngineStart: held || a.EnginesShutDownAnnounced,
-            EnginesRunning: engines,
+            EnginesShutDown: held || a.EnginesShutDownAnnounced,
+            EngineRunning: engines,
             GroundSpeedKt: held ? 0 : frame?.GroundSpeedKt ?? 0,
             Diverted: a.DivertedArrival,
             Free: a.IsFree,
-            Violations: Math.Max(a.Recorder?.ViolationsCount ?? 0, a.Preview?.ViolationsCount ?? 0));
+            Remarks: Math.Max(a.Recorder?.ViolationsCount ?? 0, a.Preview?.ViolationsCount ?? 0));
         // Returns true only on the tick that files, and the countdown state is announced and drawn
         // before filing starts.
         var firedOrStarted = _autoSubmit.Tick(DateTime.UtcNow, snap, AutoSubmitConfig());
