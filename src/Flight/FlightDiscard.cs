@@ -15,7 +15,8 @@ public static class FlightDiscard
     /// <summary>
     /// The server is asked first, for this very attempt (its start time), so a refusal leaves
     /// the local journal whole. The journal is then marked discarded under the session's lock,
-    /// once any recorder writing it has closed; a journal of another booking is refused.
+    /// once any recorder writing it has closed; with a booking given, a journal of another
+    /// booking is refused.
     /// </summary>
     public static async Task DiscardAttemptAsync(ApiClient api, string dir, string sessionId,
         string? bookingId, DateTime startedAtUtc)
@@ -29,7 +30,7 @@ public static class FlightDiscard
             if (!File.Exists(path)) return;
             var h = RecoveryJournal.ReadHeader(path);
             using var journal = RecoveryJournal.Open(path, h.SessionId, h.BaseUrl, h.IsFree, h.Seq, h.OwnerId);
-            if (journal.Identity is { } identity && identity.BookingId != bookingId)
+            if (bookingId != null && journal.Identity is { } identity && identity.BookingId != bookingId)
                 throw new InvalidDataException("The recovery journal belongs to another flight");
             journal.Discard();
         }
