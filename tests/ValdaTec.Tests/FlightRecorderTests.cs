@@ -7,6 +7,7 @@ namespace ValdaTec.Tests;
 
 /// <summary>The program's own FlightRecorder flying the test source against the backend stand-in,
 /// with the recorder's clock driven by the test.</summary>
+[Collection("Profile root")]   // the process-wide VAT_PROFILE_ROOT is set per test
 public class FlightRecorderTests
 {
     const string MoscowToPulkovo = "6f1c2a10-3b4d-4e5f-8a9b-0c1d2e3f4a51";
