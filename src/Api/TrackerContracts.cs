@@ -103,9 +103,9 @@ public sealed class TelemetryDto
 /// <summary>The aircraft's live pose that other pilots' traffic shows (LivePoseBuilder).</summary>
 public sealed class LivePoseDto
 {
-    [JsonPropertyName("hdgTrue")] public double HdgTrue { get; set; }
-    [JsonPropertyName("bank")] public double Bank { get; set; }
-    [JsonPropertyName("pitch")] public double Pitch { get; set; }
+    [JsonPropertyName("hdgTrue")] public double? HdgTrue { get; set; }
+    [JsonPropertyName("bank")] public double? Bank { get; set; }
+    [JsonPropertyName("pitch")] public double? Pitch { get; set; }
     [JsonPropertyName("aglFt")] public double? AglFt { get; set; }
     [JsonPropertyName("flaps")] public double? Flaps { get; set; }
     [JsonPropertyName("spoilers")] public double? Spoilers { get; set; }
@@ -243,7 +243,7 @@ public sealed class TrafficProblemReq
 
 public sealed class TrafficFpsReq
 {
-    [JsonPropertyName("traffic")] public int Traffic { get; set; }
+    [JsonPropertyName("traffic")] public bool Traffic { get; set; }
     [JsonPropertyName("boards")] public int Boards { get; set; }
     [JsonPropertyName("minutes")] public double Minutes { get; set; }
     [JsonPropertyName("avg")] public double Avg { get; set; }

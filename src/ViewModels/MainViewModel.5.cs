@@ -611,7 +611,8 @@ public partial class MainViewModel : ObservableObject
             try { note = LandingPlateInstaller.EnsureAll(manualCommunity); }
             catch (Exception ex) { note = ex.Message; }
             if (note.Length > 0) CrashLog.Note("Плашка посадки: " + note);
-            XPlaneTrafficPlugin.Ensure(manualXp);
+            var local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            foreach (var root in XPlaneTrafficPlugin.Roots(local, manualXp)) XPlaneTrafficPlugin.Ensure(root);
             // The optional delay runs after the installs and before the redraw.
             if (delay > TimeSpan.Zero) await Task.Delay(delay);
             await Dispatcher.UIThread.InvokeAsync(() =>

@@ -340,7 +340,7 @@ public partial class MainViewModel
                 {
                     // Only a created or updated file counts; if no root changed, the pilot is told
                     // the labels apply later.
-                    if (XPlaneTrafficPlugin.SetLabels(root, on) is XPlaneTrafficPlugin.Outcome.Created or XPlaneTrafficPlugin.Outcome.Updated)
+                    if (XPlaneTrafficPlugin.SetLabels(root, on) is XPlaneTrafficPlugin.Outcome.Installed or XPlaneTrafficPlugin.Outcome.Updated)
                         any = true;
                 }
                 if (announce)

@@ -5,6 +5,9 @@ namespace ValdaTec.Sim.Traffic;
 /// <summary>What an aircraft.cfg declares: its ICAO type, base container, liveries and category.</summary>
 public sealed record AircraftCfgInfo(string? Type, string? BaseContainer, IReadOnlyList<CfgLivery> Liveries, string? Category = null);
 
+/// <summary>One FLTSIM livery: its sim title, operator and own ICAO type, each null when unknown.</summary>
+public sealed record CfgLivery(string Title, string? Airline, string? Model);
+
 /// <summary>Reads the type, base container, category and liveries out of an aircraft.cfg.</summary>
 public static class AircraftCfg
 {

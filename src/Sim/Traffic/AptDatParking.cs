@@ -353,7 +353,7 @@ public sealed class AptDatParking : IParkingSource, ValdaTec.Sim.Traffic.Taxi.IT
         // Cargo operation outranks stand type, so a cargo gate counts as Cargo.
         var kind = ops == "cargo" ? ParkingKind.Cargo
             : type == "gate" ? ParkingKind.Gate
-            : type is "tie_down" || ops == "general_aviation" ? ParkingKind.GeneralAviation
+            : type is "tie_down" || ops == "general_aviation" ? ParkingKind.GaRamp
             : ParkingKind.Ramp;
         return new ParkingSpot(name, lat1, lon1, Norm(hdg), r, kind);
     }

@@ -349,11 +349,11 @@ public sealed class TrafficFeed : IDisposable
             var userAir = recent && !onGround && double.IsFinite(aglFt)
                 ? new PlayerAir(lat, lon, Math.Max(0, aglFt)) : (PlayerAir?)null;
             var plan = _planner.Tick(now, lat, lon, sink.Ids.ToList(), max,
-                freeSlot: !sink.Busy,
+                canCreate: !sink.Busy,
                 skip: _skip,
-                addOwnSlot: now + sink.Lead,
-                groundNow: onGround && recent,
-                groundOthers: sink.Parking?.GroundOthers,
+                poseAt: now + sink.Lead,
+                playerOnGround: onGround && recent,
+                occupiedGround: sink.Parking?.GroundOthers,
                 playerAir: userAir);
             foreach (var id in plan.Remove) sink.Remove(id);
 
@@ -371,7 +371,7 @@ public sealed class TrafficFeed : IDisposable
                 if (_supportsSimWind && item.Npc && sink.ConfirmsShown(item.Id))
                 {
                     var ev = _planner.EvidenceOf(item.Id);
-                    _journal.FleetMove(item, pose, ev.OnFinal, ev.GoAroundChain);
+                    _journal.FleetMove(item, pose, ev.Held, ev.MissedOrdinal);
                 }
                 if (item.Npc) CountPlayerGoArounds(item.Id);
             }

@@ -154,8 +154,8 @@ internal static class AirportGraphCapture
         }
 
         // The version is written as 1 for every capture; anything other than
-        // MicrosoftFlightSimulator is labelled "xplane".
-        return new Snapshot(1, icao, simulator == AirportGraphSimulator.MicrosoftFlightSimulator
+        // Msfs is labelled "xplane".
+        return new Snapshot(1, icao, simulator == AirportGraphSimulator.Msfs
             ? "msfs" : "xplane", Coordinate(graph.RefLat), Coordinate(graph.RefLon),
             Math.Round(graph.ElevationFt, 1), nodes, edges, stands);
     }
