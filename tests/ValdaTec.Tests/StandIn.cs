@@ -40,6 +40,13 @@ public sealed class StandIn : IAsyncDisposable
     /// <summary>An API key of an already linked pilot (the seed's pilot when no name is given).</summary>
     public string NewKey(string? pilotName = null) => _app.Services.GetRequiredService<Store>().IssueKey(pilotName);
 
+    /// <summary>What the stand-in kept of one kind ("traffic-report", "airport-layout", ...).</summary>
+    public List<Note> Notes(string kind)
+    {
+        var store = _app.Services.GetRequiredService<Store>();
+        lock (store.Gate) return store.S.Notes.Where(n => n.Kind == kind).ToList();
+    }
+
     public async ValueTask DisposeAsync()
     {
         await _app.StopAsync();

@@ -2,14 +2,64 @@ using ValdaTec.Api;
 using ValdaTec.Config;
 using ValdaTec.Sim.Traffic;
 using ValdaTec.Sim.Traffic.Taxi;
+using XPlaneStub;
 
 namespace ValdaTec.Tests;
 
-/// <summary>AI traffic: taxi networks from apt.dat, the local go-around and landing, model choice.</summary>
+/// <summary>AI traffic: the feed into X-Plane's plugin, taxi networks from apt.dat, the local go-around
+/// and landing, model choice.</summary>
 public class TrafficTests
 {
     [Fact]
-    public async Task AptDatTaxiNetworkIsReadAndRoutesFromTheRunwayToTheStand()
+    public async Task FeedShowsOtherPilotsThroughThePluginDropsClosedSessionsAndReports()
+    {
+        await using var server = await StandIn.StartAsync();
+        using var plugin = new TrafficPluginStandIn();
+        plugin.Start(0);
+        ApiClient Api(string pilot) { var api = new ApiClient(); api.Configure(server.BaseUrl, server.NewKey(pilot)); return api; }
+        async Task<(ApiClient Api, string Id)> Fly(string pilot, double lat, double lon, double altFt, bool ground)
+        {
+            var api = Api(pilot);
+            var session = await api.StartFreeSessionAsync(new StartFreeReq { Lat = lat, Lon = lon, OnGround = ground, AircraftIcao = "A320" });
+            await api.SendTelemetryAsync(session.Id, new TelemetryDto { Lat = lat, Lon = lon, AltFt = altFt, GsKt = 0, Heading = 90,
+                Pose = new LivePoseDto { HdgTrue = 90, OnGround = ground, AglFt = ground ? 0 : 2500 } });
+            return (api, session.Id);
+        }
+        var aloft = await Fly("Aloft", 55.90, 37.30, 3000, false);
+        var parked = await Fly("Parked", 55.97, 37.41, 630, true);
+
+        var me = Api("Me");
+        var now = new DateTime(2025, 6, 1, 12, 0, 0, DateTimeKind.Utc);
+        using var feed = new TrafficFeed((lat, lon, r, max, shown, ground, ct) => me.GetTrafficAsync(lat, lon, r, max, shown, ground, ct),
+            () => new XPlaneTrafficSink(plugin.Port, () => now), () => null!, _ => { }, me.PostTrafficReportAsync, "XPLANE");
+        feed.SetOptions(true, 40, 20);
+        async Task RunUntil(Func<bool> done, int maxSec = 60)
+        {
+            for (var end = now.AddSeconds(maxSec); !done() && now < end; await Task.Delay(5))
+            {
+                now += TrafficFeed.Step * 5;
+                feed.SetUser(55.95, 37.40, now, fps: 40, onGround: true, aglFt: 0);
+                feed.Tick(now);
+            }
+            Assert.True(done(), $"at {now:T}: {string.Join("; ", plugin.Planes)}");
+        }
+
+        await RunUntil(() => plugin.Planes.Count == 2 && feed.Shown == 2);
+        Assert.Contains(plugin.Planes, p => (p.Lat, p.Lon, p.AltFt, p.OnGround) == (55.90, 37.30, 3000, false));
+        Assert.Contains(plugin.Planes, p => (p.Lat, p.Lon, p.OnGround) == (55.97, 37.41, true));
+
+        await parked.Api.AbandonAsync(parked.Id);        // a ground target goes with the next answer
+        await RunUntil(() => plugin.Planes.Count == 1, 15);
+        await aloft.Api.DiscardAsync(aloft.Id);          // an airborne one is held a little longer
+        await RunUntil(() => plugin.Planes.Count == 0, 40);
+
+        await RunUntil(() => server.Notes("traffic-report").Count > 0, 90);
+        var report = server.Notes("traffic-report")[0].Data!;
+        Assert.Equal(("XPLANE", 2, 2), ((string?)report["sim"], (int?)report["attempts"], (int?)report["shownMax"]));
+    }
+
+    [Fact]
+    public async Task AptDatTaxiNetworkIsReadRoutesFromTheRunwayToTheStandAndIsShared()
     {
         var root = Directory.CreateTempSubdirectory("xp-").FullName;
         var dir = Directory.CreateDirectory(Path.Combine(root, "Global Scenery", "Global Airports", "Earth nav data")).FullName;
@@ -44,6 +94,20 @@ public class TrafficTests
             var end = route.PoseAt(route.DurationSec);
             Assert.True(StandAssigner.DistanceM(end.Lat, end.Lon, stand.Lat, stand.Lon) < 5, $"ends {end}");
             Assert.True(route.DurationSec > 60);
+
+            // Shared with the backend once the pilot shares layouts.
+            await using var server = await StandIn.StartAsync();
+            var api = new ApiClient();
+            api.Configure(server.BaseUrl, server.NewKey());
+            using var uploader = new AirportGraphUploader(AirportGraphSimulator.XPlane, api.PostAirportLayoutAsync);
+            List<TrafficItemDto> items = [new() { Id = "n1", Npc = true, AirportIcao = "zzts", Lat = 55, Lon = 37 }];
+            uploader.Observe(items, 55, 37, taxi, source);
+            uploader.SetParticipation(true);
+            for (int i = 0; i < 100 && server.Notes("airport-layout").Count == 0; i++, await Task.Delay(20))
+                uploader.Observe(items, 55, 37, taxi, source);
+            var layout = Assert.Single(server.Notes("airport-layout")).Data!;
+            Assert.Equal(("ZZTS", "xplane", 8, 1), ((string?)layout["icao"], (string?)layout["source"],
+                layout["nodes"]!.AsArray().Count, layout["stands"]!.AsArray().Count));
         }
         finally { Directory.Delete(root, true); }
     }

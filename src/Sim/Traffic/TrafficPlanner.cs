@@ -266,9 +266,10 @@ public sealed class TrafficPlanner
                                    .Select(kv => kv.Key).ToList())
             _targets.Remove(id);
 
-        // Drop targets gone from the simulator or out of range.
+        // Drop held in-view targets the answers no longer list once gone from the simulator or out of range.
         ISet<string> present = inSim as ISet<string> ?? new HashSet<string>(inSim);
-        foreach (var (id, t) in _targets.Where(kv => kv.Value.LocalApproach is null).ToList())
+        foreach (var (id, t) in _targets.Where(kv => kv.Value.LocalApproach is null && kv.Value.Hold == HoldKind.InView
+                                                    && kv.Value.MissingSince is not null).ToList())
         {
             var last = t.LastPose ?? new TrafficPose(t.Cur.Lat, t.Cur.Lon, t.Cur.AltFt, 0, 0, 0, 0, false, null);
             // A target not yet drawn is measured from its raw fix.
