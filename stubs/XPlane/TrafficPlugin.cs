@@ -21,7 +21,7 @@ public sealed class TrafficPluginStandIn : IDisposable
 
     /// <summary>One plane as last drawn.</summary>
     public sealed record Plane(uint Id, string? Call, string? Type, string? Airline,
-        double Lat, double Lon, double AltFt, bool OnGround, double HeadingDeg);
+        double Lat, double Lon, double AltFt, bool OnGround);
 
     private readonly object _gate = new();
     private readonly Dictionary<uint, Plane> _planes = new();
@@ -79,8 +79,7 @@ public sealed class TrafficPluginStandIn : IDisposable
         if (r["config"]?["visible"]?.GetValue<bool>() == false)
             return _planes.Remove(id, out var gone) ? $"traffic: {gone.Call} ({id}) removed" : null;
         var plane = new Plane(id, (string?)r["ident"]?["call"], (string?)r["type"]?["icao"], (string?)r["ident"]?["airline"],
-            (double?)pos["lat"] ?? 0, (double?)pos["lon"] ?? 0, (double?)pos["alt_geo"] ?? 0, (bool?)pos["gnd"] ?? false,
-            (double?)r["attitude"]?["heading"] ?? 0);
+            (double?)pos["lat"] ?? 0, (double?)pos["lon"] ?? 0, (double?)pos["alt_geo"] ?? 0, (bool?)pos["gnd"] ?? false);
         bool added = _planes.TryAdd(id, plane);
         _planes[id] = plane;
         return added ? $"traffic: {plane.Call} ({id}) {plane.Type} {plane.Airline} at {plane.Lat:0.0000} {plane.Lon:0.0000}, {plane.AltFt:0} ft" : null;

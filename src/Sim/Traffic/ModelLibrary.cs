@@ -23,12 +23,10 @@ public sealed class ModelLibrary
 
     public ModelLibrary(AppConfig config) => _config = config;
 
-    /// <summary>The catalogue of the last <see cref="Scan"/>; empty before it.</summary>
-    public ModelCatalog Catalog { get; private set; } = ModelCatalog.Empty;
-
+    /// <summary>The sources as the last <see cref="Scan"/> read them.</summary>
     public IReadOnlyList<Source> Sources { get; private set; } = [];
 
-    /// <summary>Reads every source again (disk work: off the UI thread) and keeps the result.</summary>
+    /// <summary>Reads every source again (disk work: off the UI thread) into a new catalogue.</summary>
     public ModelCatalog Scan(IEnumerable<string> xplaneRoots)
     {
         var all = new List<ModelEntry>();
@@ -59,7 +57,7 @@ public sealed class ModelLibrary
         foreach (var dir in xplaneRoots.SelectMany(CslDirs).Distinct(StringComparer.OrdinalIgnoreCase))
             Add(ModelSourceKind.Folder, dir, () => FromCsl(dir));
         Sources = sources;
-        return Catalog = new ModelCatalog(all);
+        return new ModelCatalog(all);
     }
 
     /// <summary>
