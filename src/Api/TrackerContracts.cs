@@ -255,7 +255,7 @@ public sealed class TrafficProblemReq
 
 public sealed class TrafficFpsReq
 {
-    [JsonPropertyName("traffic")] public int Traffic { get; set; }
+    [JsonPropertyName("traffic")] public bool Traffic { get; set; }
     [JsonPropertyName("boards")] public int Boards { get; set; }
     [JsonPropertyName("minutes")] public double Minutes { get; set; }
     [JsonPropertyName("avg")] public double Avg { get; set; }
