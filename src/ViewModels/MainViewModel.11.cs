@@ -387,7 +387,7 @@ public partial class MainViewModel : ObservableObject
     partial void OnOverlayTargetIndexChanged(int value)
     {
         // Index 1 means the overlay is shown in the sim, and any other index means it is not. The
-        // target is reapplied with force even when the setting did not change.
+        // target is reapplied, and announced, even when the setting did not change.
         bool sim = value == 1;
         if (sim != _config.LandingOverlayInSim)
         {
@@ -395,7 +395,7 @@ public partial class MainViewModel : ObservableObject
             _config.Save();
         }
         OnPropertyChanged(nameof(OverlayInSim));
-        ApplyOverlayTarget(force: true);
+        ApplyOverlayTarget(announce: true);
     }
 
     partial void OnShowPendingFlightsChanged(bool value)

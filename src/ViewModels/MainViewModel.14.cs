@@ -184,7 +184,7 @@ public partial class MainViewModel : ObservableObject
                 // A copy is handed to the background read so the set is not enumerated while it is
                 // being added to.
                 var blocked = _screenshotBlocked.ToHashSet();
-                var pending = await Task.Run(() => store.PendingUploads(blocked));
+                var pending = await Task.Run(() => PendingScreenshotUploads(store, blocked));
                 foreach (var flightId in pending)
                 {
                     // Stops once the account or store changes, so no shot is sent under another

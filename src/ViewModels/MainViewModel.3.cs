@@ -394,10 +394,10 @@ public partial class MainViewModel : ObservableObject
                 AutoStateText = _auto.StateText;
             }
             UpdateProgressLine();
-            // Bookings are re-shown from a copy of the current list, so ShowBookings can rebuild
+            // Bookings are re-shown from a copy of the current list, so ApplyBookings can rebuild
             // the collection while this reads from the copy.
             if (Bookings.Count > 0)
-                ShowBookings(Bookings.ToList());
+                ApplyBookings(Bookings.ToList());
             // The WASM status is skipped while an operation is busy, so its in-progress text isn't
             // overwritten.
             if (WasmSupported && !WasmBusy)

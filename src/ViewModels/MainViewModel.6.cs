@@ -239,9 +239,9 @@ public partial class MainViewModel : ObservableObject
 
 		// Selected but unuploaded screenshots are retried once a minute and once at startup.
 		var timer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
-		timer.Tick += (_, _) => _ = RetrySelectedScreenshotsAsync();
+		timer.Tick += (_, _) => _ = RetryScreenshotUploadsAsync();
 		timer.Start();
-		_ = RetrySelectedScreenshotsAsync();
+		_ = RetryScreenshotUploadsAsync();
 	}
 
 	internal static List<Guid> PendingScreenshotUploads(
@@ -348,7 +348,7 @@ public partial class MainViewModel : ObservableObject
 			SetScreenshotStatus("photos.loadFailed");
 		}
 
-		_ = RetrySelectedScreenshotsAsync();
+		_ = RetryScreenshotUploadsAsync();
 	}
 
 	private static string FormatHotkey(uint mods, uint key)

@@ -178,7 +178,7 @@ public partial class MainViewModel
         var phaseNow = final || recorder == null ? null : recorder.CurrentPhase.ToString();
         Checks.SetSopRows((policy?.Rules ?? []).Select(rule =>
         {
-            var result = (assessment?.Rules ?? []).FirstOrDefault(r => r.RuleId == rule.Id);
+            var result = (assessment?.Rules ?? []).FirstOrDefault(r => r.Id == rule.Id);
             // Rules without a matching assessment get a null result and are shown as unknown.
             return SopRowModel(rule, result, phaseNow == null || rule.Phases.Contains(phaseNow), values, final);
         }).ToArray());
@@ -286,7 +286,7 @@ public partial class MainViewModel
         return new CheckRowModel("sop:" + rule.Id, kind, detail, rowTone,
             string.Join(" · ", metaLines.Where(p => p.Length > 0)),
             valueTone, live, liveUnit, kind == CheckIconKind.Deviation ? Tone.Error : Tone.Tertiary, liveLimit,
-            null, label, tone, kind);
+            null, label, tone, kind, null, ExtraKind.None);
     }
 
     internal static string SopBooleanLabel(string kind, bool value) => Loc.T(kind switch
@@ -316,7 +316,8 @@ public partial class MainViewModel
         _simTrafficMaxIndex = TrafficSettings.MaxIndexOf(_config.SimTrafficMax);
         _optXPlaneLabels = _config.SimTrafficXPlaneLabels;
         _optAirportLayouts = _config.ShareAirportLayouts;
-        // Called with false so start-up only checks the plugin and never installs it.
+        // Called with false: at start-up the plugin goes in only where the pilot chose traffic
+        // before or X-Plane has CSL models.
         EnsureXPlaneTrafficPlugin(false, default);
         InitTrafficModels();
     }

@@ -80,7 +80,7 @@ public partial class SettingsPage : UserControl
     {
         // Always drops the previous owner first, so repeated calls never double-subscribe.
         UnsubscribeDiagnostics();
-        if (GetTopLevel(this) is null
+        if (TopLevel.GetTopLevel(this) is null
             || DataContext is not MainViewModel vm)
         {
             return;
@@ -127,7 +127,7 @@ public partial class SettingsPage : UserControl
                 || !ReferenceEquals(DataContext, owner)
                 || !owner.IsSettings
                 || !IsVisible
-                || GetTopLevel(this) is not Window { IsVisible: true })
+                || TopLevel.GetTopLevel(this) is not Window { IsVisible: true })
             {
                 return;
             }
