@@ -114,7 +114,9 @@ public sealed class AutoFlightController : IDisposable
         {
             _bookings = list.ToList();
             var notice = list.Count == 0 ? "auto.noBookings" : list.All(b => !b.Flyable) ? "auto.onlyWaitingBookings" : null;
-            if (notice != _bookingsNotice && (_bookingsNotice = notice) != null) Say(Loc.T(notice));
+            // Each notice is logged once when it comes to hold, not at every refresh.
+            if (notice != _bookingsNotice && notice != null) Say(Loc.T(notice));
+            _bookingsNotice = notice;
             if (Active != null && _rec == null && _busy == 0)
             {
                 Active = list.FirstOrDefault(b => b.Id == Active.Id && b.Flyable);
@@ -227,7 +229,7 @@ public sealed class AutoFlightController : IDisposable
                 return null;
             }
         }
-        return await FileAsync(rec, ct);
+        return await FileAsync(rec, executive ? SubmitSource.Manual : SubmitSource.ConfiguredAuto, ct);
     }
 
     /// <summary>Deletes the current recording for good (server and disk); the booking stays.</summary>
@@ -362,7 +364,7 @@ public sealed class AutoFlightController : IDisposable
         {
             Say(Loc.T("auto.nextFlightDetected"));
             if (rec.ApproveRejectedTrackLoss(nextFlight: true)) Say(Loc.T("auto.nextFlightWithoutSegment"));
-            if (await FileAsync(rec, _cts.Token) != null || Detach() is not { } left) return;
+            if (await FileAsync(rec, SubmitSource.InternalAutoFile, _cts.Token) != null || Detach() is not { } left) return;
             Say(Loc.T("auto.autoFileFailed"));
             try { await left.AbandonAsync(_cts.Token); } finally { left.Dispose(); }
             Reset(AutoState.Idle);
@@ -392,23 +394,17 @@ public sealed class AutoFlightController : IDisposable
                 && Geo.DistanceKm(f.Lat, f.Lon, lat, lon) > ArrivalKm;
             Say(Loc.T(DivertedArrival ? "auto.arrivedDiverted" : "auto.arrived", ("icao", b.ArrivalIcao)));
         }
-        _ = Task.Run(async () =>
-        {
-            try { await rec.FlushLandingAsync(); }
-            catch (Exception ex) { CrashLog.Write("AutoLanding", ex); }
-            await FetchPreviewAsync(rec);
-        });
+        _previewBusy = true;
+        _ = Task.Run(() => FetchPreviewAsync(rec, settle: true));
     }
 
-    private async Task FetchPreviewAsync(FlightRecorder rec)
+    /// <summary>Asks the server for the preliminary result; the caller has set _previewBusy.</summary>
+    private async Task FetchPreviewAsync(FlightRecorder rec, bool settle)
     {
-        lock (_gate)
-        {
-            if (_previewBusy || rec != _rec || rec.SessionId is null) return;
-            _previewBusy = true;
-        }
         try
         {
+            if (settle) await rec.FlushLandingAsync();
+            if (rec != _rec || rec.SessionId is null) return;
             var body = rec.PreviewRequest();
             var p = IsFree
                 ? await _api.PreviewFreeAsync(rec.SessionId, body, _cts.Token)
@@ -427,7 +423,7 @@ public sealed class AutoFlightController : IDisposable
         Changed?.Invoke();
     }
 
-    private async Task<PirepResultDto?> FileAsync(FlightRecorder rec, CancellationToken ct)
+    private async Task<PirepResultDto?> FileAsync(FlightRecorder rec, SubmitSource source, CancellationToken ct)
     {
         lock (_gate)
         {
@@ -438,7 +434,7 @@ public sealed class AutoFlightController : IDisposable
         Changed?.Invoke();
         try
         {
-            var result = await rec.StopAndComplete(ct);
+            var result = await rec.StopAndComplete(source, ct);
             var b = Active;
             LastFiledChecks = new FiledChecks(rec.Board.Read(), b?.FlightNumber ?? rec.FreeSession?.FlightNumber ?? "",
                 b?.DepartureIcao ?? "", b?.ArrivalIcao ?? "", b?.AircraftTypeCode ?? rec.Latest?.AircraftTitle ?? "",
@@ -450,7 +446,7 @@ public sealed class AutoFlightController : IDisposable
             Reset(AutoState.Idle);
             return result;
         }
-        catch (Exception ex) when (ApiFailure.IsTransient(ex) && !ct.IsCancellationRequested)
+        catch (Exception ex) when ((ApiFailure.IsTransient(ex) || ex is SubmissionPendingException) && !ct.IsCancellationRequested)
         {
             _retryAt = DateTime.UtcNow + RetryEvery;
             if (!SubmitQueued) Say(Loc.T("auto.submitQueued", ("message", ex.Message)));
@@ -480,9 +476,10 @@ public sealed class AutoFlightController : IDisposable
             rec = _rec;
             submit = SubmitQueued;
             if (!submit && (Preview != null || _previewBusy)) return;
+            _previewBusy = !submit;
             _retryAt = DateTime.UtcNow + RetryEvery;
         }
-        _ = submit ? FileAsync(rec, _cts.Token) : FetchPreviewAsync(rec);
+        _ = submit ? FileAsync(rec, SubmitSource.InternalAutoFile, _cts.Token) : FetchPreviewAsync(rec, settle: false);
     }
 
     private async Task<bool> DropAsync(bool restart)
@@ -595,7 +592,6 @@ public sealed class AutoFlightController : IDisposable
         catch (Exception ex)
         {
             rec.Dispose();
-            _retryAt = DateTime.UtcNow + RetryEvery;
             Say(ex switch
             {
                 FlightFiledAtStartException => Loc.T("auto.filedAtStart", ("flight", Flight)),
@@ -603,6 +599,7 @@ public sealed class AutoFlightController : IDisposable
                 _ => Loc.T(failedKey, ("message", ex.Message)),
             });
             Reset(AutoState.Connected);
+            _retryAt = DateTime.UtcNow + RetryEvery;
         }
         finally { Volatile.Write(ref _busy, 0); }
         Changed?.Invoke();
@@ -624,6 +621,7 @@ public sealed class AutoFlightController : IDisposable
             lock (_gate)
             {
                 if (old != _rec) return false;
+                old.Log -= Say;
                 next.Log += Say;
                 _rec = next;
                 commit();
@@ -690,6 +688,7 @@ public sealed class AutoFlightController : IDisposable
             Preview = null;
             IsFree = HeldWithoutSim = EnginesShutDownAnnounced = DivertedArrival = SubmitQueued = false;
             _waitsTakeoff = _needMove = false;
+            _retryAt = default;
             _freeDeparture = FreeRouteText = null;
             Set(state);
         }
