@@ -26,6 +26,9 @@ public sealed class ModelLibrary
     /// <summary>The sources as the last <see cref="Scan"/> read them.</summary>
     public IReadOnlyList<Source> Sources { get; private set; } = [];
 
+    /// <summary>The catalogue the last <see cref="Scan"/> built; empty before the first.</summary>
+    public ModelCatalog Catalog { get; private set; } = ModelCatalog.Empty;
+
     /// <summary>Reads every source again (disk work: off the UI thread) into a new catalogue.</summary>
     public ModelCatalog Scan(IEnumerable<string> xplaneRoots)
     {
@@ -57,7 +60,7 @@ public sealed class ModelLibrary
         foreach (var dir in xplaneRoots.SelectMany(CslDirs).Distinct(StringComparer.OrdinalIgnoreCase))
             Add(ModelSourceKind.Folder, dir, () => FromCsl(dir));
         Sources = sources;
-        return new ModelCatalog(all);
+        return Catalog = new ModelCatalog(all);
     }
 
     /// <summary>

@@ -1,0 +1,8 @@
+using Avalonia.Controls;
+
+namespace ValdaTec.Views;
+
+public partial class AboutPage : UserControl
+{
+    public AboutPage() => InitializeComponent();
+}
