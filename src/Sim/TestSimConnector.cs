@@ -32,10 +32,14 @@ public sealed class TestSimConnector : ISimConnector, IDisposable
     public event Action? CrashDetected;
     public event Action<string>? Status;
 
+    /// <summary>Tests drive the flight with <see cref="Tick"/> instead of the timer.</summary>
+    internal bool ManualClock { get; init; }
+
     public Task ConnectAsync(CancellationToken ct)
     {
         // _start is set before the timer starts, so the first tick measures from the connect.
-        _start = DateTime.UtcNow; IsConnected = true; _timer.Start();
+        _start = DateTime.UtcNow; IsConnected = true;
+        if (!ManualClock) _timer.Start();
         Status?.Invoke(Loc.T("test.started"));
         return Task.CompletedTask;
     }

@@ -87,7 +87,11 @@ public partial class MainViewModel
     /// <summary>Waits before the next try, keeping a flight held without the simulator alive.</summary>
     private async Task<bool> PulseWhileWaitingAsync(CancellationToken ct)
     {
-        if (_auto is { HeldWithoutSim: true } held) held.PulseWithoutSim();
+        if (_auto is { HeldWithoutSim: true } held)
+        {
+            held.PulseWithoutSim();
+            Post(UpdateAutoView);
+        }
         try { await Task.Delay(SimRetryEvery, ct); return true; }
         catch (OperationCanceledException) { return false; }
     }
@@ -154,8 +158,12 @@ public partial class MainViewModel
         });
         LogLine(Loc.T("auto.simConnected"));
 
+        // The flight card follows the frames between the controller's own change notices.
         while (conn.IsConnected && gen == _superGen)
+        {
+            Post(() => { if (gen == _superGen) UpdateAutoView(); });
             await Task.Delay(SimPollEvery, ct);
+        }
         conn.CrashDetected -= OnCrashDetected;
         if (gen != _superGen) return;
 
@@ -277,6 +285,10 @@ public partial class MainViewModel
     /// <summary>Clears the flight card's live figures once auto mode has no flight.</summary>
     private void ResetMetrics()
     {
+        FlightNumber = "";
+        RouteText = "";
+        AircraftText = "";
+        FlightKindText = "";
         _gsH.Clear();
         _vsH.Clear();
         GsHist = Array.Empty<double>();
