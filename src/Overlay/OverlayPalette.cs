@@ -10,13 +10,14 @@ namespace ValdaTec.Overlay;
 /// tint of their own colour.</summary>
 public static class OverlayPalette
 {
-    // ── Typography: Manrope and JetBrains Mono.
-    public static readonly FontFamily Sans = new("avares://ValdaTec/Assets/Fonts#Manrope");
+    // ── Typography: Manrope and JetBrains Mono, with the default font where those files are not
+    // bundled (they are not in this repository).
+    public static readonly FontFamily Sans = new("avares://ValdaTec/Assets/Fonts#Manrope, $Default");
     /// <summary>
     /// Mono is declared alongside Sans so every overlay type face resolves from the same embedded
     /// font asset.
     /// </summary>
-    public static readonly FontFamily Mono = new("avares://ValdaTec/Assets/Fonts#JetBrains Mono");
+    public static readonly FontFamily Mono = new("avares://ValdaTec/Assets/Fonts#JetBrains Mono, $Default");
 
     // ── The verdict system.
     public static readonly IBrush Success = Brush(0xFF6FD35A); // --pass
