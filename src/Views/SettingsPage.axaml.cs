@@ -1,8 +1,13 @@
+using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
+using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
+using ValdaTec.Localization;
 using ValdaTec.ViewModels;
 
 namespace ValdaTec.Views;
@@ -76,6 +81,85 @@ public partial class SettingsPage : UserControl
         }
     }
 
+    /// <summary>
+    /// The view model turns these two back, inside the very set, when the system refuses the change;
+    /// a two-way binding misses a change made while it writes, so the box writes here and its
+    /// one-way binding shows what was kept.
+    /// </summary>
+    void OnLaunchWithMsfsClick(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is MainViewModel vm && sender is CheckBox box)
+        {
+            vm.OptLaunchWithMsfs = box.IsChecked == true;
+        }
+    }
+
+    void OnStartWithWindowsClick(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is MainViewModel vm && sender is CheckBox box)
+        {
+            vm.OptStartWithWindows = box.IsChecked == true;
+        }
+    }
+
+    /// <summary>A folder or .vmr file from the system picker, opened at <paramref name="startAt"/> when it exists.</summary>
+    async Task<string?> PickAsync(bool folder, string titleKey, string? startAt)
+    {
+        if (TopLevel.GetTopLevel(this)?.StorageProvider is not { } storage)
+        {
+            return null;
+        }
+        var start = string.IsNullOrEmpty(startAt) ? null : await storage.TryGetFolderFromPathAsync(startAt);
+        IReadOnlyList<IStorageItem> picked = folder
+            ? await storage.OpenFolderPickerAsync(new FolderPickerOpenOptions
+            {
+                Title = Loc.T(titleKey),
+                SuggestedStartLocation = start,
+            })
+            : await storage.OpenFilePickerAsync(new FilePickerOpenOptions
+            {
+                Title = Loc.T(titleKey),
+                FileTypeFilter = [new FilePickerFileType("vmr") { Patterns = ["*.vmr"] }],
+            });
+        return picked.FirstOrDefault()?.TryGetLocalPath();
+    }
+
+    async void OnPickCommunityClick(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is MainViewModel vm
+            && await PickAsync(true, "settings.pickFolderTitle", vm.CommunityPathText) is { } path)
+        {
+            vm.PickWasmFolderCommand.Execute(path);
+        }
+    }
+
+    async void OnPickXPlaneClick(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is MainViewModel vm
+            && await PickAsync(true, "scenery.xplanePickTitle", vm.XPlanePathText) is { } path)
+        {
+            vm.PickXPlaneFolderCommand.Execute(path);
+        }
+    }
+
+    async void OnAddModelFolderClick(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is MainViewModel vm
+            && await PickAsync(true, "settings.trafficModelsPickFolder", null) is { } path)
+        {
+            vm.AddTrafficModelSourceCommand.Execute(path);
+        }
+    }
+
+    async void OnAddVmrClick(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is MainViewModel vm
+            && await PickAsync(false, "settings.trafficModelsPickVmr", null) is { } path)
+        {
+            vm.AddTrafficModelSourceCommand.Execute(path);
+        }
+    }
+
     void SubscribeDiagnostics()
     {
         // Always drops the previous owner first, so repeated calls never double-subscribe.
@@ -135,4 +219,21 @@ public partial class SettingsPage : UserControl
             DiagnosticsNote.Focus();
         }, DispatcherPriority.Loaded);
     }
+}
+
+/// <summary>
+/// One choice of a settings list: the text of <see cref="Key"/> in the current language. A list
+/// keeps the chosen item's content as it was when chosen, so the text is renewed here when the
+/// language changes.
+/// </summary>
+public sealed class LocText : INotifyPropertyChanged
+{
+    public LocText() => Loc.Changed += () => Dispatcher.UIThread.Post(
+        () => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Text))));
+
+    public string Key { get; set; } = "";
+
+    public string Text => Loc.T(Key);
+
+    public event PropertyChangedEventHandler? PropertyChanged;
 }
