@@ -21,5 +21,6 @@ public sealed class HeadlessApp : Application
         new(() => HeadlessUnitTestSession.StartNew(typeof(HeadlessApp)));
 
     /// <summary>Runs <paramref name="action"/> on the headless UI thread.</summary>
-    public static Task Run(Func<Task> action) => Session.Value.Dispatch(action, CancellationToken.None);
+    public static Task Run(Func<Task> action) =>
+        Session.Value.Dispatch(async () => { await action(); return true; }, CancellationToken.None);
 }

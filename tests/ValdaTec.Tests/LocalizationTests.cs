@@ -8,8 +8,9 @@ namespace ValdaTec.Tests;
 public class LocalizationTests
 {
     [Fact]
-    public void PluralFormFollowsTheCountInEachLanguage()
+    public Task PluralFormFollowsTheCountInEachLanguage() => HeadlessApp.Run(() =>
     {
+        // On the UI thread: a language switch publishes the texts into the running application.
         Loc.SetManual("en");
         Assert.Equal("flight", Loc.T("stats.flightsUnit", ("count", 1)));
         Assert.Equal("flights", Loc.T("stats.flightsUnit", ("count", 5)));
@@ -17,5 +18,6 @@ public class LocalizationTests
         Assert.Equal("рейса", Loc.T("stats.flightsUnit", ("count", 2)));
         Assert.Equal("рейсов", Loc.T("stats.flightsUnit", ("count", 5)));
         Assert.Equal("no.such.key", Loc.T("no.such.key"));
-    }
+        return Task.CompletedTask;
+    });
 }

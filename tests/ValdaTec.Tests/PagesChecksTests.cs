@@ -23,8 +23,6 @@ public class PagesChecksTests
         Environment.SetEnvironmentVariable("VAT_PROFILE_ROOT", root);
         var api = new ApiClient();
         api.Configure(server.BaseUrl, server.NewKey());
-        // The body runs without awaits: HeadlessApp.Run hands back a Task<Task> whose outer task
-        // ends at the first await, so only exceptions thrown before one reach the test.
         await HeadlessApp.Run(() =>
         {
             // No simulator: the constructor composes the not-connected checks screen.

@@ -43,7 +43,7 @@ public class XPlaneSimConnectorTests
     [Fact]
     public async Task FramesFollowTheStandInsWholeFlight()
     {
-        Loc.SetManual("en");
+        await HeadlessApp.Run(() => { Loc.SetManual("en"); return Task.CompletedTask; });
         using var sim = new XPlaneStandIn(Uuee, Ulli) { TimeScale = 400 };
         sim.Start(0);
         using var conn = Connector(sim);
@@ -135,7 +135,7 @@ public class XPlaneSimConnectorTests
     [Fact]
     public async Task SilenceIsToldApartFromAClosedSim()
     {
-        Loc.SetManual("en");
+        await HeadlessApp.Run(() => { Loc.SetManual("en"); return Task.CompletedTask; });
         using var sim = new XPlaneStandIn(Uuee, Ulli);
         sim.Start(0);
         var port = sim.Port;
