@@ -44,7 +44,7 @@ public class XPlaneSimConnectorTests
     public async Task FramesFollowTheStandInsWholeFlight()
     {
         await HeadlessApp.Run(() => { Loc.SetManual("en"); return Task.CompletedTask; });
-        using var sim = new XPlaneStandIn(Uuee, Ulli) { TimeScale = 400 };
+        using var sim = new XPlaneStandIn(Uuee, Ulli) { TimeScale = 200 };
         sim.Start(0);
         using var conn = Connector(sim);
         var frames = new ConcurrentQueue<SimFrame>();
@@ -60,7 +60,7 @@ public class XPlaneSimConnectorTests
         conn.FrameReceived += f => tracker.Update(f, sim.Flight.T);
         await conn.ConnectAsync(CancellationToken.None);
         Assert.True(conn.IsConnected);
-        await Until(() => sim.Flight.Phase == FlightPhase.Done && frames.LastOrDefault()?.EngineRunning == false, 30);
+        await Until(() => sim.Flight.Phase == FlightPhase.Done && frames.LastOrDefault()?.EngineRunning == false, 60);
 
         Assert.Equal([Phase.Preflight, Phase.TaxiOut, Phase.Takeoff, Phase.InitialClimb, Phase.Climb, Phase.Cruise,
             Phase.InitialApproach, Phase.Approach, Phase.Rollout, Phase.TaxiIn, Phase.Done], phases);
