@@ -96,12 +96,15 @@ public partial class MainViewModel
         catch (OperationCanceledException) { return false; }
     }
 
-    /// <summary>The connector the settings choose, connected; on Auto the X-Plane interface (this build has no MSFS).</summary>
+    /// <summary>The connector the settings choose; on Auto the X-Plane interface (this build has no MSFS).</summary>
+    private ISimConnector NewSimConnector() => _testSourceRun ? new TestSimConnector()
+        : _config.SimSource == SimSource.Msfs ? new MsfsUnavailableConnector()
+        : new XPlaneSimConnector(_config);
+
+    /// <summary>The connector the settings choose, connected.</summary>
     private async Task<ISimConnector> ConnectSimAsync(CancellationToken ct)
     {
-        ISimConnector conn = _testSourceRun ? new TestSimConnector()
-            : _config.SimSource == SimSource.Msfs ? new MsfsUnavailableConnector()
-            : new XPlaneSimConnector(_config);
+        var conn = NewSimConnector();
         conn.Status += LogLine;
         try { await conn.ConnectAsync(ct); }
         catch { conn.Dispose(); throw; }
@@ -347,10 +350,7 @@ public partial class MainViewModel
         ISimConnector? conn = null;
         try
         {
-            conn = _connectorFactoryForTest is { } make ? await make(CancellationToken.None)
-                : _testSourceRun ? new TestSimConnector()
-                : _config.SimSource == SimSource.Msfs ? new MsfsUnavailableConnector()
-                : new XPlaneSimConnector(_config);
+            conn = _connectorFactoryForTest is { } make ? await make(CancellationToken.None) : NewSimConnector();
             monitor.Log += LogLine;
             monitor.Updated += () => Post(() => { if (ReferenceEquals(_monitor, monitor)) ShowMonitor(monitor); });
             _monitor = monitor;
