@@ -447,9 +447,11 @@ public partial class MainViewModel
     {
         if (conn.SimKey != "XPLANE" || _traffic is not null) return;
         var api = _api;
+        // Stands and taxi routes from the apt.dat files of the X-Plane installs and the folder chosen in Settings.
+        var parking = new AptDatParking(() => XPlaneTrafficPlugin.Roots(LocalAppData, _config.XPlaneRootPath));
         var feed = new TrafficFeed(
             (lat, lon, r, max, shown, ground, ct) => api.GetTrafficAsync(lat, lon, r, max, shown, ground, ct),
-            () => new XPlaneTrafficSink(), () => NetworkClients.Running() ?? "", LogLine,
+            () => new XPlaneTrafficSink(parking: parking), NetworkClients.Running, LogLine,
             api.PostTrafficReportAsync, conn.SimKey, airportLayoutUpload: api.PostAirportLayoutAsync);
         feed.SetOptions(OptSimTraffic, TrafficSettings.RadiusAt(SimTrafficRadiusIndex), TrafficSettings.MaxAt(SimTrafficMaxIndex));
         feed.SetAirportLayoutSharing(OptAirportLayouts);

@@ -389,7 +389,7 @@ static class SessionSection
     internal static string BookingStatus(Store store, string id) => store.S.BookingStatus.GetValueOrDefault(id, "BOOKED");
 
     /// <summary>The known airport (from the bookings' ends) within 5 nm of a position.</summary>
-    static string? Nearest(Store store, double lat, double lon) => store.SeedArray("bookings").OfType<JsonObject>()
+    internal static string? Nearest(Store store, double lat, double lon) => store.SeedArray("bookings").OfType<JsonObject>()
         .SelectMany(b => new[] { (b.Str("departureIcao"), b.Num("departureLat"), b.Num("departureLon")), (b.Str("arrivalIcao"), b.Num("arrivalLat"), b.Num("arrivalLon")) })
         .Where(a => a.Item2 != null && a.Item3 != null)
         .Select(a => (a.Item1, Nm: Nm(lat, lon, a.Item2!.Value, a.Item3!.Value)))

@@ -115,6 +115,9 @@ static class TrafficSection
             pitchDeg = pose.Num("pitch"), bankDeg = pose.Num("bank"), onGround = pose.Bool("onGround"), aglFt = pose.Num("aglFt"),
             gear = pose.Num("gear"), flapsPct = pose.Num("flaps"), spoilersPct = pose.Num("spoilers"), lights = pose.Int("lights"),
             engines = pose.Bool("engines"), simTitle = tel.Str("simAircraftTitle") ?? tel?["simAircraft"].Str("title"),
+            // On the ground, or low (under 3,000 ft above it), near a known airport: at that airport.
+            airportIcao = pose.Bool("onGround") == true || pose.Num("aglFt") < 3000
+                ? SessionSection.Nearest(store, tel.Num("lat")!.Value, tel.Num("lon")!.Value) : null,
         };
     }
 }

@@ -45,6 +45,8 @@ public sealed class StandInFlight
     public FlightPhase Phase { get; private set; }
     public double T { get; private set; }
     public double AlongNm { get; private set; }
+    /// <summary>Distance right of the great circle, nm: the taxi-in turns off the runway.</summary>
+    public double CrossNm { get; private set; }
     public double AltFt { get; private set; }
     public double GsKt { get; private set; }
     public double IasKt { get; private set; }
@@ -77,7 +79,7 @@ public sealed class StandInFlight
 
     public const double EmptyKg = 42000, PayloadKg = 12000;
     private readonly double _bearing0;
-    private double _phaseT, _tdG;
+    private double _phaseT, _tdG, _turnDeg;
 
     public StandInFlight(Airport from, Airport to)
     {
@@ -101,7 +103,18 @@ public sealed class StandInFlight
     public double TasKt => IasKt * (1 + 0.02 * Math.Max(0, AltFt) / 1000);
     public double Mach => TasKt / (661.47 * Math.Sqrt(Math.Max(0.7519, 1 - 6.8756e-6 * AltFt)));
 
+    /// <summary>The point on the great circle, then <see cref="CrossNm"/> to its right.</summary>
     public (double Lat, double Lon) Position
+    {
+        get
+        {
+            var (lat, lon) = OnTrack;
+            var right = Rad(Course + 90);
+            return (lat + CrossNm * Math.Cos(right) / 60, lon + CrossNm * Math.Sin(right) / 60 / Math.Cos(Rad(lat)));
+        }
+    }
+
+    private (double Lat, double Lon) OnTrack
     {
         get
         {
@@ -112,12 +125,15 @@ public sealed class StandInFlight
         }
     }
 
+    /// <summary>True heading: the course, turned off it on the taxi-in.</summary>
+    public double HeadingTrue => (Course + _turnDeg) % 360;
+
     /// <summary>True course along the great circle at the current point.</summary>
-    public double HeadingTrue
+    private double Course
     {
         get
         {
-            var (lat, lon) = Position;
+            var (lat, lon) = OnTrack;
             double p1 = Rad(lat), p2 = Rad(To.Lat), dl = Rad(To.Lon - lon);
             var b = Math.Atan2(Math.Sin(dl) * Math.Cos(p2), Math.Cos(p1) * Math.Sin(p2) - Math.Sin(p1) * Math.Cos(p2) * Math.Cos(dl));
             return (Deg(DistanceNm - AlongNm > 0.05 ? b : _bearing0) + 360) % 360;
@@ -220,6 +236,8 @@ public sealed class StandInFlight
             case FlightPhase.TaxiIn:
                 GsKt = Toward(GsKt, 15, 2 * dt); Throttle = 0.15; N1 = Toward(N1, 25, 5 * dt);
                 Flaps = Toward(Flaps, 0, 0.1 * dt);
+                // Off the runway onto a taxiway at right angles, after a few seconds' roll.
+                if (_phaseT > 10) _turnDeg = Toward(_turnDeg, 90, 6 * dt);
                 if (AlongNm >= DistanceNm - 0.1 || _phaseT > 150) Go(FlightPhase.Shutdown);
                 break;
             case FlightPhase.Shutdown:
@@ -234,7 +252,8 @@ public sealed class StandInFlight
         if (OnGround) { IasKt = GsKt; AltFt = GroundFt; }
         else GsKt = TasKt;
         if (!OnGround) AltFt += VsFpm * dt / 60;
-        AlongNm += GsKt * dt / 3600;
+        AlongNm += GsKt * Math.Cos(Rad(_turnDeg)) * dt / 3600;
+        CrossNm += GsKt * Math.Sin(Rad(_turnDeg)) * dt / 3600;
         GearRatio = Toward(GearRatio, GearHandleDown ? 1 : 0, dt / 8);
         AccelG = (GsKt - gs0) / dt * 0.514444 / 9.80665;
         G = TouchdownT is { } td && T - td < 0.3 ? _tdG : 1 + (VsFpm - vs0) / dt / 60 * 0.3048 / 9.80665;

@@ -92,7 +92,10 @@ public sealed class XPlaneStandIn : IDisposable
         {
             Thread.Sleep(4);
             long now = Environment.TickCount64;
-            Flight.Advance((now - last) / 1000.0 * TimeScale);
+            // Parked waits for a client, then lasts some wall seconds at any scale, so a program
+            // that connects late still finds the aircraft at the gate.
+            bool watched; lock (_gate) watched = _subs.Values.Any(d => d.Count > 0);
+            Flight.Advance((now - last) / 1000.0 * (Flight.Phase != FlightPhase.Parked ? TimeScale : watched ? Math.Min(TimeScale, 4) : 0));
             last = now;
             if (Flight.Phase != phase) Log?.Invoke($"t={Flight.T:0}s {phase = Flight.Phase}");
             if (Silent) continue;

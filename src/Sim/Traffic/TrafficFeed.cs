@@ -35,7 +35,7 @@ public sealed class TrafficFeed : IDisposable
 
     private readonly TrafficFetchWind _fetch;
     private readonly Func<ITrafficSink> _sinkFactory;
-    private readonly Func<string> _networkClient;
+    private readonly Func<string?> _networkClient;
     private readonly Action<string> _log;
     private readonly TrafficReport? _report;
     private readonly TrafficJournal _journal;
@@ -133,7 +133,7 @@ public sealed class TrafficFeed : IDisposable
     public TrafficFeed(
         TrafficFetch fetch,
         Func<ITrafficSink> sinkFactory,
-        Func<string> networkClient,
+        Func<string?> networkClient,
         Action<string> log,
         TrafficReport? report = null,
         string? sim = null,
@@ -153,7 +153,7 @@ public sealed class TrafficFeed : IDisposable
     public TrafficFeed(
         TrafficFetchGround fetch,
         Func<ITrafficSink> sinkFactory,
-        Func<string> networkClient,
+        Func<string?> networkClient,
         Action<string> log,
         TrafficReport? report = null,
         string? sim = null,
@@ -178,7 +178,7 @@ public sealed class TrafficFeed : IDisposable
     internal TrafficFeed(
         TrafficFetchWind fetch,
         Func<ITrafficSink> sinkFactory,
-        Func<string> networkClient,
+        Func<string?> networkClient,
         Action<string> log,
         TrafficReport? report = null,
         string? sim = null,
