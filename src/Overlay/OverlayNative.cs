@@ -256,7 +256,7 @@ internal static class OverlayNative
         return (0, 0, 1920, 1080);
     }
 
-    private static readonly string[] SimProcesses =
+    internal static readonly string[] SimProcesses =
         ["FlightSimulator", "FlightSimulator2024", "X-Plane"];
 
     // Win32 MONITORINFO, with plain RECTs.

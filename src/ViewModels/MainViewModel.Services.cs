@@ -395,20 +395,50 @@ public partial class MainViewModel
     // ── Screenshots ──────────────────────────────────────────────────────────
 
     /// <summary>
-    /// The hotkey's shot of the simulator window for the flight being recorded. This build holds no
-    /// window capture, so after the flight and the store are checked the pilot is told capture is
-    /// unavailable (the photos.* text of the CaptureException).
+    /// The hotkey's shot of the simulator window for the flight being recorded: after the store and
+    /// the flight are checked, the window is captured off the UI thread and kept as a PNG in the
+    /// flight's folder with its flight.json. A failure is logged with its photos.* text; off
+    /// Windows that is photos.unsupported.
     /// </summary>
-    private Task CaptureScreenshotAsync()
+    private async Task CaptureScreenshotAsync()
     {
-        if (_screenshotCapturing) return Task.CompletedTask;
-        if (_screenshotStore is null)
+        if (_screenshotCapturing) return;
+        var store = _screenshotStore;
+        var recorder = _auto?.Recorder;
+        if (store is null)
+        {
             LogLine(Loc.T(string.IsNullOrWhiteSpace(_screenshotsRoot) ? "photos.saveFailed" : "photos.identify"));
-        else if (!Guid.TryParse(_auto?.Recorder?.SessionId, out _))
+            return;
+        }
+        if (!Guid.TryParse(recorder?.SessionId, out var sessionId))
+        {
             LogLine(Loc.T("photos.noFlight"));
-        else
-            LogLine(new CaptureException(CaptureError.Unsupported).Message);
-        return Task.CompletedTask;
+            return;
+        }
+        var free = recorder!.FreeSession;
+        var booking = _auto!.Active;
+        var context = recorder.IsFree
+            ? new ScreenshotStore.FlightContext(free?.FlightNumber, free?.DepartureIcao, free?.ArrivalIcao, true)
+            : new ScreenshotStore.FlightContext(booking?.FlightNumber, booking?.DepartureIcao, booking?.ArrivalIcao, false);
+        _screenshotCapturing = true;
+        try
+        {
+            await Task.Run(() =>
+            {
+                var (bgra, width, height) = SimWindowCapture.Capture();
+                SimWindowCapture.Save(store, sessionId, context, bgra, width, height);
+            });
+            CountCapturedScreenshot(store, sessionId);
+            LogLine(Loc.T("photos.captured"));
+        }
+        catch (CaptureException ex)
+        {
+            LogLine(ex.Message);
+        }
+        finally
+        {
+            _screenshotCapturing = false;
+        }
     }
 
     /// <summary>What the dialog needs of one flight's folder: its batch, saved draft, shots, and when the first was taken.</summary>

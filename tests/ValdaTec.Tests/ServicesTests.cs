@@ -1,4 +1,5 @@
 using SkiaSharp;
+using ValdaTec.Capture;
 using ValdaTec.Config;
 using ValdaTec.Photos;
 
@@ -13,6 +14,26 @@ public class ServicesTests
         Assert.Equal(2, ThemeChoice.ToIndex(" Dark"));
         Assert.Equal("system", ThemeChoice.Normalize("sepia"));
         Assert.Equal("system", ThemeChoice.FromIndex(7));
+    }
+
+    [Fact]
+    public void CapturedPixelsAreSavedAsTheFlightsPng()
+    {
+        var store = new ScreenshotStore(Directory.CreateTempSubdirectory().FullName);
+        var session = Guid.NewGuid();
+        var context = new ScreenshotStore.FlightContext("VT123", "UUEE", "ULLI", false);
+        var bgra = new byte[4 * 3 * 4];
+        for (int i = 0; i < bgra.Length; i += 4) (bgra[i], bgra[i + 1], bgra[i + 2], bgra[i + 3]) = (200, 100, 50, 255);
+
+        var photo = SimWindowCapture.Save(store, session, context, bgra, 4, 3);
+
+        Assert.Equal([photo], store.Photos(session));
+        Assert.Equal([session], store.Sessions());
+        Assert.Equal(context, store.ReadContext(session));
+        using var png = SKBitmap.Decode(store.OriginalPath(session, photo));
+        Assert.Equal((4, 3), (png.Width, png.Height));
+        Assert.Equal(new SKColor(50, 100, 200), png.GetPixel(3, 2));
+        Assert.False(File.Exists(store.OriginalPath(session, photo) + ".tmp"));
     }
 
     [Fact]
