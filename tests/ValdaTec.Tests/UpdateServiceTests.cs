@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Text.Json.Nodes;
 using ValdaTec.Config;
 using ValdaTec.Localization;
@@ -25,11 +26,24 @@ public class UpdateServiceTests
         return (server, updater, install);
     }
 
+    /// <summary>A release archive holding update-sample.txt, in the stand-in's downloads under a git-ignored name.</summary>
+    static string Release()
+    {
+        var dir = Directory.CreateDirectory(Path.Combine(StandInServer.Dir, "downloads")).FullName;
+        var name = $"release-test-{Guid.NewGuid():N}.zip";
+        using (var zip = ZipFile.Open(Path.Combine(dir, name), ZipArchiveMode.Create))
+        using (var text = new StreamWriter(zip.CreateEntry("update-sample.txt").Open()))
+            text.Write("Stand-in update archive");
+        return name;
+    }
+
     [Fact]
     public async Task OfferedNewerVersionIsFoundAndSwappedIn()
     {
-        var (server, updater, install) = await StartAsync(new JsonObject { ["version"] = "99.0.0", ["url"] = "/downloads/tracker-sample.zip" });
+        var release = Release();
+        var (server, updater, install) = await StartAsync(new JsonObject { ["version"] = "99.0.0", ["url"] = "/downloads/" + release });
         await using var _ = server;
+        using var __ = new Deleted(Path.Combine(StandInServer.Dir, "downloads", release));
 
         var manifest = await updater.CheckAsync();
         Assert.Null(updater.LastCheckError);
@@ -57,14 +71,21 @@ public class UpdateServiceTests
     [Fact]
     public async Task ChecksumMismatchCancelsTheInstall()
     {
+        var release = Release();
         var (server, updater, install) = await StartAsync(new JsonObject
         {
-            ["version"] = "99.0.0", ["url"] = "/downloads/tracker-sample.zip", ["sha256"] = new string('0', 64),
+            ["version"] = "99.0.0", ["url"] = "/downloads/" + release, ["sha256"] = new string('0', 64),
         });
         await using var _ = server;
+        using var __ = new Deleted(Path.Combine(StandInServer.Dir, "downloads", release));
 
         Assert.False(await updater.DownloadAndApplyAsync((await updater.CheckAsync())!));
         Assert.Equal(Loc.T("update.checksumFailed"), updater.LastInstallError);
         Assert.Equal(["update-sample.txt"], Directory.GetFileSystemEntries(install).Select(Path.GetFileName));
+    }
+
+    sealed class Deleted(string path) : IDisposable
+    {
+        public void Dispose() => File.Delete(path);
     }
 }
