@@ -1,11 +1,16 @@
+using System.IO.Pipes;
+using System.Security.Cryptography;
+using System.Text;
 using Avalonia;
+using ValdaTec.Config;
 using ValdaTec.Overlay;
 
 namespace ValdaTec;
 
 /// <summary>
 /// The program's start: keeps the command line for App and the view model, then runs Avalonia's
-/// desktop lifetime.
+/// desktop lifetime. One program runs per config folder: a second start asks it to show its
+/// window and ends.
 /// </summary>
 public static class Program
 {
@@ -17,8 +22,42 @@ public static class Program
     {
         Args = args;
         CrashLog.Install();
+        if (AskRunningToShow()) return;
+        _ = ListenForShowAsync();
         NativePin.LoadBundledNatives();
         BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
+    }
+
+    /// <summary>The pipe of the program running on this config folder (a Unix socket on Linux).</summary>
+    private static string PipeName => "ValdaTec-" + Convert.ToHexString(
+        SHA256.HashData(Encoding.UTF8.GetBytes(Path.GetFullPath(AppConfig.ConfigDir))), 0, 8);
+
+    /// <summary>True when a program already runs on this config folder and took the request.</summary>
+    private static bool AskRunningToShow()
+    {
+        try
+        {
+            using var pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.Out);
+            pipe.Connect(500);
+            return true;
+        }
+        catch (Exception ex) when (ex is TimeoutException or IOException) { return false; }
+    }
+
+    /// <summary>Each connection to the pipe is a later start asking for the window (App.RequestShow).</summary>
+    private static async Task ListenForShowAsync()
+    {
+        try
+        {
+            while (true)
+            {
+                using var pipe = new NamedPipeServerStream(PipeName, PipeDirection.In, 1,
+                    PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                await pipe.WaitForConnectionAsync();
+                App.RequestShow();
+            }
+        }
+        catch (Exception ex) { CrashLog.Write("ShowPipe", ex); }
     }
 
     // The overlay changes LandingOverlay.Win32Options later, so that object must be the one

@@ -57,6 +57,9 @@ public sealed class AutoFlightController : IDisposable
     public event Action<string>? Log;
     /// <summary>State, flight, preview or filing status changed.</summary>
     public event Action? Changed;
+    /// <summary>A flight was filed on the controller's own (a queued filing, the next flight);
+    /// the pilot's and the countdown's filings return their result to the caller instead.</summary>
+    public event Action? FiledOnItsOwn;
 
     public FlightRecorder? Recorder => _rec;
     public SimFrame? Latest { get; private set; }
@@ -444,6 +447,7 @@ public sealed class AutoFlightController : IDisposable
             lock (_gate) _bookings.RemoveAll(x => x.Id == b?.Id);
             if (Detach() is { } done) done.Dispose();
             Reset(AutoState.Idle);
+            if (source == SubmitSource.InternalAutoFile) FiledOnItsOwn?.Invoke();
             return result;
         }
         catch (Exception ex) when ((ApiFailure.IsTransient(ex) || ex is SubmissionPendingException) && !ct.IsCancellationRequested)

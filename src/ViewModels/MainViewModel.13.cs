@@ -49,11 +49,13 @@ public partial class MainViewModel : ObservableObject
         CanSubmit = awaiting;
         OfflineText = _auto.OfflineText ?? "";
         HasOfflineText = OfflineText.Length > 0;
+        OfflineAboutServer = HasOfflineText && !_auto.HeldWithoutSim;
         RefreshSessionClosed();
         if (awaiting) SetPhase(7);
         // The start time is stamped only on the transition into Recording, so later ticks don't
         // move it; it is the fallback for elapsed time when the recorder gives none.
-        if (st == AutoState.Recording && _prevState != AutoState.Recording) _flightStartUtc = DateTime.UtcNow;
+        // The previous flight's result line goes with it.
+        if (st == AutoState.Recording && _prevState != AutoState.Recording) { _flightStartUtc = DateTime.UtcNow; ResultText = ""; }
         // Metrics reset once, on entering Idle, not on every idle tick.
         if (st == AutoState.Idle && _prevState != AutoState.Idle) ResetMetrics();
         // Must run after both transition checks above, or they would compare against the current

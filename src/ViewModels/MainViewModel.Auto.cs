@@ -189,6 +189,7 @@ public partial class MainViewModel
         _auto = auto;
         auto.Log += LogLine;
         auto.Changed += () => Post(() => { if (ReferenceEquals(_auto, auto)) UpdateAutoView(); });
+        auto.FiledOnItsOwn += () => Post(() => ReloadBookingsQuietAsync());
         auto.SetBookings(Bookings.ToList());
         Post(UpdateAutoView);
     }
@@ -237,11 +238,14 @@ public partial class MainViewModel
             StopTraffic(conn);
             try { conn.Disconnect(); } catch (Exception ex) { CrashLog.Write("SimDisconnect", ex); }
         }
+        bool sessionOpen = _auto is { IsInSession: true };
         if (_auto is { } a)
         {
             _auto = null;
             a.Dispose();
         }
+        // A recording stopped here stays open on the server: the bookings show it as hanging.
+        if (sessionOpen) Post(() => ReloadBookingsQuietAsync());
         _simConnected = false;
         IsAutoRunning = false;
         SimOnline = false;
@@ -341,12 +345,14 @@ public partial class MainViewModel
     // ── Monitoring ───────────────────────────────────────────────────────────
 
     /// <summary>Reads telemetry without a flight (Monitoring page), or stops reading.</summary>
-    [RelayCommand]
+    [RelayCommand(AllowConcurrentExecutions = true)]
     private async Task ToggleMonitor()
     {
         if (IsMonitoring) { StopMonitorCore(); return; }
         if (MonitorBusyAuto) { LogLine(Loc.T("monitor.busyAuto")); return; }
         var monitor = new TelemetryMonitor();
+        // Stop ends a start that still waits for the simulator's first data.
+        var cts = _monitorCts = new CancellationTokenSource();
         ISimConnector? conn = null;
         try
         {
@@ -356,9 +362,11 @@ public partial class MainViewModel
             _monitor = monitor;
             IsMonitoring = true;
             MonSimName = conn.Name;
-            await monitor.StartAsync(conn);
+            await monitor.StartAsync(conn, cts.Token);
             MonDebugPath = DebugFlightLog.Dir;
         }
+        // Stopped while waiting: StopMonitorCore has let the connector go.
+        catch (OperationCanceledException) when (cts.IsCancellationRequested) { }
         catch (Exception ex)
         {
             LogLine(Loc.T("monitor.startFailed", ("error", ex.Message)));
@@ -371,8 +379,9 @@ public partial class MainViewModel
     {
         if (_monitor is not { } monitor) return;
         _monitor = null;
-        try { monitor.Stop(); } catch (Exception ex) { CrashLog.Write("MonitorStop", ex); }
-        monitor.Dispose();
+        _monitorCts?.Cancel();
+        // Dispose stops the monitor (one "stopped" line) and lets its connector go.
+        try { monitor.Dispose(); } catch (Exception ex) { CrashLog.Write("MonitorStop", ex); }
         IsMonitoring = false;
     }
 

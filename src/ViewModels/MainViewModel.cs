@@ -72,6 +72,7 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     private readonly AppConfig _config;
     private TelemetryMonitor _monitor;
+    private CancellationTokenSource _monitorCts;
     private AutoFlightController _auto;
 
     [ObservableProperty] private bool _simOnline;
@@ -151,6 +152,8 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty] private bool _canSubmit;
     [ObservableProperty] private bool _hasPreview;
     [ObservableProperty] private bool _hasOfflineText;
+    /// <summary>The offline text is about the server, not the closed simulator: the banner gets its title.</summary>
+    [ObservableProperty] private bool _offlineAboutServer;
 
     private CancellationTokenSource _superCts;
     private ISimConnector _superConnector;

@@ -11,7 +11,37 @@ namespace ValdaTec.Tests;
 public class MainViewModelTests
 {
     [Fact]
-    public Task SupervisorFliesTheTestSourceToAFiledResult() => HeadlessApp.Run(async () =>
+    public Task SupervisorFliesTheTestSourceToAFiledResult() => HeldFlight(async (vm, api, _) =>
+    {
+        await vm.SubmitNowCommand.ExecuteAsync(null);
+        Assert.StartsWith("PIREP filed · score 100 (A)", vm.ResultText);
+        var history = await api.GetHistoryAsync(null);
+        Assert.Contains(history.Items, f => f.Kind == "pirep");
+    });
+
+    [Fact]
+    public Task AFlightFiledInTheBackgroundLeavesTheBookingsAndNoHangingBanner() => HeldFlight(async (vm, api, key) =>
+    {
+        var retry = AutoFlightController.RetryEvery;
+        AutoFlightController.RetryEvery = TimeSpan.Zero;
+        try
+        {
+            // The server lists the booking's open session while the flight waits to be filed.
+            await vm.RefreshBookingsCommand.ExecuteAsync(null);
+            var baseUrl = api.BaseUrl;
+            api.Configure("http://127.0.0.1:1/api/v1", key);
+            await vm.SubmitNowCommand.ExecuteAsync(null);
+            Assert.True(vm.AutoForTest is { SubmitQueued: true });
+            api.Configure(baseUrl, key);   // the server is back: the controller files on its own
+            await Until(() => vm.AutoForTest is { State: AutoState.Idle } && vm.Bookings.All(b => b.FlightNumber != "VDT101"));
+            Assert.False(vm.ShowHanging);
+        }
+        finally { AutoFlightController.RetryEvery = retry; }
+    });
+
+    /// <summary>Flies the test source under the supervisor until the landed flight is held to be
+    /// filed without the simulator, then runs <paramref name="then"/>.</summary>
+    private static Task HeldFlight(Func<MainViewModel, ApiClient, string, Task> then) => HeadlessApp.Run(async () =>
     {
         Localization.Loc.SetManual("en");
         await using var server = await StandIn.StartAsync();
@@ -51,10 +81,7 @@ public class MainViewModelTests
             await Until(() => vm.AutoForTest is { State: AutoState.AwaitingSubmit, HeldWithoutSim: true, Preview: not null });
             Assert.False(vm.SimConnectedForTest);
 
-            await vm.SubmitNowCommand.ExecuteAsync(null);
-            Assert.StartsWith("PIREP filed · score 100 (A)", vm.ResultText);
-            var history = await api.GetHistoryAsync(null);
-            Assert.Contains(history.Items, f => f.Kind == "pirep");
+            await then(vm, api, key);
             cts.Cancel();
             await supervisor;
         }
