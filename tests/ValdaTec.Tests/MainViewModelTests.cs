@@ -1,9 +1,9 @@
 using System.Diagnostics;
 using System.Text.Json;
 using ValdaTec.Api;
+using ValdaTec.Config;
 using ValdaTec.Flight;
 using ValdaTec.Sim;
-using ValdaTec.Config;
 using ValdaTec.ViewModels;
 using XPlaneStub;
 
