@@ -44,6 +44,11 @@ public static class Program
         catch (Exception ex) when (ex is TimeoutException or IOException) { return false; }
     }
 
+    private static readonly CancellationTokenSource ShowListener = new();
+
+    /// <summary>Closes the pipe before the updater starts the new build, which is no second start.</summary>
+    internal static void StopListeningForShow() => ShowListener.Cancel();
+
     /// <summary>Each connection to the pipe is a later start asking for the window (App.RequestShow).</summary>
     private static async Task ListenForShowAsync()
     {
@@ -53,10 +58,11 @@ public static class Program
             {
                 using var pipe = new NamedPipeServerStream(PipeName, PipeDirection.In, 1,
                     PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-                await pipe.WaitForConnectionAsync();
+                await pipe.WaitForConnectionAsync(ShowListener.Token);
                 App.RequestShow();
             }
         }
+        catch (OperationCanceledException) { }
         catch (Exception ex) { CrashLog.Write("ShowPipe", ex); }
     }
 

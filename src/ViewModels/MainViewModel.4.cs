@@ -165,7 +165,11 @@ public partial class MainViewModel : ObservableObject
             return new UpdateInstall(ok, ok ? null : _updater.LastInstallError);
         },
         () => CurrentUpdateBlock,
-        () => _updater.RestartForUpdate(App.StartedInTray, IsAutoRunning),
+        () =>
+        {
+            Program.StopListeningForShow();
+            _updater.RestartForUpdate(App.StartedInTray, IsAutoRunning);
+        },
         async () =>
         {
             // The supervisor is stopped first. The 700 ms wait gives the stop time to settle
