@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using SkiaSharp;
@@ -26,23 +25,7 @@ internal static class SimWindowCapture
     /// <summary>The one simulator process with a main window; none or several can't be captured.</summary>
     private static nint FindSimWindow()
     {
-        var windows = new List<nint>();
-        foreach (var name in OverlayNative.SimProcesses)
-        {
-            Process[] procs;
-            try { procs = Process.GetProcessesByName(name); }
-            catch { continue; }
-            foreach (var p in procs)
-                using (p)
-                {
-                    try
-                    {
-                        var window = p.MainWindowHandle;
-                        if (window != 0) windows.Add(window);
-                    }
-                    catch { /* exited mid-probe */ }
-                }
-        }
+        var windows = OverlayNative.SimWindows();
         return windows.Count switch
         {
             0 => throw new CaptureException(CaptureError.CaptureFailed),

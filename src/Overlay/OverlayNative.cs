@@ -218,27 +218,8 @@ internal static class OverlayNative
         {
             // Names are tried in list order, and the first with a visible main window decides the
             // monitor.
-            foreach (var name in SimProcesses)
-            {
-                Process[] procs;
-                // The lookup can throw, for instance when access is denied; that name is skipped.
-                try { procs = Process.GetProcessesByName(name); }
-                catch { continue; }
-                // Every process is still disposed after a monitor is found; only the lookup is
-                // skipped.
-                foreach (var p in procs)
-                    using (p)
-                    {
-                        try
-                        {
-                            var h = p.MainWindowHandle;
-                            if (mon == IntPtr.Zero && h != IntPtr.Zero && IsWindowVisible(h))
-                                mon = MonitorFromWindow(h, MonitorDefaultToNearest);
-                        }
-                        catch { /* exited mid-probe */ }
-                    }
-                if (mon != IntPtr.Zero) break;
-            }
+            foreach (var h in SimWindows())
+                if (IsWindowVisible(h)) { mon = MonitorFromWindow(h, MonitorDefaultToNearest); break; }
 
             // Point (0,0) is always on the primary monitor.
             if (mon == IntPtr.Zero)
@@ -256,8 +237,32 @@ internal static class OverlayNative
         return (0, 0, 1920, 1080);
     }
 
-    internal static readonly string[] SimProcesses =
+    private static readonly string[] SimProcesses =
         ["FlightSimulator", "FlightSimulator2024", "X-Plane"];
+
+    /// <summary>The main windows of the running simulator processes, in list order.</summary>
+    internal static List<IntPtr> SimWindows()
+    {
+        var windows = new List<IntPtr>();
+        foreach (var name in SimProcesses)
+        {
+            Process[] procs;
+            // The lookup can throw, for instance when access is denied; that name is skipped.
+            try { procs = Process.GetProcessesByName(name); }
+            catch { continue; }
+            foreach (var p in procs)
+                using (p)
+                {
+                    try
+                    {
+                        var h = p.MainWindowHandle;
+                        if (h != IntPtr.Zero) windows.Add(h);
+                    }
+                    catch { /* exited mid-probe */ }
+                }
+        }
+        return windows;
+    }
 
     // Win32 MONITORINFO, with plain RECTs.
     [StructLayout(LayoutKind.Sequential)]
