@@ -40,7 +40,7 @@ public sealed class AutoFlightController : IDisposable
     private int _busy;
     private bool _previewBusy;
     private SimFrame? _lastGround;
-    private bool _wasAirborne, _waitsTakeoff, _needMove, _manual;
+    private bool _wasAirborne, _waitsTakeoff, _needMove, _manual, _waitsRest;
     private string? _freeDeparture, _closedBookingId, _bookingsNotice;
     private DateTime _retryAt;
 
@@ -57,9 +57,10 @@ public sealed class AutoFlightController : IDisposable
     public event Action<string>? Log;
     /// <summary>State, flight, preview or filing status changed.</summary>
     public event Action? Changed;
-    /// <summary>A flight was filed on the controller's own (a queued filing, the next flight);
-    /// the pilot's and the countdown's filings return their result to the caller instead.</summary>
-    public event Action? FiledOnItsOwn;
+    /// <summary>A flight was filed on the controller's own (a queued filing, the next flight),
+    /// with its result and whether it was free; the pilot's and the countdown's filings return
+    /// their result to the caller instead.</summary>
+    public event Action<PirepResultDto, bool>? FiledOnItsOwn;
 
     public FlightRecorder? Recorder => _rec;
     public SimFrame? Latest { get; private set; }
@@ -103,8 +104,8 @@ public sealed class AutoFlightController : IDisposable
 
     /// <summary>What waits for the server or the simulator; null when nothing does.</summary>
     public string? OfflineText =>
-        HeldWithoutSim ? Loc.T("auto.offline.simClosed")
-        : SubmitQueued ? Loc.T("auto.offline.submitQueued")
+        SubmitQueued ? Loc.T("auto.offline.submitQueued")
+        : HeldWithoutSim ? Loc.T("auto.offline.simClosed")
         : _rec is not { ServerUnreachable: true } ? null
         : State == AutoState.Recording ? Loc.T("auto.offline.recording")
         : State == AutoState.AwaitingSubmit && Preview == null ? Loc.T("auto.offline.awaiting")
@@ -313,6 +314,9 @@ public sealed class AutoFlightController : IDisposable
 
     private bool Detect(SimFrame f, bool airborne)
     {
+        var moving = f.GroundSpeedKt > FlightRecorder.BlockOffGroundSpeedKt;
+        // After a flight filed on the move, the next one starts once the aircraft has been at rest.
+        if (_waitsRest) _waitsRest = !airborne && (moving || EngineOn(f) || !f.OnGround);
         if (DateTime.UtcNow < _retryAt) return false;
         var booking = Active ?? (airborne
             ? _bookings.FirstOrDefault(b => b.Flyable && b.ActiveSessionId != null && b.Id != _closedBookingId)
@@ -331,8 +335,7 @@ public sealed class AutoFlightController : IDisposable
             if (_waitsTakeoff) Say(Loc.T("auto.resumeWaitsTakeoff", ("flight", booking.FlightNumber)));
             Set(AutoState.Armed);
         }
-        var moving = f.GroundSpeedKt > FlightRecorder.BlockOffGroundSpeedKt;
-        if (_needMove ? moving && !airborne : moving || airborne || EngineOn(f))
+        if (!_waitsRest && (_needMove ? moving && !airborne : moving || airborne || EngineOn(f)))
             BeginBooked(booking, f, booking.ActiveSessionId != null && (airborne || !_waitsTakeoff));
         return true;
     }
@@ -439,6 +442,10 @@ public sealed class AutoFlightController : IDisposable
         {
             var result = await rec.StopAndComplete(source, ct);
             var b = Active;
+            var free = IsFree;
+            var live = HeldWithoutSim ? null : Latest;
+            var onTheMove = !EnginesShutDownAnnounced && live != null
+                && (EngineOn(live) || live.GroundSpeedKt > FlightRecorder.BlockOffGroundSpeedKt);
             LastFiledChecks = new FiledChecks(rec.Board.Read(), b?.FlightNumber ?? rec.FreeSession?.FlightNumber ?? "",
                 b?.DepartureIcao ?? "", b?.ArrivalIcao ?? "", b?.AircraftTypeCode ?? rec.Latest?.AircraftTitle ?? "",
                 IsFree, FreeRouteText);
@@ -446,8 +453,8 @@ public sealed class AutoFlightController : IDisposable
                 ("score", result.ScoreTotal), ("grade", result.Grade), ("xp", result.XpAwarded)));
             lock (_gate) _bookings.RemoveAll(x => x.Id == b?.Id);
             if (Detach() is { } done) done.Dispose();
-            Reset(AutoState.Idle);
-            if (source == SubmitSource.InternalAutoFile) FiledOnItsOwn?.Invoke();
+            lock (_gate) { Reset(AutoState.Idle); _waitsRest = onTheMove; }
+            if (source == SubmitSource.InternalAutoFile) FiledOnItsOwn?.Invoke(result, free);
             return result;
         }
         catch (Exception ex) when ((ApiFailure.IsTransient(ex) || ex is SubmissionPendingException) && !ct.IsCancellationRequested)

@@ -49,7 +49,7 @@ public partial class MainViewModel : ObservableObject
         CanSubmit = awaiting;
         OfflineText = _auto.OfflineText ?? "";
         HasOfflineText = OfflineText.Length > 0;
-        OfflineAboutServer = HasOfflineText && !_auto.HeldWithoutSim;
+        OfflineAboutServer = HasOfflineText && (_auto.SubmitQueued || !_auto.HeldWithoutSim);
         RefreshSessionClosed();
         if (awaiting) SetPhase(7);
         // The start time is stamped only on the transition into Recording, so later ticks don't

@@ -189,7 +189,11 @@ public partial class MainViewModel
         _auto = auto;
         auto.Log += LogLine;
         auto.Changed += () => Post(() => { if (ReferenceEquals(_auto, auto)) UpdateAutoView(); });
-        auto.FiledOnItsOwn += () => Post(() => ReloadBookingsQuietAsync());
+        auto.FiledOnItsOwn += (result, free) => Post(() =>
+        {
+            ResultText = ResultLine(result, free);
+            _ = ReloadBookingsQuietAsync();
+        });
         auto.SetBookings(Bookings.ToList());
         Post(UpdateAutoView);
     }
@@ -282,12 +286,15 @@ public partial class MainViewModel
         if (result is null) return;
         _autoSubmit.Submitted();
         SetSopFinal(result);
-        ResultText = Loc.T(free ? "result.free" : "result.pirep",
-            ("score", result.ScoreTotal), ("grade", result.Grade), ("xp", result.XpAwarded));
+        ResultText = ResultLine(result, free);
         LogLine(ResultText);
         if (session is not null) OnPhotoSessionFiled(session);
         await ReloadBookingsQuietAsync();
     }
+
+    /// <summary>The Home page's line for a filed flight.</summary>
+    private static string ResultLine(PirepResultDto result, bool free) => Loc.T(free ? "result.free" : "result.pirep",
+        ("score", result.ScoreTotal), ("grade", result.Grade), ("xp", result.XpAwarded));
 
     /// <summary>Clears the flight card's live figures once auto mode has no flight.</summary>
     private void ResetMetrics()
@@ -310,6 +317,7 @@ public partial class MainViewModel
         RemainingText = "—";
         ProgressPercent = 0;
         ProgressText = "";
+        ProgressLine = "";
         PhaseText = "—";
         ViolationsText = Loc.T("violations.count", ("count", 0));
         FuelBurnedText = "—";
@@ -377,7 +385,8 @@ public partial class MainViewModel
 
     private void StopMonitorCore()
     {
-        if (_monitor is not { } monitor) return;
+        // The demo shows monitoring with no monitor behind it; Stop ends that too.
+        if (_monitor is not { } monitor) { IsMonitoring = false; return; }
         _monitor = null;
         _monitorCts?.Cancel();
         // Dispose stops the monitor (one "stopped" line) and lets its connector go.

@@ -13,23 +13,43 @@ namespace ValdaTec.Tests;
 [Collection("Profile root")]   // the process-wide VAT_PROFILE_ROOT is set per test
 public class AutoFlightTests
 {
+    /// <summary>The test source's frames to the controller, and frames a test sends between them.</summary>
+    sealed class Relay : ISimConnector
+    {
+        public readonly TestSimConnector Source = new();
+        public Relay() => Source.FrameReceived += f => FrameReceived?.Invoke(f);
+        public void Send(SimFrame f) => FrameReceived?.Invoke(f);
+        public string Name => Source.Name;
+        public string SimKey => Source.SimKey;
+        public bool IsConnected => Source.IsConnected;
+        public event Action<SimFrame>? FrameReceived;
+        public event Action<BurstFrame>? BurstFrameReceived { add => Source.BurstFrameReceived += value; remove => Source.BurstFrameReceived -= value; }
+        public event Action CrashDetected { add => Source.CrashDetected += value; remove => Source.CrashDetected -= value; }
+        public event Action<string> Status { add => Source.Status += value; remove => Source.Status -= value; }
+        public Task ConnectAsync(CancellationToken ct) => Source.ConnectAsync(ct);
+        public void Disconnect() => Source.Disconnect();
+        public void Dispose() => Source.Dispose();
+    }
+
     sealed class Flight : IAsyncDisposable
     {
         public required StandIn Server;
         public required ApiClient Api;
-        public readonly TestSimConnector Source = new();
+        public readonly Relay Sim = new();
+        public TestSimConnector Source => Sim.Source;
         public AutoFlightController Auto = null!;
         public readonly List<AutoState> States = [];
         public readonly List<string> Log = [];
         double _t;
 
-        public static async Task<Flight> StartAsync(bool booked)
+        /// <param name="bookings">How many of the seed's bookings stay: UUEE→ULLI, then ULLI→UUEE.</param>
+        public static async Task<Flight> StartAsync(int bookings)
         {
             Environment.SetEnvironmentVariable("VAT_PROFILE_ROOT", Directory.CreateTempSubdirectory("auto-").FullName);
             var seed = JsonNode.Parse(File.ReadAllText(Path.Combine(StandInServer.Dir, "seed.json")),
                 documentOptions: new() { CommentHandling = System.Text.Json.JsonCommentHandling.Skip })!;
-            var bookings = seed["bookings"]!.AsArray();
-            while (bookings.Count > (booked ? 1 : 0)) bookings.RemoveAt(bookings.Count - 1);   // UUEE→ULLI first
+            var list = seed["bookings"]!.AsArray();
+            while (list.Count > bookings) list.RemoveAt(list.Count - 1);
             var seedFile = Path.Combine(Directory.CreateTempSubdirectory().FullName, "seed.json");
             File.WriteAllText(seedFile, seed.ToJsonString());
             var server = await StandIn.StartAsync(seedFile);
@@ -38,7 +58,7 @@ public class AutoFlightTests
             var f = new Flight { Server = server, Api = api };
             var zero = Stopwatch.GetTimestamp();
             FlightRecorder.ConstructedForTest = r => r.TimestampForTest = () => zero + (long)(f._t * Stopwatch.Frequency);
-            f.Auto = new AutoFlightController(api, f.Source);
+            f.Auto = new AutoFlightController(api, f.Sim);
             f.Auto.Changed += () => { lock (f.States) if (f.States.LastOrDefault() != f.Auto.State) f.States.Add(f.Auto.State); };
             f.Auto.Log += l => { lock (f.Log) f.Log.Add(l); };
             f.Auto.SetBookings(await api.GetBookingsAsync());
@@ -74,7 +94,7 @@ public class AutoFlightTests
     [Fact]
     public async Task BookedFlightIsDetectedRecordedPreviewedAndFiledWithAGrade()
     {
-        await using var flight = await Flight.StartAsync(booked: true);
+        await using var flight = await Flight.StartAsync(bookings: 1);
         await flight.FlyAsync(85);
         await Until(() => flight.Auto.Preview != null);
         Assert.Equal(("VDT101", false), (flight.Auto.Active?.FlightNumber, flight.Auto.DivertedArrival));
@@ -91,9 +111,30 @@ public class AutoFlightTests
     }
 
     [Fact]
+    public async Task AfterAFilingWithTheEnginesRunningTheNextBookingWaitsForTheAircraftAtRest()
+    {
+        await using var flight = await Flight.StartAsync(bookings: 2);
+        await flight.FlyAsync(372);
+        await Until(() => flight.Auto.Preview != null);
+        Assert.NotNull(await flight.Auto.SubmitAsync(executive: true));
+
+        // Still at ULLI with the engines running: VDT102 is found there and armed, not started.
+        for (var t = 372.5; t <= 380; t += 0.5) flight.Source.Tick(t);
+        await Task.Delay(500);
+        Assert.Equal((AutoState.Armed, "VDT102", null), (flight.Auto.State, flight.Auto.Active?.FlightNumber, flight.Auto.Recorder));
+
+        // Engines off at rest, then an engine start: the next flight is recorded.
+        var at = flight.Source.FrameAt(380);
+        flight.Sim.Send(new SimFrame { Lat = at.Lat, Lon = at.Lon, OnGround = true, AltitudeMslFt = at.AltitudeMslFt });
+        flight.Source.Tick(381);
+        await Until(() => flight.Auto.Recorder != null);
+        Assert.Equal("VDT102", flight.Auto.Active?.FlightNumber);
+    }
+
+    [Fact]
     public async Task WithoutABookingTheTakeOffStartsAFreeFlightThatFilesAsFree()
     {
-        await using var flight = await Flight.StartAsync(booked: false);
+        await using var flight = await Flight.StartAsync(bookings: 0);
         await flight.FlyAsync(10);
         Assert.Equal(AutoState.Connected, flight.Auto.State);
         await flight.FlyAsync(372);
@@ -108,7 +149,7 @@ public class AutoFlightTests
     [Fact]
     public async Task SimulatorLostAfterTheLandingHoldsTheFlightWhichStillFiles()
     {
-        await using var flight = await Flight.StartAsync(booked: true);
+        await using var flight = await Flight.StartAsync(bookings: 1);
         await flight.FlyAsync(72);
         Assert.Equal(AutoState.Recording, flight.Auto.State);
 
@@ -123,7 +164,7 @@ public class AutoFlightTests
     [Fact]
     public async Task RestartDeletesTheRecordingOnTheServerAndArmsTheBookingAgain()
     {
-        await using var flight = await Flight.StartAsync(booked: true);
+        await using var flight = await Flight.StartAsync(bookings: 1);
         await flight.FlyAsync(20);
         var sessionId = flight.Auto.Recorder!.SessionId!;
 
