@@ -316,7 +316,7 @@ public sealed class AutoFlightController : IDisposable
     {
         var moving = f.GroundSpeedKt > FlightRecorder.BlockOffGroundSpeedKt;
         // After a flight filed on the move, the next one starts once the aircraft has been at rest.
-        if (_waitsRest) _waitsRest = !airborne && (moving || EngineOn(f) || !f.OnGround);
+        if (_waitsRest) _waitsRest = !airborne && (Running(f) || !f.OnGround);
         if (DateTime.UtcNow < _retryAt) return false;
         var booking = Active ?? (airborne
             ? _bookings.FirstOrDefault(b => b.Flyable && b.ActiveSessionId != null && b.Id != _closedBookingId)
@@ -349,7 +349,7 @@ public sealed class AutoFlightController : IDisposable
 
     private bool AfterArrival(SimFrame f, bool tookOff)
     {
-        var moving = EngineOn(f) || f.GroundSpeedKt > FlightRecorder.BlockOffGroundSpeedKt;
+        var moving = Running(f);
         if (!EnginesShutDownAnnounced && !moving && f.OnGround)
         {
             EnginesShutDownAnnounced = true;
@@ -444,8 +444,7 @@ public sealed class AutoFlightController : IDisposable
             var b = Active;
             var free = IsFree;
             var live = HeldWithoutSim ? null : Latest;
-            var onTheMove = !EnginesShutDownAnnounced && live != null
-                && (EngineOn(live) || live.GroundSpeedKt > FlightRecorder.BlockOffGroundSpeedKt);
+            var onTheMove = !EnginesShutDownAnnounced && live != null && Running(live);
             LastFiledChecks = new FiledChecks(rec.Board.Read(), b?.FlightNumber ?? rec.FreeSession?.FlightNumber ?? "",
                 b?.DepartureIcao ?? "", b?.ArrivalIcao ?? "", b?.AircraftTypeCode ?? rec.Latest?.AircraftTitle ?? "",
                 IsFree, FreeRouteText);
@@ -714,6 +713,9 @@ public sealed class AutoFlightController : IDisposable
     }
 
     private void Say(string line) => Log?.Invoke(line);
+
+    /// <summary>An engine runs or the aircraft rolls: not at rest.</summary>
+    private static bool Running(SimFrame f) => EngineOn(f) || f.GroundSpeedKt > FlightRecorder.BlockOffGroundSpeedKt;
 
     private static bool EngineOn(SimFrame f) =>
         f.EngineRunning || f.EngineAt(1) || f.EngineAt(2) || f.EngineAt(3) || f.EngineAt(4);
