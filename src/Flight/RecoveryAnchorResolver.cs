@@ -48,7 +48,7 @@ internal static class RecoveryAnchorResolver
                     // Terminal or out-of-window anchors are forgotten but still passed on as
                     // descriptors, so selection sees them.
                     if ((opaque && journal.Terminal) || age > ResumeWindow) store.Forget(anchor, key);
-                    descriptors.Add(new(journal.BaseUrl, journal.OwnerId, journal.SessionId, identity.StartedAtUtc, identity.BookingId, journal.IsFree, identity.Simulator, opaque || age > SilentResume, true));
+                    descriptors.Add(new(journal.BaseUrl, journal.OwnerId, journal.SessionId, identity.StartedAtUtc, identity.BookingId, journal.IsFree, identity.Simulator, opaque || age > ResumeWindow, true));
                 }
                 catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or JsonException or KeyNotFoundException or InvalidOperationException) { CrashLog.Write("RecoveryAnchor", new InvalidDataException($"Recovery anchor skipped ({Path.GetFileName(path)}): {ex.Message}", ex)); }
             }

@@ -142,7 +142,9 @@ public class FlightRecorderTests
         await RecoveryJournalWriter.WaitClosedAsync(journal, default);
         await LandingInputSegments.WaitClosedAsync(journal, default);
 
-        // Restarted, it resumes from the anchor on disk without asking the server first.
+        // Restarted, it resumes from the anchor on disk without asking the server first; four
+        // hours later it still would, only not silently.
+        Assert.NotNull(RecoveryAnchorResolver.Find(api, FlightBackup.Dir, sim.SimKey, DateTime.UtcNow.AddHours(4)).Anchor);
         var anchor = RecoveryAnchorResolver.Find(api, FlightBackup.Dir, sim.SimKey).Anchor!;
         _now = 0;
         var resumed = Recorder(api);
