@@ -51,7 +51,7 @@ public sealed class SopLiveEvaluator
             state.Observed = r.ObservedSeconds;
             state.Violating = r.ViolatingSeconds;
             state.Failed = r.Status == "fail";
-            state.Missing = r.Status == "unknown" && r.Reason is "missingChannel" or "incompleteCoverage" or "missingTelemetry";
+            state.Missing = r.Status == "unknown" && r.Reason == "missingChannel";
             state.PhaseSeen = r.ObservedSeconds > 0;
         }
     }
