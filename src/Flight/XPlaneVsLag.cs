@@ -99,7 +99,7 @@ public static class XPlaneVsLag
         if (GeometryAt(f, td, tdX) is not { } geo) return fpm;
         // The geometry value is clamped to at most 0 and can only lower fpm, never raise it. If no
         // fit is possible, fpm is returned unchanged.
-        return Math.Max(fpm, (int)Math.Min(0.0, Math.Floor(geo + 0.5)));
+        return Math.Min(fpm, (int)Math.Min(0.0, Math.Floor(geo + 0.5)));
     }
 
     /// <summary>fpm from the local-gear displacement profile before the TD. Speed in frames is proportional to it.</summary>
