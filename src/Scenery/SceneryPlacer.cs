@@ -52,7 +52,12 @@ public sealed class SceneryPlacer
                 if (_io.Exists(dest))
                 {
                     old = Path.Combine(stagingDir, $"old-{i}-{p.Name}");
-                    _io.MoveDirectory(dest, old);
+                    if (sameVol) _io.MoveDirectory(dest, old);
+                    else
+                    {
+                        _io.CopyDirectory(dest, old);
+                        _io.DeleteDirectory(dest);
+                    }
                 }
 
                 try
@@ -96,7 +101,11 @@ public sealed class SceneryPlacer
         catch { }
         if (p.Old is not null && !_io.Exists(p.Dest))
         {
-            try { _io.MoveDirectory(p.Old, p.Dest); }
+            try
+            {
+                if (SameVolume(p.Old, p.Dest)) _io.MoveDirectory(p.Old, p.Dest);
+                else _io.CopyDirectory(p.Old, p.Dest);
+            }
             catch { }
         }
     }
