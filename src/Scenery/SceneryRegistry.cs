@@ -105,7 +105,7 @@ public sealed class SceneryRegistry
                 raw = JsonSerializer.Deserialize<List<SceneryRegistryEntry>>(File.ReadAllText(_path), Opts)
                       ?? [];
         }
-        catch
+        catch (JsonException)
         {
             // битый файл — считаем пустым (сметётся атомарной записью)
         }
