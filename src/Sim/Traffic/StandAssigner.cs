@@ -60,19 +60,22 @@ public sealed class StandAssigner
         var out_ = new List<TrafficItemDto>(items.Count);
         foreach (var it in items)
         {
+            // An aircraft's own live position does not block its own spot.
+            var taken = new List<(double lat, double lon)>(userAt);
+            if (it.Live && it.OnGround == true) taken.Remove((it.Lat, it.Lon));
             // Taxiing and rolling-out items book under their stand key, while stand items book
             // under their own id, so both keys must agree for a held spot to carry over.
             if (!it.OnStand)
             {
                 // An aircraft taxiing or rolling out books its spot but keeps its own pose.
-                if (HoldsStand(it)) { var key = it.StandKeyOf; if (key != null) Hold(key, it, parking, userAt, userLat, userLon); }
+                if (HoldsStand(it)) { var key = it.StandKeyOf; if (key != null) Hold(key, it, parking, taken, userLat, userLon); }
                 out_.Add(it);
                 continue;
             }
 
             // A stand item with no spot found is dropped from the result rather than shown at its
             // feed position.
-            if (Hold(it.Id, it, parking, userAt, userLat, userLon) is { } own) out_.Add(Place(it, own));
+            if (Hold(it.Id, it, parking, taken, userLat, userLon) is { } own) out_.Add(Place(it, own));
         }
         return out_;
     }
@@ -95,8 +98,8 @@ public sealed class StandAssigner
 
         if (_assigned.TryGetValue(key, out var held))
         {
-            // The held spot is checked against every blocking fix, including this aircraft's own
-            // live position if it is live on the ground.
+            // The held spot is checked against every blocking fix except this aircraft's own
+            // live position.
             if (held.icao == icao && !Taken(held.spot, held.need, taken)) return held.spot;
             // Count it when the user's own aircraft is what took the held spot.
             if (held.icao == icao)
