@@ -483,6 +483,8 @@ public sealed class TrafficFeed : IDisposable
         if (_fetchTask is { IsCompleted: true } done)
         {
             _fetchTask = null;
+            // Provisional next time, so a throw while the answer is handled cannot leave polling blocked.
+            _nextPoll = now + TimeSpan.FromSeconds(_pollSec);
             if (done.IsCompletedSuccessfully)
             {
                 var dto = done.Result;
