@@ -815,10 +815,10 @@ public static partial class CheckScreenComposer
 
             var hot = new HashSet<string>();
             // Every live check maps to its cockpit item, so an item is flagged whenever any mapped
-            // check is among the shown keys, whatever that check's state. Keys with no item map to
+            // check among the shown keys deviates or is judged now. Keys with no item map to
             // an empty string, which no item uses.
             if (Live && !Final && _s is not null)
-                foreach (string k in _keys.Where(p => p.Length > 0))
+                foreach (string k in _keys.Where(p => IsDeviation(p) || JudgedNow(p)))
                     hot.Add(k switch
                     {
                         "xpdr_code_set" or "transponder_on" => "checks.seen.xpdr",
