@@ -217,8 +217,8 @@ public sealed partial class FlightRecorder : IDisposable
     private static bool JournalDiscarded(string path)
     {
         if (!File.Exists(path)) return false;
-        var (attempt, ownerId, isFree, planDuration, simulator) = RecoveryJournal.ReadHeader(path);
-        using var journal = RecoveryJournal.Open(path, attempt, ownerId, isFree, planDuration, simulator);
+        var (sessionId, baseUrl, isFree, seq, ownerId) = RecoveryJournal.ReadHeader(path);
+        using var journal = RecoveryJournal.Open(path, sessionId, baseUrl, isFree, seq, ownerId);
         return journal.Discarded;
     }
 

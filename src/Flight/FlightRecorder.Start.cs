@@ -138,10 +138,10 @@ public sealed partial class FlightRecorder : IDisposable
                 throw new InvalidDataException("Cached recovery selection changed");
             var path = Path.Combine(FlightBackup.Dir, RecoveryJournal.FileName(
                 anchor.SessionId, anchor.StartedAtUtc));
-            var (openedUrl, openedSim, openedBooked, owner, ownerProven) =
+            var (journalSession, journalUrl, journalFree, journalSeq, journalOwner) =
                 RecoveryJournal.ReadHeader(path);
-            using var journal = RecoveryJournal.Open(path, openedUrl, openedSim, openedBooked,
-                owner, ownerProven);
+            using var journal = RecoveryJournal.Open(path, journalSession, journalUrl, journalFree,
+                journalSeq, journalOwner);
             // The journal must still be live, with capture active and no completion, and every
             // identity field must match the anchor. Any difference means the attempt moved on.
             if (journal.Terminal || !journal.CaptureActive || journal.Completion != null ||
@@ -413,11 +413,11 @@ public sealed partial class FlightRecorder : IDisposable
         if (writer.Failed) throw new IOException("Cached capture could not be closed");
         // The journal is changed only under the session lock, like every other owner of it.
         using var ownership = await RecoveryService.LockSessionAsync(_api.BaseUrl, sessionId, ct);
-        var (url, sim, booked, owner, ownerProven) = RecoveryJournal.ReadHeader(
+        var (session, url, free, seq, owner) = RecoveryJournal.ReadHeader(
             Path.Combine(FlightBackup.Dir, RecoveryJournal.FileName(sessionId, started)));
         using var journal = RecoveryJournal.Open(
             Path.Combine(FlightBackup.Dir, RecoveryJournal.FileName(sessionId, started)),
-            url, sim, booked, owner, ownerProven);
+            session, url, free, seq, owner);
         journal.ForgetEmptyPendingCapture(_pump._captureId, Path.GetFileName(path));
         RecoveryCleanup.DeleteForgottenCapture(path);
     }

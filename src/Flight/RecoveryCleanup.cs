@@ -219,7 +219,7 @@ internal static class RecoveryCleanup
             var name = Path.GetFileName(path);
             try
             {
-                var (probedSession, probedUrl, corrupt, grace, detail)
+                var (probedSession, probedUrl, probedFree, probedSeq, probedOwner)
                     = RecoveryJournal.ReadHeader(path);
                 // The session lock is held while the journal is read and deleted.
                 using var owner = await RecoveryService.LockSessionAsync(
@@ -231,7 +231,7 @@ internal static class RecoveryCleanup
                 IReadOnlyList<string> references = Array.Empty<string>();
                 var finished = false;
                 using (var journal = RecoveryJournal.Open(path, probedSession, probedUrl,
-                    corrupt, grace, detail))
+                    probedFree, probedSeq, probedOwner))
                 {
                     references = UnconfirmedReferences(journal);
                     finished = journal.Terminal && !journal.Discarded;
