@@ -96,7 +96,7 @@ public sealed partial class FlightRecorder : IDisposable
                     interruptedEvidence = RecoveryImportEvidence.Open(interrupted, FlightBackup.Dir, previousSegments, previousIdentity);
                     journal.RestartImport(interrupted);
                     manifest = interrupted.Manifest;
-                    stage = CreateStageForTest(_api, boundary.State, _connector, sessionId);
+                    stage = CreateStage(_api, boundary.State, _connector, sessionId);
                     await stage.RestorePriorForStageAsync(boundary.State, ct, first);
                 }
                 else
@@ -118,7 +118,7 @@ public sealed partial class FlightRecorder : IDisposable
                         if (pending is null) journal.BeginImport(descriptor);
                         else journal.BeginImportFromPending(descriptor, pending.CaptureId);
                     }
-                    stage = CreateStageForTest(_api, boundary.State, _connector, sessionId);
+                    stage = CreateStage(_api, boundary.State, _connector, sessionId);
                     await stage.RestorePriorForStageAsync(boundary.State, ct);
                 }
                 Guid? baselineGapId = null;
@@ -165,7 +165,7 @@ public sealed partial class FlightRecorder : IDisposable
                 stage._sampler.Saved = point => targetJournal.ImportPoint(manifest, outputOrdinal++, point);
                 stage._detector.Emitted = track => targetJournal.ImportEvent(manifest, outputOrdinal++, track);
                 stage._sopSampler.Saved = feed => targetJournal.ImportSop(manifest, outputOrdinal++, feed);
-                var tree = new RecoveryReplayTree(stage.ReplayStageInputForTest, 4096);
+                var tree = new RecoveryReplayTree(stage.ReplayStageInput, 4096);
                 var canonicalWriter = canonical.Writer;
                 // Replayed groups are written again into the canonical segment, as the stage
                 // dispatches them, so it holds the same inputs as the captures it imports.
@@ -183,7 +183,7 @@ public sealed partial class FlightRecorder : IDisposable
                 void ReplayDevice(DeviceAxesFile? config)
                 {
                     tree.Finish();
-                    stage.ConfigureStageDeviceForTest(config!);
+                    stage.ConfigureStageDevice(config!);
                     stage.QueueRecoveryInput(new { deviceConfig = config }, false);
                 }
                 double? restartFrom = null;
@@ -199,7 +199,7 @@ public sealed partial class FlightRecorder : IDisposable
                         if (tokenIndex > 0 && input.Sequence <= tokenIndex)
                         {
                             tree.Finish();
-                            tree = new RecoveryReplayTree(stage.ReplayStageInputForTest, 4096);
+                            tree = new RecoveryReplayTree(stage.ReplayStageInput, 4096);
                             stage.AmendFutureLandingForRestart(input.Sequence != tokenIndex);
                         }
                         tokenIndex = input.Sequence;
@@ -256,7 +256,7 @@ public sealed partial class FlightRecorder : IDisposable
                         canonicalWriter = canonical.Writer;
                         stage._recoveryInputs = canonical;
                         EmitGap(new { recoveryBreak = new { v = 1, id = restartGapId, reason = "restart" } });
-                        tree = new RecoveryReplayTree(stage.ReplayStageInputForTest, 4096);
+                        tree = new RecoveryReplayTree(stage.ReplayStageInput, 4096);
                         // The loop runs once per registered capture, oldest first, and ends only
                         // at the one owned by the live pump. The live tail is then replayed from
                         // the archive after the loop, not from evidence.

@@ -250,7 +250,7 @@ public sealed partial class FlightRecorder : IDisposable
         _inputRouter.AbortCatchup();
     }
 
-    internal void SetDeviceForTest(DeviceStick device)
+    internal void SetDevice(DeviceStick device)
     {
         lock (_lock)
         {
@@ -261,7 +261,7 @@ public sealed partial class FlightRecorder : IDisposable
         }
     }
 
-    internal static FlightRecorder CreateStageForTest(ApiClient api, SessionStateDto state, ISimConnector connector, string sessionId)
+    internal static FlightRecorder CreateStage(ApiClient api, SessionStateDto state, ISimConnector connector, string sessionId)
     {
         var recorder = new FlightRecorder(api, 4096, true)
         {
@@ -278,13 +278,13 @@ public sealed partial class FlightRecorder : IDisposable
         // Each tree is limited to 4096 inputs, the same limit as a captured group. A device
         // configuration entry finishes the pending tree first, so inputs recorded before the new
         // device are replayed with the old one.
-        var tree = new RecoveryReplayTree(ReplayStageInputForTest, 4096);
+        var tree = new RecoveryReplayTree(ReplayStageInput, 4096);
         var replay = new RecoveryInputReplay(
             input => tree.Accept(input),
             config =>
             {
                 tree.Finish();
-                ConfigureStageDeviceForTest(config);
+                ConfigureStageDevice(config);
             });
 
         bool intact = visit(entry =>
@@ -305,7 +305,7 @@ public sealed partial class FlightRecorder : IDisposable
                 RecoveryEvidenceGap = true;
                 // A fresh tree after the boundary keeps sequence trees from linking across the
                 // restart.
-                tree = new RecoveryReplayTree(ReplayStageInputForTest, 4096);
+                tree = new RecoveryReplayTree(ReplayStageInput, 4096);
                 return;
             }
             replay.Visit(entry);
@@ -477,7 +477,7 @@ public sealed partial class FlightRecorder : IDisposable
         ApplyRecoveryContext(currentContext);
     }
 
-    internal void ReplayStageInputForTest(RecoveryInput input, Action children)
+    internal void ReplayStageInput(RecoveryInput input, Action children)
     {
         if (!_staging && !_replayingInputs)
             throw new InvalidOperationException("Not replaying inputs");
@@ -508,7 +508,7 @@ public sealed partial class FlightRecorder : IDisposable
         }
     }
 
-    internal void ConfigureStageDeviceForTest(DeviceAxesFile configuration)
+    internal void ConfigureStageDevice(DeviceAxesFile configuration)
     {
         if (!_staging && !_replayingInputs)
             throw new InvalidOperationException("Not replaying inputs");

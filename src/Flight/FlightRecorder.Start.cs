@@ -257,7 +257,7 @@ public sealed partial class FlightRecorder : IDisposable
             ?? (DeviceAxesFile.Load() is { Enabled: true } axes && WinMmDeviceAxes.Start() is { } source
                 ? new DeviceStick(source, axes, ControlsLog, ControlsWarn, false)
                 : null);
-        if (device != null) SetDeviceForTest(device);
+        if (device != null) SetDevice(device);
 
         connector.FrameReceived += OnFrame;
         connector.BurstFrameReceived += OnBurst;
