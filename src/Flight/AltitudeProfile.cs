@@ -9,10 +9,10 @@ public sealed class AltitudeProfile
 	private const double FirstStepSec = 5;
 
 	private double _step = FirstStepSec;
-	private List<(long Id, double Sum, int N)> _b = new();
+	private List<(long Id, double Sum, int N)> _buckets = new();
 
 	public double StepSec => _step;
-	public int Count => _b.Count;
+	public int Count => _buckets.Count;
 
 	/// <summary>
 	/// Samples whose bucket is older than the last one are dropped. Samples in the last bucket are
@@ -23,22 +23,22 @@ public sealed class AltitudeProfile
 		if (!double.IsFinite(tSec) || !double.IsFinite(altFt)) return;
 		// With a 5 s step, t = 12 gives bucket 2. A negative t floors to a negative id.
 		long id = (long)Math.Floor(tSec / _step);
-		if (_b.Count > 0)
+		if (_buckets.Count > 0)
 		{
-			var last = _b[^1];
+			var last = _buckets[^1];
 			if (id < last.Id) return;
-			if (id == last.Id) { _b[^1] = (id, last.Sum + altFt, last.N + 1); return; }
+			if (id == last.Id) { _buckets[^1] = (id, last.Sum + altFt, last.N + 1); return; }
 		}
 		// Each added bucket can exceed MaxPoints by at most one, and one Coarsen roughly halves
 		// the count.
-		_b.Add((id, altFt, 1));
-		while (_b.Count > MaxPoints) Coarsen();
+		_buckets.Add((id, altFt, 1));
+		while (_buckets.Count > MaxPoints) Coarsen();
 	}
 
 	// Восстановление после перезапуска. Пары { секунда от вылета, высота }.
 	public void Seed(IReadOnlyList<double[]>? pairs)
 	{
-		_b.Clear();
+		_buckets.Clear();
 		_step = FirstStepSec;
 		if (pairs == null || pairs.Count == 0) return;
 		double first = double.NaN, last = double.NaN;
@@ -58,9 +58,9 @@ public sealed class AltitudeProfile
 	{
 		get
 		{
-			var v = new double[_b.Count];
+			var v = new double[_buckets.Count];
 			// N is at least 1 in every bucket, so the division is defined.
-			for (int i = 0; i < v.Length; i++) v[i] = _b[i].Sum / _b[i].N;
+			for (int i = 0; i < v.Length; i++) v[i] = _buckets[i].Sum / _buckets[i].N;
 			return v;
 		}
 	}
@@ -69,17 +69,17 @@ public sealed class AltitudeProfile
 	private void Coarsen()
 	{
 		_step *= 2;
-		var nb = new List<(long, double, int)>(_b.Count / 2 + 1);
-		foreach (var (id, sum, n) in _b)
+		var merged = new List<(long, double, int)>(_buckets.Count / 2 + 1);
+		foreach (var (id, sum, n) in _buckets)
 		{
 			// Floor rather than truncation keeps negative ids paired correctly: -1 and -2 both map
 			// to -1. Sums and counts are merged, so averages stay exact.
 			long nid = (long)Math.Floor(id / 2.0);
-			if (nb.Count > 0 && nb[^1].Item1 == nid)
-				nb[^1] = (nid, nb[^1].Item2 + sum, nb[^1].Item3 + n);
+			if (merged.Count > 0 && merged[^1].Item1 == nid)
+				merged[^1] = (nid, merged[^1].Item2 + sum, merged[^1].Item3 + n);
 			else
-				nb.Add((nid, sum, n));
+				merged.Add((nid, sum, n));
 		}
-		_b = nb;
+		_buckets = merged;
 	}
 }

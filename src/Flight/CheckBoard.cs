@@ -159,7 +159,7 @@ public sealed class CheckBoard
             // A paused board is never re-snapshotted until a change or an unpause.
             if (_snapshot is { Paused: var wasPaused } old
                 && !_dirty && wasPaused == paused
-                && (paused || _rulesT() - old.T < SnapshotEverySeconds))
+                && (paused || RulesLiveTime() - old.T < SnapshotEverySeconds))
                 return;
             var next = _rules.Snapshot();
             if (next == null) return;
@@ -181,7 +181,7 @@ public sealed class CheckBoard
         }
     }
 
-    private double _rulesT() => _rules.LiveTime;
+    private double RulesLiveTime() => _rules.LiveTime;
 }
 
 /// <summary>

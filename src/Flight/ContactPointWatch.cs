@@ -114,20 +114,20 @@ sealed class ContactPointWatch
 	/// plus the points that were on the ground through the whole airborne part.</summary>
 	public string Describe()
 	{
-		var on = new StringBuilder("контактные точки касания (с от подъёма SIM ON GROUND): ");
+		var line = new StringBuilder("контактные точки касания (с от подъёма SIM ON GROUND): ");
 		var touched = Enumerable.Range(0, 20)
 			.Where(i => _onset[i] != null)
 			.OrderBy(i => _onset[i]!.Value)
 			.ThenBy(i => i)
 			.ToList();
 		if (touched.Count == 0)
-			on.Append($"ни одна не перешла на землю за {WatchSec:0} с");
+			line.Append($"ни одна не перешла на землю за {WatchSec:0} с");
 		else
-			on.Append(string.Join(" ", touched.Select(i =>
+			line.Append(string.Join(" ", touched.Select(i =>
 				$"{i}:{_onset[i]!.Value.ToString("+0.000;-0.000;+0.000", CultureInfo.InvariantCulture)}")));
 		if (_alwaysMask != 0)
-			on.Append("; на земле весь воздушный участок: ").Append(string.Join(",",
+			line.Append("; на земле весь воздушный участок: ").Append(string.Join(",",
 				Enumerable.Range(0, 20).Where(i => (_alwaysMask >> i & 1) != 0)));
-		return on.ToString();
+		return line.ToString();
 	}
 }

@@ -23,9 +23,9 @@ public sealed partial class FlightRecorder : IDisposable
             // opened.
             if (JournalDiscarded(anchorJournal)) { GiveUpRecovery("journal_discarded", "recovery journal was discarded"); return; }
         }
-        if (_unconfirmedStartAnchor is { } delivered)
+        if (_unconfirmedStartAnchor is { } startAnchor)
         {
-            var heldPath = Path.Combine(FlightBackup.Dir, RecoveryJournal.FileName(sessionId, delivered));
+            var heldPath = Path.Combine(FlightBackup.Dir, RecoveryJournal.FileName(sessionId, startAnchor));
             // A submission already stored in the journal wins over resuming capture: it is
             // delivered (or left pending) and this recorder stops.
             if (RecoveryService.HoldsUndeliveredSubmission(heldPath))
@@ -190,19 +190,19 @@ public sealed partial class FlightRecorder : IDisposable
                 var restartGapId = Guid.NewGuid();
                 if (interruptedEvidence is not null)
                 {
-                    var tokenIndex = 0L;
+                    var lastSequence = 0L;
                     var priorReplay = new RecoveryInputReplay(input =>
                     {
                         // Within one capture the numbering only rises; a number at or below the
                         // previous one is a new recorder's, so the landing measured ahead of it
                         // is amended and a new tree starts. The first input never triggers this.
-                        if (tokenIndex > 0 && input.Sequence <= tokenIndex)
+                        if (lastSequence > 0 && input.Sequence <= lastSequence)
                         {
                             tree.Finish();
                             tree = new RecoveryReplayTree(stage.ReplayStageInput, 4096);
-                            stage.AmendFutureLandingForRestart(input.Sequence != tokenIndex);
+                            stage.AmendFutureLandingForRestart(input.Sequence != lastSequence);
                         }
-                        tokenIndex = input.Sequence;
+                        lastSequence = input.Sequence;
                         tree.Accept(input);
                     }, ReplayDevice);
                     stage._replayingInputs = true;

@@ -618,7 +618,7 @@ public sealed partial class FlightRecorder : IDisposable
     /// </summary>
     internal bool ReattachConnector(ISimConnector next)
     {
-        var gate = _pump;
+        var pump = _pump;
         lock (_lock)
         {
             // Reattaching is only allowed for a running capture whose connection is not owned
@@ -630,18 +630,18 @@ public sealed partial class FlightRecorder : IDisposable
             {
                 // The pump's own connector is the one actually subscribed; the recorder's field is
                 // only a fallback.
-                var subscriptionPump = gate._connector ?? current;
-                subscriptionPump.FrameReceived -= gate.OnFrame;
-                subscriptionPump.BurstFrameReceived -= gate.OnBurst;
-                subscriptionPump.ControlsReceived -= gate.OnControls;
-                subscriptionPump.RunFrameReceived -= gate.OnRun;
-                subscriptionPump.CrashDetected -= gate.OnCrash;
-                next.FrameReceived += gate.OnFrame;
-                next.BurstFrameReceived += gate.OnBurst;
-                next.ControlsReceived += gate.OnControls;
-                next.RunFrameReceived += gate.OnRun;
-                next.CrashDetected += gate.OnCrash;
-                gate._connector = next;
+                var subscribedConnector = pump._connector ?? current;
+                subscribedConnector.FrameReceived -= pump.OnFrame;
+                subscribedConnector.BurstFrameReceived -= pump.OnBurst;
+                subscribedConnector.ControlsReceived -= pump.OnControls;
+                subscribedConnector.RunFrameReceived -= pump.OnRun;
+                subscribedConnector.CrashDetected -= pump.OnCrash;
+                next.FrameReceived += pump.OnFrame;
+                next.BurstFrameReceived += pump.OnBurst;
+                next.ControlsReceived += pump.OnControls;
+                next.RunFrameReceived += pump.OnRun;
+                next.CrashDetected += pump.OnCrash;
+                pump._connector = next;
                 _connector = next;
             }
             _trace.Add(Elapsed, "sim", "сим переподключился новым коннектором — запись та же, подписка перецеплена");
