@@ -656,7 +656,7 @@ public sealed partial class FlightRecorder : IDisposable
             }
             // From 50000 saved samples onward the evaluation is marked incomplete; the log message
             // appears only once, and never while replaying.
-            if (_sopSampler.TotalSaved >= 50000)
+            if (_sopSampler.TotalSaved >= SopSampler.Cap)
             {
                 _sopLive?.MarkIncomplete();
                 if (!_sopLimitReported)

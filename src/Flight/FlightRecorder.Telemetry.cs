@@ -92,9 +92,9 @@ public sealed partial class FlightRecorder : IDisposable
             var mismatch = ex is InvalidDataException && ex.Data.Contains(SessionMismatchMark);
             // Only the first failure and the final one are logged, so a stuck catch-up does not
             // flood the crash log. A session mismatch is always logged.
-            if (n == 1 || n >= 6 || mismatch) CrashLog.Write("RecoveryCatchup", ex);
+            if (n == 1 || n >= MaxCatchupFailures || mismatch) CrashLog.Write("RecoveryCatchup", ex);
             // A session mismatch ends recovery at once. Retrying would not help.
-            if (n >= 6 || mismatch)
+            if (n >= MaxCatchupFailures || mismatch)
             {
                 GiveUpRecovery("catchup_failed", $"catch-up failed {n} times: {ex.Message}");
                 return;
@@ -412,7 +412,7 @@ public sealed partial class FlightRecorder : IDisposable
         if (touchdowns.Count == 0 && !FallbackAllowed && _rules.LandingRateFpm is { } rejected)
             _trace.Add(Elapsed, "touchdown", $"вертикальную посадки не шлю: принятых касаний нет, отвергнуто {_landing.RejectedContacts}. " +
                                            $"Фолбэк по основному кадру дал бы {rejected} fpm — это отвергнутый контакт, а не посадка");
-        var dto = new CompleteDto
+        return new CompleteDto
         {
             FlightTimeMin = FlownMinutes, LandingRateFpm = LandingFpm, LandingGforce = LandingG, LandingLoadFactor = LandingLoadFactor,
             Simulator = _connector?.SimKey,
@@ -426,7 +426,6 @@ public sealed partial class FlightRecorder : IDisposable
             SimRunways = _simRunways,
             Rollout = rollout,
         };
-        return dto;
     }
 
     private void EnsureAircraftCategory(SimFrame f, double t)
@@ -487,12 +486,12 @@ public sealed partial class FlightRecorder : IDisposable
 
     private void ApplyWakeCategory(string? wtc, double t)
     {
-        var miscs = wtc?.Trim().ToUpperInvariant();
+        var wakeCode = wtc?.Trim().ToUpperInvariant();
         // Only the codes H and J count as heavy. Anything else, including null, resets HeavyWake
         // to false.
-        bool heavy = miscs is "H" or "J";
+        bool heavy = wakeCode is "H" or "J";
         _rules.HeavyWake = heavy;
-        if (heavy) _trace.Add(t, "profile", $"категория следа {miscs} — тяжёлый борт, свой потолок скорости ниже 10 000 фт");
+        if (heavy) _trace.Add(t, "profile", $"категория следа {wakeCode} — тяжёлый борт, свой потолок скорости ниже 10 000 фт");
     }
 
     private void ApplyOverspeedLimit(string? title, double? iasKt, double t)
