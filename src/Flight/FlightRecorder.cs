@@ -703,7 +703,7 @@ public sealed partial class FlightRecorder : IDisposable
     private bool _needsServerSeq;
     private static string? _anchorFailureNoted;
 
-    private const string SessionMismatchMark = "VA-1962:session-mismatch";
+    private const string SessionMismatchMark = "session-mismatch";
     private int _deviceReadsDroppedNoted;
 
     private const double TeleportFlightKm = 50.0;
