@@ -85,7 +85,7 @@ internal static class HidLayout
     {
         // Zero usages are dropped, and a usage repeated within one link collection counts once.
         // The same usage in different collections stays separate, so each can take a letter.
-        var caret = caps.Where(c => c.Usage != 0).DistinctBy(c => (c.UsagePage, c.Usage, c.LinkCollection)).ToList();
+        var distinctCaps = caps.Where(c => c.Usage != 0).DistinctBy(c => (c.UsagePage, c.Usage, c.LinkCollection)).ToList();
         var taken = new HashSet<char>();
         var used = new HashSet<HidAxisCap>();
         var result = new List<(HidAxisCap, char)>();
@@ -95,7 +95,7 @@ internal static class HidLayout
             // A letter that is already taken blocks later rows, so Simulation R and Z only apply
             // when the Generic Desktop usages for R and Z are absent.
             if (taken.Contains(c)) continue;
-            var cap = caret.FirstOrDefault(x => x.UsagePage == page && x.Usage == usage && !used.Contains(x));
+            var cap = distinctCaps.FirstOrDefault(x => x.UsagePage == page && x.Usage == usage && !used.Contains(x));
             // A default cap means no match. This relies on every kept cap having a nonzero Usage,
             // so no real cap equals default.
             if (cap == default) continue;
@@ -103,7 +103,7 @@ internal static class HidLayout
             used.Add(cap);
             result.Add((cap, c));
         }
-        foreach (var cap in caret)
+        foreach (var cap in distinctCaps)
         {
             if (used.Contains(cap) || !Extra.TryGetValue((cap.UsagePage, cap.Usage), out var pool)) continue;
             // A default char means the pool was empty or every letter in it was taken.

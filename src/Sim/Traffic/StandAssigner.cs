@@ -48,20 +48,20 @@ public sealed class StandAssigner
             _assigned.Remove(gone);
 
         // The user's own aircraft and the source's other ground aircraft keep spots clear.
-        var userAt = new List<(double lat, double lon)> { (userLat, userLon) };
+        var blockers = new List<(double lat, double lon)> { (userLat, userLon) };
         // The user's own position is the first entry in this list, which the swap count relies on
         // only by reading the user fix separately.
-        if (parking != null) userAt.AddRange(parking.Others);
+        if (parking != null) blockers.AddRange(parking.Others);
 
         // Every live aircraft on the ground keeps its own position clear too.
         foreach (var existing in items)
-            if (existing.Live && existing.OnGround == true) userAt.Add((existing.Lat, existing.Lon));
+            if (existing.Live && existing.OnGround == true) blockers.Add((existing.Lat, existing.Lon));
 
-        var out_ = new List<TrafficItemDto>(items.Count);
+        var result = new List<TrafficItemDto>(items.Count);
         foreach (var it in items)
         {
             // An aircraft's own live position does not block its own spot.
-            var taken = new List<(double lat, double lon)>(userAt);
+            var taken = new List<(double lat, double lon)>(blockers);
             if (it.Live && it.OnGround == true) taken.Remove((it.Lat, it.Lon));
             // Taxiing and rolling-out items book under their stand key, while stand items book
             // under their own id, so both keys must agree for a held spot to carry over.
@@ -69,15 +69,15 @@ public sealed class StandAssigner
             {
                 // An aircraft taxiing or rolling out books its spot but keeps its own pose.
                 if (HoldsStand(it)) { var key = it.StandKeyOf; if (key != null) Hold(key, it, parking, taken, userLat, userLon); }
-                out_.Add(it);
+                result.Add(it);
                 continue;
             }
 
             // A stand item with no spot found is dropped from the result rather than shown at its
             // feed position.
-            if (Hold(it.Id, it, parking, taken, userLat, userLon) is { } own) out_.Add(Place(it, own));
+            if (Hold(it.Id, it, parking, taken, userLat, userLon) is { } own) result.Add(Place(it, own));
         }
-        return out_;
+        return result;
     }
 
     /// <summary>Whether an item books a spot: on its stand, taxiing, or rolling out on the runway.</summary>

@@ -27,37 +27,37 @@ public sealed class TrafficLinks
     {
         // A set passed in is used as it is; any other collection is copied once so lookups stay
         // cheap.
-        var alive_set = alive as ISet<string> ?? new HashSet<string>(alive);
+        var aliveSet = alive as ISet<string> ?? new HashSet<string>(alive);
         var heard = new HashSet<string>();          // every id seen this round
         var byObj = new Dictionary<string, int>();  // canonical id → index below
         // An id counts as live if the caller lists it or it already got a row this round, so ids
         // joined earlier in the same listing still resolve.
-        bool Live(string o) => alive_set.Contains(o) || byObj.ContainsKey(o);
+        bool Live(string o) => aliveSet.Contains(o) || byObj.ContainsKey(o);
 
         var result = new List<TrafficItemDto>(items.Count);
         foreach (var item in items)
         {
             if (string.IsNullOrEmpty(item.Id)) { result.Add(item); continue; }
-            var stemKey = item.StandKeyOf;
+            var standKey = item.StandKeyOf;
             // Stand keys are remembered even when equal to the id, so StandKeysOf can report them.
-            if (stemKey is not null) _standKeys.Add(stemKey);
+            if (standKey is not null) _standKeys.Add(standKey);
             // A stand key equal to the id adds nothing.
-            if (stemKey == item.Id) stemKey = null;
+            if (standKey == item.Id) standKey = null;
             heard.Add(item.Id);
-            if (stemKey is not null) heard.Add(stemKey);
-            var codeObj = _obj.TryGetValue(item.Id, out var co) && Live(co) ? co : null;
-            var stemObj = stemKey is not null && _obj.TryGetValue(stemKey, out var so) && Live(so) ? so : null;
+            if (standKey is not null) heard.Add(standKey);
+            var idObj = _obj.TryGetValue(item.Id, out var co) && Live(co) ? co : null;
+            var standObj = standKey is not null && _obj.TryGetValue(standKey, out var so) && Live(so) ? so : null;
             // The item's own id mapping wins over the stand key's; with neither live, the item's
             // id becomes canonical.
-            var canonical = codeObj ?? stemObj ?? item.Id;
+            var canonical = idObj ?? standObj ?? item.Id;
 
             // Both ids were live planes of their own: the stand key's one is retired.
-            if (codeObj is not null && stemObj is not null && codeObj != stemObj) orphans.Add(stemObj);
+            if (idObj is not null && standObj is not null && idObj != standObj) orphans.Add(standObj);
 
             // Both ids are pointed at the canonical one, so a later listing under either name
             // reaches the same plane.
             _obj[item.Id] = canonical;
-            if (stemKey is not null) _obj[stemKey] = canonical;
+            if (standKey is not null) _obj[standKey] = canonical;
             var row = canonical == item.Id ? item : WithId(item, canonical);
             if (byObj.TryGetValue(canonical, out var i))
             {

@@ -57,14 +57,14 @@ public sealed class TrafficLiveryStats
 		// Aircraft with a blank airline are left out of the missing-livery bucket, because there
 		// is no code to report for them.
 		var missing = all.Where(e => e.Airline != null && !e.Match.LiveryOk).ToList();
-		var other = all.Where(e => !e.Match.TypeOk && e.Type != null).ToList();
+		var wrongType = all.Where(e => !e.Match.TypeOk && e.Type != null).ToList();
 		return new TrafficLiverySnapshot(
 			all.Count,
 			missing.Count,
 			all.Count(e => !e.Match.Stock && !e.Match.TypeOk),
 			all.Count(e => e.Match.Stock),
 			Top(missing.Select(e => e.Airline)!),
-			Top(other.Select(e => e.Type)!));
+			Top(wrongType.Select(e => e.Type)!));
 	}
 
 	/// <summary>

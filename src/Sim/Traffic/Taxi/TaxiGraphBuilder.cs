@@ -61,7 +61,7 @@ public sealed class TaxiGraphBuilder
     public TaxiGraph? Build()
     {
         // Same cell-key packing as TaxiGraph.Cells, including the uint cast for negative indices.
-        static long Key(int cap, int cfg) => ((long)cap << 32) ^ (uint)cfg;
+        static long Key(int cx, int cy) => ((long)cx << 32) ^ (uint)cy;
 
         var n = _nodes.Count;
         var cls = new int[n];
@@ -127,10 +127,10 @@ public sealed class TaxiGraphBuilder
                 var fwdAb = merged[ei].A == a;        // existing half-edge A→B, matching run travels a→b
                 // The existing row keeps its orientation. A contribution running the other way, or
                 // one that is not one-way, makes the edge two-way, and that cannot be undone.
-                var opens = merged[ei].Oneway & oneway & fwdAb; // stays one-way only if every contribution runs the same way
+                var staysOneway = merged[ei].Oneway & oneway & fwdAb; // stays one-way only if every contribution runs the same way
                 // Span keeps the larger limit and Runway requires every row to agree, while Hot is
                 // set if any row has it.
-                merged[ei] = (merged[ei].A, merged[ei].B, opens, Math.Max(merged[ei].Span, span), merged[ei].Runway & runway, merged[ei].Hot | hot);
+                merged[ei] = (merged[ei].A, merged[ei].B, staysOneway, Math.Max(merged[ei].Span, span), merged[ei].Runway & runway, merged[ei].Hot | hot);
                 return;
             }
             byPair[key] = merged.Count;
@@ -162,7 +162,7 @@ public sealed class TaxiGraphBuilder
                 incidentEdge[merged[k].B] = k;
             }
             // Edges bucketed into a query grid.
-            var code = new Dictionary<long, List<int>>();
+            var edgeGrid = new Dictionary<long, List<int>>();
             for (var k = 0; k < merged.Count; k++)
             {
                 var edge = merged[k];
@@ -176,7 +176,7 @@ public sealed class TaxiGraphBuilder
                 for (var bx = bx0; bx <= bx1; bx++)
                     for (var by = by0; by <= by1; by++)
                     {
-                        if (!code.TryGetValue(Key(bx, by), out var bucket)) code[Key(bx, by)] = bucket = [];
+                        if (!edgeGrid.TryGetValue(Key(bx, by), out var bucket)) edgeGrid[Key(bx, by)] = bucket = [];
                         bucket.Add(k);
                     }
             }
@@ -203,7 +203,7 @@ public sealed class TaxiGraphBuilder
                 for (var dx = -1; dx <= 1; dx++)
                     for (var dy = -1; dy <= 1; dy++)
                     {
-                        if (!code.TryGetValue(Key(bxd + dx, byd + dy), out var bucket)) continue;
+                        if (!edgeGrid.TryGetValue(Key(bxd + dx, byd + dy), out var bucket)) continue;
                         foreach (var k in bucket)
                         {
                             if (k == incidentEdge[u] || !considered.Add(k)) continue;
