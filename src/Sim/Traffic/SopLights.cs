@@ -27,14 +27,13 @@ public static class SopLights
         bool engines = !item.OnStand && (item.Engines ?? true);
         // The table gives only the lights; the four system values are replaced here because L
         // fills them with placeholders.
-        var c = Table(phase, night) with
+        return Table(phase, night) with
         {
             GearDown = gearDown,
             Flaps = flaps,
             Spoilers = spoilers,
             Engines = engines,
         };
-        return c;
     }
 
     /// <summary>

@@ -73,8 +73,8 @@ public sealed class TrafficFeed : IDisposable
     private readonly object _tickGate = new();
     private readonly CancellationTokenSource _cts = new();
 
-    private int _radiusNm = 40;
-    private int _max = 20;
+    private int _radiusNm = TrafficSettings.DefaultRadiusNm;
+    private int _max = TrafficSettings.DefaultMaxAircraft;
     private DateTime _userAt = DateTime.MinValue;
 
     /// <summary>
@@ -360,11 +360,11 @@ public sealed class TrafficFeed : IDisposable
             // When the sink asks for throttled moves, a full pass runs at most once every
             // NpcMoveEvery (200 ms, so every fourth 50 ms step). Between passes only aircraft that
             // MovesEveryStep accepts are moved.
-            bool fastMoves = !sink.WantsFastMoves || now - _lastNpcMove >= NpcMoveEvery;
-            if (fastMoves) _lastNpcMove = now;
+            bool fullPass = !sink.WantsFastMoves || now - _lastNpcMove >= NpcMoveEvery;
+            if (fullPass) _lastNpcMove = now;
             foreach (var (item, pose) in plan.Move)
             {
-                if (!fastMoves && !MovesEveryStep(item, pose, lat, lon)) continue;
+                if (!fullPass && !MovesEveryStep(item, pose, lat, lon)) continue;
                 sink.Move(item, pose);
                 // Fleet moves are journaled only for a server that reads sim wind, and only for
                 // NPCs the sink has confirmed on screen.
@@ -478,7 +478,7 @@ public sealed class TrafficFeed : IDisposable
     {
         // This is the shown count before this tick's plan is applied. It goes out as the request's
         // current-count figure.
-        int slot = sink.Shown;
+        int shown = sink.Shown;
 
         if (_fetchTask is { IsCompleted: true } done)
         {
@@ -499,11 +499,11 @@ public sealed class TrafficFeed : IDisposable
                 var placed = _stands.Apply(items, sink.Parking, lat, lon, _links.StandKeysOf(_planner.GroundInView));
                 int swaps = _stands.TakePlayerSwaps();
                 if (swaps > 0) _journal.PlayerStandSwap(swaps);
-                var links = new List<string>();
-                var aircraft = _links.Apply(placed, _planner.Ids, links);
+                var orphans = new List<string>();
+                var aircraft = _links.Apply(placed, _planner.Ids, orphans);
                 // Ids that were merged by the link step lose their planner and taxi state, so no
                 // stale track survives under the old id.
-                foreach (var id in links) { _planner.Forget(id); _taxi.Remove(id); }
+                foreach (var id in orphans) { _planner.Forget(id); _taxi.Remove(id); }
                 var plans = PlanTaxi(aircraft, now);
                 _groundIds.Clear();
                 // Ground-bound NPCs, counted in the next request.
@@ -563,7 +563,7 @@ public sealed class TrafficFeed : IDisposable
                 ? w.AtNearestAirport(_nearbyForWind, lat, lon, now)
                 : null;
             _fetchWithWind = wind is not null;
-            _fetchTask = _fetch(lat, lon, radius, max, slot, ground, wind, cts.Token);
+            _fetchTask = _fetch(lat, lon, radius, max, shown, ground, wind, cts.Token);
             // Disposed on the pool once the task is done, however it ends.
             _ = _fetchTask.ContinueWith(_ => cts.Dispose(), TaskScheduler.Default);
             // MaxValue blocks new polls until the completion branch above sets the next time.
@@ -671,9 +671,9 @@ public sealed class TrafficFeed : IDisposable
                 {
                     // A copy is changed so the caller's item is left untouched. With zero speeds
                     // the aircraft is not extrapolated while its graph is loading.
-                    var moving = item.Copy();
-                    moving.GsKt = 0; moving.VsFpm = 0;
-                    items[i] = moving;
+                    var stopped = item.Copy();
+                    stopped.GsKt = 0; stopped.VsFpm = 0;
+                    items[i] = stopped;
                 }
                 else if (spot is { } s) items[i] = StandAssigner.Place(item, s);
                 else items.RemoveAt(i);

@@ -307,16 +307,16 @@ public sealed class TrafficPlanner
             {
                 if (present.Contains(id))
                 {
-                    var ela = ta.At(drawAt, contacts, playerAir);
+                    var drawn = ta.At(drawAt, contacts, playerAir);
                     // A change of circuit number counts as a go-around and gets a new global order
                     // number.
                     if (ta.Circuit != t.ApproachCircuit) { t.ApproachCircuit = ta.Circuit; t.MissedOrdinal = ++_nextMissedOrdinal; }
                     t.GroundHeld = ta.HeldOnTaxi;
-                    plan.Move.Add(ela);
-                    t.LastPose = ela.Item2; t.LastPoseAt = drawAt;
+                    plan.Move.Add(drawn);
+                    t.LastPose = drawn.Item2; t.LastPoseAt = drawAt;
                     // Once the approach can hand off to the reported fix, normal fix tracking
                     // resumes on the next tick.
-                    if (ta.CanHandOffTo(t.Cur, ela.Item2)) t.LocalApproach = null;
+                    if (ta.CanHandOffTo(t.Cur, drawn.Item2)) t.LocalApproach = null;
                 }
                 continue;
             }
@@ -330,7 +330,7 @@ public sealed class TrafficPlanner
                     // Starting a local approach discards the ground clock and any deferred fixes,
                     // which no longer apply.
                     t.LocalApproach = la; t.ApproachCircuit = la.Circuit; t.MissedOrdinal = ++_nextMissedOrdinal; t.LocalClock = null; t.Deferred = null; t.DeferredOverflow = false;
-                    var ela = la.At(drawAt, contacts, null); plan.Move.Add(ela); t.LastPose = ela.Item2; t.LastPoseAt = drawAt;
+                    var drawn = la.At(drawAt, contacts, null); plan.Move.Add(drawn); t.LastPose = drawn.Item2; t.LastPoseAt = drawAt;
                     continue;
                 }
                 if (runwayOccupied)
@@ -438,7 +438,7 @@ public sealed class TrafficPlanner
         // clock is not counted as held.
         t.GroundHeld = !t.DeferredOverflow && limit is { } restraint && clock.Pace == 0;
         // Apply the deferred fixes the clock has ridden past.
-        var cursim = clock.DisplayAt;
+        var displayAt = clock.DisplayAt;
         if (!t.DeferredOverflow && t.Deferred is { Count: > 0 } dq)
         {
             int folded = 0;
@@ -446,15 +446,14 @@ public sealed class TrafficPlanner
             {
                 // Queued fixes are applied in arrival order, stopping at the first the clock has
                 // not reached, so later fixes never overtake earlier ones.
-                if (cursim < d.GotAt) break;
+                if (displayAt < d.GotAt) break;
                 ApplyFix(t, d.Item, d.At, d.GotAt);
                 if (d.Path is { } dpath) ApplyPath(t, dpath, d.PathStart, d.GotAt);
                 folded++;
             }
             dq.RemoveRange(0, folded);
         }
-        var dueAt = cursim;
-        var pose = PoseAt(t, dueAt);
+        var pose = PoseAt(t, displayAt);
         if (!pose.OnGround) return pose;
         // Speed is scaled by the clock pace, so a held aircraft reads zero ground speed.
         return pose with { GsKt = pose.GsKt * clock.Pace };   // readout matches the pace actually drawn
@@ -499,12 +498,12 @@ public sealed class TrafficPlanner
     /* Pose at `now`, sampled from the active path or the fix pair and blended. */
     static TrafficPose PoseAt(Target t, DateTime now)
     {
-        if (t.Path is { } auth)
+        if (t.Path is { } path)
         {
             var elapsed = (now - t.PathStart).TotalSeconds;
             // Elapsed path time is clamped to the path's duration, so a finished path holds its
             // last pose; altitude comes from the fix and bank is zeroed on the ground.
-            var onPath = auth.PoseAt(Math.Clamp(elapsed, 0, Math.Max(0, auth.DurationSec))) with
+            var onPath = path.PoseAt(Math.Clamp(elapsed, 0, Math.Max(0, path.DurationSec))) with
                 { AltFt = t.Cur.AltFt, OnGround = true, AglFt = 0, BankDeg = 0 };
             return BlendIn(t, onPath, now);
         }
@@ -676,7 +675,7 @@ public sealed class TrafficPlanner
         const double g = 9.81;
         // Knots are converted to m/s (0.514444) and the rate to rad/s before dividing by g.
         // Example: 250 kt at 3 deg/s gives about 40 degrees, clamped to 25.
-        return Math.Clamp(Math.Atan(gsKt * 0.514444 * rateDegS * Rad / g) * 180 / Math.PI, -MaxBankDeg, MaxBankDeg);
+        return Math.Clamp(Math.Atan(gsKt * Taxi.TaxiRouter.MsPerKt * rateDegS * Rad / g) * 180 / Math.PI, -MaxBankDeg, MaxBankDeg);
     }
 
     public static double DistanceNm(double lat1, double lon1, double lat2, double lon2)

@@ -296,9 +296,9 @@ public static class TaxiRouter
             if (found is null) continue;
             // The seed depends only on stand name and threshold, so a repeated departure gets the
             // same hold pause. HoldPauseSec uses the same formula.
-            uint seed = (uint)Seed(stand.Name, thrLat, thrLon);
+            int seed = Seed(stand.Name, thrLat, thrLon);
             return Fit(maxSec, (hold, push, straight) =>
-                BuildDeparture(g, s, found, S, h, T, rw, ac, (int)seed,
+                BuildDeparture(g, s, found, S, h, T, rw, ac, seed,
                     hold, push, straight, stand.Lat, stand.Lon, thrLat, thrLon, rwyHdgDeg));
         }
         return null;
@@ -595,11 +595,11 @@ public static class TaxiRouter
             }
             (double x, double y) end = (pts[i].x - d1.x * cut, pts[i].y - d1.y * cut);
             double dist = Dist(cur, end);
-            double sp = HdgOf(d1);
+            double segHdg = HdgOf(d1);
             int n = Math.Max(1, (int)Math.Ceiling(dist / SampleM));
             if (dist > 1e-6)
                 for (int k = 1; k <= n; k++)
-                    Emit(cur.x + (end.x - cur.x) * k / n, cur.y + (end.y - cur.y) * k / n, sp);
+                    Emit(cur.x + (end.x - cur.x) * k / n, cur.y + (end.y - cur.y) * k / n, segHdg);
             cur = end;
             if (cut > 1e-6 && lenCut > 1e-6)
             {
