@@ -32,8 +32,8 @@ public sealed class LivePoseBuilder
             : double.IsFinite(alt) ? Math.Max(0, Math.Round(alt - _groundAgl.GetValueOrDefault()))
             : null;
         // Light bits: nav 1, beacon 2, strobe 4, landing 8, taxi 16; e.g. nav with beacon gives 3.
-        int lights = (f.NavLight ? 1 : 0) | (f.BeaconLight ? 2 : 0) | (f.StrobeLight ? 4 : 0)
-            | (f.LandingLight ? 8 : 0) | (f.TaxiLight ? 16 : 0);
+        int lights = (f.NavLight ? TrafficConfig.LightNav : 0) | (f.BeaconLight ? TrafficConfig.LightBeacon : 0) | (f.StrobeLight ? TrafficConfig.LightStrobe : 0)
+            | (f.LandingLight ? TrafficConfig.LightLanding : 0) | (f.TaxiLight ? TrafficConfig.LightTaxi : 0);
         // A non-retractable gear counts as always down; an unknown value (null) does not.
         bool gear = f.GearDown || f.GearRetractable == false;
         return new LivePoseDto {

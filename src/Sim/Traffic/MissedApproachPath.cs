@@ -94,7 +94,7 @@ public sealed class MissedApproachPath
         // Timing uses the curved arc length rather than the straight along-track distance, so
         // ClimbOut reaches the end of the curve exactly at _captureSec.
         _captureSec = _captureDistances[^1] * 3600.0 / meanGroundSpeed;
-        double turnRate = Gravity * Math.Tan(22.0 * Rad) / (_patternSpeedKt * KnotsToMps);
+        double turnRate = Gravity * Math.Tan(MaxBankDeg * Rad) / (_patternSpeedKt * KnotsToMps);
         // A 180 degree turn at 22 degrees of bank. Bank is only held for 84% of the turn's angular
         // budget because of the roll in and roll out, so the rate is scaled by 0.84.
         _turnSec = Math.PI / (turnRate * 0.84);
@@ -192,7 +192,7 @@ public sealed class MissedApproachPath
         // and ends level.
         double speedFraction = f < TurnRamp ? Ease(f / TurnRamp)
             : f > 0.84 ? Ease((1.0 - f) / TurnRamp) : 1.0;
-        double targetBank = Math.Atan(Math.Tan(22.0 * Rad) * speedFraction) / Rad * _turnSign;
+        double targetBank = Math.Atan(Math.Tan(MaxBankDeg * Rad) * speedFraction) / Rad * _turnSign;
         if (!returnToFinal)
             return Pose(UpwindAlongNm + along, _turnSign * right, _turnSign * angle / Rad,
                 _patternAglFt, _patternSpeedKt, 0.0, targetBank);

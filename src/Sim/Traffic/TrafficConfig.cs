@@ -27,7 +27,7 @@ public readonly record struct TrafficConfig(bool Nav, bool Beacon, bool Strobe, 
         // Default mask: 3 is nav + beacon; strobe (4) is added when airborne and landing (8) when
         // airborne below LowFt, e.g. 15 at 8,000 ft and 7 at 12,000 ft. This uses the 10,000 ft
         // boundary everywhere, even in North America.
-        int lights = item.Lights ?? (3 + (onGround ? 0 : 4) + (lowAlt && !onGround ? 8 : 0));  // default: nav + beacon, + strobe when airborne, + landing light when airborne below 10,000 ft
+        int lights = item.Lights ?? ((LightNav | LightBeacon) + (onGround ? 0 : LightStrobe) + (lowAlt && !onGround ? LightLanding : 0));  // default: nav + beacon, + strobe when airborne, + landing light when airborne below 10,000 ft
         // A posted gear value of 0.5 or more counts as down; with no posted value, gear is always
         // down on the ground.
         bool gearDown = item.Gear.HasValue ? item.Gear.Value >= 0.5 : (onGround || GuessGearDown(item, pose));

@@ -324,7 +324,7 @@ public sealed class TrafficJournal
             ConfigConfirmed = KeyCounts(_configConfirmed), ConfigGaveUp = KeyCounts(_configGaveUp),
             Liveries = LiveriesSource?.Invoke(),
             FailedModels = _failedModels
-            .OrderByDescending(kv => kv.Value.Value).ThenBy(kv => kv.Key, StringComparer.Ordinal).Take(20)
+            .OrderByDescending(kv => kv.Value.Value).ThenBy(kv => kv.Key, StringComparer.Ordinal).Take(MaxModels)
             .Select(kv => new TrafficFailedModelReq { Title = kv.Key, Type = kv.Value.Type, Count = kv.Value.Value })
             .ToList(),
             Problems = _problems.Select(kv => new TrafficProblemReq { Text = kv.Key, Count = kv.Value }).ToList()

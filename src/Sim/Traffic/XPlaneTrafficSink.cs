@@ -461,7 +461,7 @@ public sealed class XPlaneTrafficSink : ITrafficSink, IDisposable
         if (!c.Engines) return 0;
         if (pose.OnGround)
         {
-            if (pose.GsKt < 3) return ThrustIdle;
+            if (pose.GsKt < StandKt) return ThrustIdle;
             if (pose.GsKt < RollKt) return ThrustTaxi;
             // A single send's speed change over one SendEvery second counts as deceleration; e.g.
             // 120 kt then 117 kt gives -3 kt/s, below -1.5, so idle. A null accel (the first send)
