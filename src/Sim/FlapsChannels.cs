@@ -2,7 +2,7 @@ using System;
 
 namespace ValdaTec.Sim;
 
-/// <summary>Phase 12.15–16 — unit fixes for flaps percent + handle index.</summary>
+/// <summary>Unit fixes for flaps percent + handle index.</summary>
 public static class FlapsChannels
 {
     // ReSharper disable InconsistentNaming

@@ -6,8 +6,8 @@ using System.Threading.Tasks;
 
 /// <summary>Common contract for all supported simulators.</summary>
 /// <remarks>
-/// Phase 12.20 Tier-A2 — controls channel.
-/// Phase 12.20 Tier-A3 — optional diagnostics strings.
+/// Controls channel.
+/// Optional diagnostics strings.
 /// Concrete connectors opt-in via explicit implementation; the default members need no code change.
 /// </remarks>
 public interface ISimConnector : IDisposable
@@ -29,15 +29,15 @@ public interface ISimConnector : IDisposable
     Task ConnectAsync(CancellationToken ct);
     void Disconnect();
 
-    /// <summary>Optional Phase 12.20 — control surface telemetry.</summary>
+    /// <summary>Optional — control surface telemetry.</summary>
     event Action<ControlsSample> ControlsReceived { add { } remove { } }
 
-    /// <summary>Optional Phase 12.20 — runway track frames.</summary>
+    /// <summary>Optional — runway track frames.</summary>
     event Action<RunFrame> RunFrameReceived { add { } remove { } }
 
     /// <summary>Optional — short human-readable diagnostics for the Diagnostics panel (safe to return null).</summary>
     string? SessionDiagnostics => null;
 
-    /// <summary>Phase 12.21 — optional airport runway list for OFP reconciliation.</summary>
+    /// <summary>Optional airport runway list for OFP reconciliation.</summary>
     Task<SimRunwaysDto?> RequestRunwaysAsync(string icao, CancellationToken ct) => Task.FromResult<SimRunwaysDto?>(null);
 }
