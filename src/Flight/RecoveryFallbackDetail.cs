@@ -44,7 +44,7 @@ internal static partial class RecoveryFallbackDetail
         var where = Where(ex);
         // Caps the site at 150 characters: 149 kept plus the ellipsis.
         if (where.Length > MaxFrameChars)
-            where = where[..149] + "…";
+            where = where[..(MaxFrameChars - 1)] + "…";
         // The message gets whatever the site leaves. A 150-character site leaves 90, so the head
         // is cut to 89 characters plus "…", and the total stays at 240.
         var headBudget = MaxChars - where.Length;

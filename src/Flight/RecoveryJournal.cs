@@ -82,7 +82,7 @@ internal sealed class RecoveryJournal : IDisposable
     private readonly List<(string Segment, long Ordinal)> _currentImportItems = [];
     private string _checksum = "";
     internal LandingReplay Landing { get; } = new();
-    internal long MaxBytes { get; set; } = 512L * 1024 * 1024;
+    internal long MaxBytes { get; set; } = MaxFileBytes;
 
     internal FlightIdentity? Identity { get; private set; }
     internal bool CaptureActive { get; private set; }

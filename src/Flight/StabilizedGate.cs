@@ -74,9 +74,7 @@ public sealed class StabilizedGate
         if (phase != Phase.Approach || prev is null) return null;
 
         GateCall call = null;
-        // The 1000 ft crossing compares heights against SinkMaxFpm, which equals ImcGateFt only
-        // because both are 1000.
-        if (!_done1000 && prev.Value >= SinkMaxFpm && h < SinkMaxFpm)
+        if (!_done1000 && prev.Value >= ImcGateFt && h < ImcGateFt)
         {
             _done1000 = true;
             call = Judge(ImcGateFt, f, spoilersArmed);

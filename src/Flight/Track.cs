@@ -16,8 +16,8 @@ internal static class UnconfirmedArchive
 
     internal static Identity ReadIdentity(System.Text.Json.JsonElement meta)
     {
-        if (!meta.TryGetProperty("formatVersion", out var formatVersion) || formatVersion.GetInt32() != 3
-            || !meta.TryGetProperty("rulesBehavior", out var rulesBehavior) || rulesBehavior.GetString() != "2026-11-14.4")
+        if (!meta.TryGetProperty("formatVersion", out var formatVersion) || formatVersion.GetInt32() != LandingInputSegments.InputFormatVersion
+            || !meta.TryGetProperty("rulesBehavior", out var rulesBehavior) || rulesBehavior.GetString() != LandingInputSegments.RulesBehaviorVersion)
             throw new InvalidDataException("Unsupported provisional recording format or rule behavior version");
         if (!meta.TryGetProperty("expectedStart", out var expectedStart) || expectedStart.ValueKind != System.Text.Json.JsonValueKind.String)
             throw new InvalidDataException("Unconfirmed archive has no server start anchor");
@@ -86,8 +86,7 @@ internal static class UnconfirmedArchive
         var current = Path.GetFullPath(tailPath);
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var reversed = new List<UnconfirmedArchive.Segment>();
-        Validated first = await ValidateIdentityAsync(api, tailPath, ct);
-        var expectedIdentity = first.Identity;
+        var expectedIdentity = (await ValidateIdentityAsync(api, tailPath, ct)).Identity;
         (string File, string Digest, long Count, string Checksum)? required = null;
         while (true)
         {
