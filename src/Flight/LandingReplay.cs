@@ -34,12 +34,12 @@ internal sealed class LandingReplay
     {
         // A Touchdown event fires synchronously inside Feed; it is routed to
         // the rollout recorder through a temporary hook.
-        var fromLogic = entry.TryGetProperty("spoilers", out var s0) && s0.ValueKind != JsonValueKind.Null
+        var spoilersArmed = entry.TryGetProperty("spoilers", out var s0) && s0.ValueKind != JsonValueKind.Null
             ? s0.GetBoolean() : (bool?)null;
         var captured = landing.TouchdownCaptured;
         // The earlier hook is put back in finally, so a throwing entry cannot leave replay routing
         // in place.
-        landing.TouchdownCaptured = t => rollout.Touchdown(t, fromLogic);
+        landing.TouchdownCaptured = t => rollout.Touchdown(t, spoilersArmed);
         try
         {
             if (entry.TryGetProperty("burst", out var b))

@@ -75,13 +75,13 @@ public sealed class PhaseTracker
     private double? RangeToDestNm(SimFrame f)
     {
         if (_arrivalLat is not { } dLat || _arrivalLon is not { } dLon) return null;
-        const double nmPerLonNum = 60;
+        const double nmPerDegLat = 60;
         // One degree of latitude is 60 NM, so 0.5° north of the destination reads as 30 NM.
-        double dLatDeg = (f.Lat - dLat) * nmPerLonNum; // NM north
+        double northNm = (f.Lat - dLat) * nmPerDegLat; // NM north
         // Longitude degrees shrink with the cosine of the mean latitude: at 60° a 1° longitude gap
         // is about 30 NM, not 60.
-        double dLonDeg = GeoMath.DeltaLonDeg(f.Lon, dLon) * nmPerLonNum * Math.Cos((f.Lat + dLat) / 2 * Math.PI / 180);
-        return Math.Sqrt(dLatDeg * dLatDeg + dLonDeg * dLonDeg);
+        double eastNm = GeoMath.DeltaLonDeg(f.Lon, dLon) * nmPerDegLat * Math.Cos((f.Lat + dLat) / 2 * Math.PI / 180);
+        return Math.Sqrt(northNm * northNm + eastNm * eastNm);
     }
 
     private bool WithinApproachRange(SimFrame f)

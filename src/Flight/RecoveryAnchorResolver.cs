@@ -44,11 +44,11 @@ internal static class RecoveryAnchorResolver
                     // recorded it runs from the start itself.
                     var observed = identity.StartedAtUtc + TimeSpan.FromSeconds(journal.LastObservedSec ?? 0);
                     var age = now - observed;
-                    var opaque = journal.Terminal || journal.Completion is not null || !journal.CaptureActive;
+                    var notResumable = journal.Terminal || journal.Completion is not null || !journal.CaptureActive;
                     // Terminal or out-of-window anchors are forgotten but still passed on as
                     // descriptors, so selection sees them.
-                    if ((opaque && journal.Terminal) || age > ResumeWindow) store.Forget(anchor, key);
-                    descriptors.Add(new(journal.BaseUrl, journal.OwnerId, journal.SessionId, identity.StartedAtUtc, identity.BookingId, journal.IsFree, identity.Simulator, opaque || age > ResumeWindow, true));
+                    if ((notResumable && journal.Terminal) || age > ResumeWindow) store.Forget(anchor, key);
+                    descriptors.Add(new(journal.BaseUrl, journal.OwnerId, journal.SessionId, identity.StartedAtUtc, identity.BookingId, journal.IsFree, identity.Simulator, notResumable || age > ResumeWindow, true));
                 }
                 catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or JsonException or KeyNotFoundException or InvalidOperationException) { CrashLog.Write("RecoveryAnchor", new InvalidDataException($"Recovery anchor skipped ({Path.GetFileName(path)}): {ex.Message}", ex)); }
             }

@@ -167,18 +167,18 @@ internal static class RecoveryCleanup
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             // Набор занят — уйдёт по сроку или бюджету.
-            foreach (var (_, capture) in held) capture.Dispose();
+            foreach (var (_, handle) in held) handle.Dispose();
             return false;
         }
         var complete = true;
-        var capturedBody = held[0].Lock;
+        var journalLock = held[0].Lock;
         try
         {
-            foreach (var (file, capture) in held.Skip(1))
+            foreach (var (file, handle) in held.Skip(1))
             {
                 // Each lock is released just before deletion so that TryDelete can open the file
                 // exclusively.
-                capture.Dispose();
+                handle.Dispose();
                 // The test hook can force a failure. Once one file fails, later files are still
                 // attempted but the root is kept.
                 complete &= DeleteFailsForTest?.Invoke(file) != true && TryDelete(file);
@@ -188,7 +188,7 @@ internal static class RecoveryCleanup
         {
             // The journal stays locked until its side files are handled. It is deleted last, so a
             // partial failure leaves the journal in place for a later pass to retry.
-            capturedBody.Dispose();
+            journalLock.Dispose();
         }
         return complete && TryDelete(root);
     }
@@ -222,11 +222,11 @@ internal static class RecoveryCleanup
                 var (probedSession, probedUrl, probedFree, probedSeq, probedOwner)
                     = RecoveryJournal.ReadHeader(path);
                 // The session lock is held while the journal is read and deleted.
-                using var owner = await RecoveryService.LockSessionAsync(
+                using var sessionLock = await RecoveryService.LockSessionAsync(
                     probedUrl, probedSession, ct);
                 // A set counts as old only if the journal and every companion were last written
                 // more than 7 days ago.
-                var complete = Stale(directory, name, file =>
+                var stale = Stale(directory, name, file =>
                     now - File.GetLastWriteTimeUtc(file) > OrphanAge);
                 IReadOnlyList<string> references = Array.Empty<string>();
                 var finished = false;
@@ -238,9 +238,9 @@ internal static class RecoveryCleanup
                     // A session started within 7 days is kept regardless of file write times.
                     if (journal.Identity is { } identity
                         && now - identity.StartedAtUtc <= OrphanAge)
-                        complete = false;
+                        stale = false;
                 }
-                if ((finished || complete)
+                if ((finished || stale)
                     && DeleteJournal(path, finished ? references : null))
                     deleted++;
                 else
@@ -362,9 +362,9 @@ internal static class RecoveryCleanup
                     Path.Combine(directory, name));
             // A survivor's set holds its companions and its referenced chain, so they go together.
             // Claimed files are kept out of the loose groups.
-            var unremovable = related.Concat(links).Where(File.Exists).ToArray();
-            claimed.UnionWith(unremovable.Select(file => Path.GetFileName(file)));
-            sets.Add(new BudgetSet(TouchedOf(unremovable), survivor, unremovable));
+            var setFiles = related.Concat(links).Where(File.Exists).ToArray();
+            claimed.UnionWith(setFiles.Select(file => Path.GetFileName(file)));
+            sets.Add(new BudgetSet(TouchedOf(setFiles), survivor, setFiles));
         }
         foreach (var group in files.Where(file => !claimed.Contains(Path.GetFileName(file)))
             .GroupBy(file => OwnerJournalOf(Path.GetFileName(file)) ?? Path.GetFileName(file)))
@@ -397,7 +397,7 @@ internal static class RecoveryCleanup
                 // Without a session the journal is deleted without the lock and without its chain.
                 if (baseUrl is not null && session is not null)
                 {
-                    using var owner = await RecoveryService.LockSessionAsync(
+                    using var sessionLock = await RecoveryService.LockSessionAsync(
                         baseUrl, session, ct);
                     DeleteJournal(journalPath, owned.References);
                 }

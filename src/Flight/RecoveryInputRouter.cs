@@ -13,9 +13,9 @@ internal sealed record RecoveryInput(
 
 	static T CopyCapped<T>(object value) {
 		using var captured = new CappedBuffer(16 * 1024);
-		using (var source = new System.Text.Json.Utf8JsonWriter(captured)) {
-			System.Text.Json.JsonSerializer.Serialize(source, (T)value);
-			source.Flush();
+		using (var writer = new System.Text.Json.Utf8JsonWriter(captured)) {
+			System.Text.Json.JsonSerializer.Serialize(writer, (T)value);
+			writer.Flush();
 		}
 		return System.Text.Json.JsonSerializer.Deserialize<T>(captured.Written)
 			?? throw new System.IO.InvalidDataException(
@@ -37,7 +37,7 @@ internal sealed record RecoveryInput(
 		}
 		var reads = live.DeviceReads;
 		if (reads?.Count is > 0)
-			staged!.DeviceReads!.AddRange(live.DeviceReads!);
+			staged!.DeviceReads!.AddRange(reads);
 	}
 
 	// Large burst or event inputs share the bounded 16 KiB cap; a larger input
@@ -289,19 +289,19 @@ internal sealed class RecoveryInputRouter<T>(Action<T> live, int capacity,
 			T captured = default!;
 			// Once any failure is recorded, nothing more is queued this catch-up; FinishCatchup
 			// will return false and discard the queue.
-			bool parent = _catchingUp && _failure is CatchupFailure.None;
-			if (parent) {
+			bool queue = _catchingUp && _failure is CatchupFailure.None;
+			if (queue) {
 				if (_pending.Count >= _capacity) {
 					_failure = CatchupFailure.Overflow;
-					parent = false;
+					queue = false;
 				} else {
 					// The snapshot is taken before the live handler runs, so the queued copy
 					// cannot see changes the handler makes to the input.
 					try { captured = _snapshot(input); }
-					catch { _failure = CatchupFailure.Snapshot; parent = false; }
+					catch { _failure = CatchupFailure.Snapshot; queue = false; }
 				}
 			}
-			if (parent) _pending.Enqueue(captured);
+			if (queue) _pending.Enqueue(captured);
 			try { _live(input); }
 			catch {
 				// A live-handler failure is recorded only during catch-up and only if no earlier
@@ -310,7 +310,7 @@ internal sealed class RecoveryInputRouter<T>(Action<T> live, int capacity,
 					_failure = CatchupFailure.LiveInput;
 				throw;
 			}
-			if (parent && _failure == CatchupFailure.None
+			if (queue && _failure == CatchupFailure.None
 				&& _completeSnapshot is not null) {
 				// Device reads are attached after the live handler runs, because the live handler
 				// produces them on the live input.

@@ -331,9 +331,9 @@ internal static class RecoveryService
         {
             // A completed session may carry a BOOKED or COMPLETED booking. An active or abandoned
             // one needs BOOKED.
-            var accountMatched = state.Status == "COMPLETED"
+            var bookingValid = state.Status == "COMPLETED"
                 ? state.BookingStatus is "BOOKED" or "COMPLETED" : state.BookingStatus == "BOOKED";
-            if (!accountMatched)
+            if (!bookingValid)
                 throw new InvalidDataException("Recovery booking is no longer valid");
         }
 
@@ -348,7 +348,7 @@ internal static class RecoveryService
                 state.StartedAt!.Value, j.Completion.Simulator, j.CompletionEvidence)
             : null;
         bool activated = activation != null;
-        var pendingAcks = j.Pending();
+        var pending = j.Pending();
         // Сессия на сервере уже завершена: остаётся только сдать записанное завершение.
         if (state.Status == "COMPLETED")
         {
@@ -357,7 +357,7 @@ internal static class RecoveryService
             // A completion is filed only once the evidence is locked and every batch, gap and
             // acknowledgement has been delivered.
             if (!activated || j.Prepared != null || j.PendingGaps().Count > 0
-                || pendingAcks.Item1.Count + pendingAcks.Item2.Count + pendingAcks.Item3.Count > 0)
+                || pending.Item1.Count + pending.Item2.Count + pending.Item3.Count > 0)
                 return Pending(activated ? "track tail not delivered" : "landing evidence not verified");
             j.Completion.RecoveryStartedAt = state.StartedAt;
             j.Completion.RecoveryNextSeq = j.NextSeq;
@@ -382,9 +382,9 @@ internal static class RecoveryService
             await TrackSkipDecision.SendApprovedAsync(j,
                 (seq, hash, token) => api.TrackSkipConfirmAsync(h.SessionId, seq,
                     state.StartedAt!.Value, hash, token), ct);
-            pendingAcks = j.Pending();
+            pending = j.Pending();
         }
-        var (points, events, sop) = pendingAcks;
+        var (points, events, sop) = pending;
 
         // The drain callback hands over the current lists and replaces them with empty ones. The
         // requeue callback puts failed items back at the front so their order is kept.
@@ -516,11 +516,11 @@ internal static class RecoveryService
             CrashLog.Note($"служба восстановления: отчёт {Short(h.SessionId)} не принят сервером окончательно — " +
                           $"{(ex is ApiException ai ? ai.StatusCode.ToString() : ex.GetType().Name)} " +
                           $"{((ex as ApiException)?.Code ?? "без кода")}: {ex.Message}");
-            var gave = new UndeliveredReport(h.SessionId, startedAt, h.IsFree,
+            var report = new UndeliveredReport(h.SessionId, startedAt, h.IsFree,
                 ex.Message, (ex as ApiException)?.Code, backup);
-            undelivered?.Invoke(gave);
+            undelivered?.Invoke(report);
             return new Delivery(DeliveryStatus.Refused, null,
-                references, ex.Message, gave);
+                references, ex.Message, report);
         }
     }
 
@@ -736,15 +736,15 @@ internal static class RecoveryService
         RejectedBatch issue, CancellationToken ct = default)
     {
         // The linked token cancels when either the issue's account scope or the caller cancels.
-        using var gate = CancellationTokenSource.CreateLinkedTokenSource(issue.AccountScope, ct);
+        using var linked = CancellationTokenSource.CreateLinkedTokenSource(issue.AccountScope, ct);
         using var lease = await LockSessionAsync(
-            issue.Api.BaseUrl, issue.SessionId, gate.Token);
-        var (j, started) = await OpenIssueAsync(issue, gate.Token);
+            issue.Api.BaseUrl, issue.SessionId, linked.Token);
+        var (j, started) = await OpenIssueAsync(issue, linked.Token);
         using (j)
         {
             var reviewed = await TrackSkipDecision.InspectAsync(j,
                 (seq, token) => issue.Api.TrackSkipSnapshotAsync(issue.SessionId, seq, started, token),
-                gate.Token);
+                linked.Token);
             return new(issue, reviewed);
         }
     }
@@ -752,18 +752,18 @@ internal static class RecoveryService
     internal static async Task ConfirmSkipAsync(SkipOffer offer, CancellationToken ct = default)
     {
         var issue = offer.Issue;
-        using var gate = CancellationTokenSource.CreateLinkedTokenSource(issue.AccountScope, ct);
+        using var linked = CancellationTokenSource.CreateLinkedTokenSource(issue.AccountScope, ct);
         using var lease = await LockSessionAsync(
-            issue.Api.BaseUrl, issue.SessionId, gate.Token);
-        var (j, started) = await OpenIssueAsync(issue, gate.Token);
+            issue.Api.BaseUrl, issue.SessionId, linked.Token);
+        var (j, started) = await OpenIssueAsync(issue, linked.Token);
         using (j)
         {
             // Cancellation is checked once more before ApproveSkip is called.
-            gate.Token.ThrowIfCancellationRequested();
+            linked.Token.ThrowIfCancellationRequested();
             j.ApproveSkip(offer.Snapshot);
             await TrackSkipDecision.SendApprovedAsync(j,
                 (seq, hash, token) => issue.Api.TrackSkipConfirmAsync(
-                    issue.SessionId, seq, started, hash, token), gate.Token);
+                    issue.SessionId, seq, started, hash, token), linked.Token);
         }
     }
 }

@@ -276,7 +276,7 @@ public sealed partial class RuleEvaluator
                     else SetStatus(key, CheckStatus.Failed, t, observed: Loc.T("check.obs.gateStageMissed"));
                 }
             }
-            else if (g.OpenedAt is { } gapGate && t - gapGate > 20)
+            else if (g.OpenedAt is { } gapGate && t - gapGate > GateSeconds)
             {
                 if (!g.SawFalse) continue; // no value ever read → finalize's uncheckable path
                 if (GateVerdictDoubtful(key)) SoftWarn(key, t, Loc.T("check.obs.unsure"));
@@ -304,8 +304,8 @@ public sealed partial class RuleEvaluator
                 if (_gates.TryGetValue(key, out var g) && g.SawTrue) continue; // retracted before the limit
                 // A failure needs a channel that was shown to report: flaps must have read above
                 // zero, and spoilers must have read stowed, at least once this run.
-                var elapsed = key == "taxiin_config" ? _flapsSignal : _spoilersStowedSeen;
-                if (!elapsed) continue; // channel never measured: finalize judges it
+                var channelSeen = key == "taxiin_config" ? _flapsSignal : _spoilersStowedSeen;
+                if (!channelSeen) continue; // channel never measured: finalize judges it
                 SetStatus(key, CheckStatus.Failed, t, observed: ObservedText(key, f));
             }
         // Stage passes are granted only when the phase index reaches a new maximum. GoAround is
@@ -582,7 +582,7 @@ public sealed partial class RuleEvaluator
             cockpitNow[CockpitItem.Transponder].State, f.XpdrState, f.XpdrCode, f.XpdrMode);
         // After-landing deadline from the same start the rule judges with.
         double? afterLandingLeft = null;
-        var taxiInHoldsAt = false;
+        var afterLandingOnRunway = false;
         // The after-landing countdown is shown only on the ground after the aircraft has been
         // airborne, and only before finalize.
         if (f.OnGround && _wasAirborne && !_checksFinalized)
@@ -592,11 +592,11 @@ public sealed partial class RuleEvaluator
             if (_afterLandingDeadlinePassed) afterLandingLeft = 0; // the judge's own verdict, read not re-derived
             else if (AfterLandingStartedAt(_curPhase) is { } start)
                 afterLandingLeft = Math.Max(0, AfterLandingGraceSeconds - (_curT - start));
-            else if (Runway is { HasTouchdown: true }) taxiInHoldsAt = true;
+            else if (Runway is { HasTouchdown: true }) afterLandingOnRunway = true;
         }
         return new CheckSnapshot(
             _curT, IsPaused, _curPhase, new HashSet<Phase>(_phasesSeen), f,
-            cockpit, GateHeightFt(f), afterLandingLeft, taxiInHoldsAt, _checksFinalized, Limits, checks);
+            cockpit, GateHeightFt(f), afterLandingLeft, afterLandingOnRunway, _checksFinalized, Limits, checks);
     }
 
     /// <summary>

@@ -84,12 +84,12 @@ public sealed class TrackSampler
         if (double.IsFinite(_lastFedT) && tSec > _lastFedT) _framePeriod = Math.Min(tSec - _lastFedT, 1.0);
         _lastFedT = tSec;
         var flags = Flags(f);
-        bool inRange;
+        bool keep;
 
         // The first frame is always kept so later frames have a point to compare with.
         if (_lastSaved is null)
         {
-            inRange = true;
+            keep = true;
         }
         else if (_totalSaved < FullRateCap)
         {
@@ -105,7 +105,7 @@ public sealed class TrackSampler
             var interval = (f.Paused || (f.OnGround && f.GroundSpeedKt < ParkedGroundSpeedKt)) && !flagSave
                 ? ParkedIntervalSec
                 : FullRateIntervalSec;
-            inRange = flagSave || elapsed >= interval - Tolerance;
+            keep = flagSave || elapsed >= interval - Tolerance;
         }
         else
         {
@@ -121,10 +121,10 @@ public sealed class TrackSampler
             // Beyond the full-rate cap a point is kept on the timer, below 3000 ft AGL once a
             // second, on a large change of heading, altitude, vertical speed or speed, or when
             // on-ground or pause flips.
-            inRange = due || nearGround || changed || hardFlip;
+            keep = due || nearGround || changed || hardFlip;
         }
 
-        if (!inRange) return false;
+        if (!keep) return false;
 
         // Column order is fixed: time, lat, lon, MSL, AGL, ground speed, IAS, vertical speed,
         // heading, flags, transponder, spoilers; comparisons above read columns 3, 6, 7, 8 and 9.

@@ -135,9 +135,9 @@ public static class XPlaneVsLag
         if (!double.IsFinite(den) || Math.Abs(den) < 1e-12) return null;
         // Cramer's rule replaces the middle column with b, so this solves for the linear
         // coefficient (slope at dt = 0), not the constant term.
-        double acc = Det3(new double[,] { { s[0], b[0], s[2] }, { s[1], b[1], s[3] }, { s[2], b[2], s[4] } }) / den;
+        double rateFtPerSec = Det3(new double[,] { { s[0], b[0], s[2] }, { s[1], b[1], s[3] }, { s[2], b[2], s[4] } }) / den;
         // This converts a per-second rate to a per-minute one.
-        double geo = acc * 60.0;
+        double geo = rateFtPerSec * 60.0;
         return double.IsFinite(geo) ? geo : null;
     }
 
