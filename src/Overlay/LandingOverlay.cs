@@ -368,14 +368,14 @@ public sealed class LandingOverlay
 	// Centred horizontally on the monitor, a little below its top edge.
 	(int X, int Y) Place(OverlayWindow w)
 	{
-		var logicalWidth = 520.0;
-		var physicalMargin = w.MarginDip;
+		var logicalWidth = OverlayView.CardWidth;
+		var marginDip = w.MarginDip;
 		// Width in physical pixels: with no blur margin 40 at scale 1.5, (520 + 80) × 1.5 = 900.
-		var width = (int)Math.Round((logicalWidth + 2 * physicalMargin) * _scale);
+		var width = (int)Math.Round((logicalWidth + 2 * marginDip) * _scale);
 		var x = _mon.X + (_mon.W - width) / 2;
 		// Shifted up by the shadow margin so the card itself, not the window, sits at 9% of the
 		// height.
-		var y = _mon.Y + (int)Math.Round(_mon.H * TopFraction) - (int)Math.Round(physicalMargin * _scale);
+		var y = _mon.Y + (int)Math.Round(_mon.H * TopFraction) - (int)Math.Round(marginDip * _scale);
 		return (x, y);
 	}
 

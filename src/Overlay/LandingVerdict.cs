@@ -77,7 +77,7 @@ public static class LandingVerdict
 	public static double GPos(double g) => Math.Clamp((g - 1.0) / 0.6, 0, 1);
 
 	// Cut positions along each axis, one per tone boundary below extreme.
-	public static readonly double[] FpmBounds = [200 / 1200.0, 600 / 1200.0, 1000 / 1200.0];
+	public static readonly double[] FpmBounds = [200 / 1200.0, 600 / 1200.0, ExtremeFpm / 1200.0];
 	/// <summary>
 	/// Same cuts as GTone over the 0.6 G range: 1.12 lands at 0.2 of the track.
 	/// </summary>

@@ -31,7 +31,7 @@ public static class OverlayCards
         // Load, its tone and its marker all fall back together when LoadFactor is null: no text,
         // Neutral tone, marker at 0.
         return new TouchdownCard(
-            FpmText: "−" + fpm.ToString(System.Globalization.CultureInfo.InvariantCulture),
+            FpmText: Minus + fpm.ToString(System.Globalization.CultureInfo.InvariantCulture),
             FpmTone: LandingVerdict.FpmTone(fpm),
             FpmMarkerX: LandingVerdict.MarkerX(LandingVerdict.FpmPos(fpm)),
             GText: g.LoadFactor?.ToString("0.00", Loc.Numbers),
@@ -68,7 +68,7 @@ public static class OverlayCards
         var mag = Math.Abs(v).ToString("0.0", Loc.Numbers);
         // Comparing against zero formatted the same way avoids a "−0.0"; 0.0 is formatted through
         // Loc.Numbers so the decimal separator matches.
-        return v < 0 && mag != 0.0.ToString("0.0", Loc.Numbers) ? "−" + mag : mag;
+        return v < 0 && mag != 0.0.ToString("0.0", Loc.Numbers) ? Minus + mag : mag;
     }
 
     /// <summary>
@@ -82,7 +82,7 @@ public static class OverlayCards
         var r = c.Readings;
         // Shared gate-height argument for every string in this card, formatted invariantly like
         // the other figures.
-        var fl = ("ft", c.GateFt.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        var gateFt = ("ft", c.GateFt.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
         // Below the gate and still shaky is the loud case: the fixes, as one card.
         if (!c.Stabilized && !c.Final)
@@ -94,14 +94,14 @@ public static class OverlayCards
                 Stabilized: false,
                 Title: Loc.T("overlay.gate.unstable"),
                 Decision: string.Join("\n", c.Misses.Select(m => Fix(m, r))),
-                Details: Loc.T("overlay.gate.fixBy", fl, ("vmc", (500).ToString(System.Globalization.CultureInfo.InvariantCulture))),
+                Details: Loc.T("overlay.gate.fixBy", gateFt, ("vmc", StabilizedGate.VmcGateFt.ToString(System.Globalization.CultureInfo.InvariantCulture))),
                 Seq: c.Seq);
         }
 
         // Stabilized, or final approach. The action is the number that matters.
         var action = c.Stabilized
-            ? Loc.T("overlay.gate.continue", fl)
-            : Loc.T("overlay.gate.goAround", fl);
+            ? Loc.T("overlay.gate.continue", gateFt)
+            : Loc.T("overlay.gate.goAround", gateFt);
 
         // Stabilised shows up to three items (sink, bank, configuration); unstable shows one per
         // miss.
@@ -149,10 +149,10 @@ public static class OverlayCards
         GateMiss.Spoilers => Loc.T("overlay.gate.fix.spoilers"),
         GateMiss.SinkRate => Loc.T("overlay.gate.fix.sink",
             ("fpm", Fpm(r.SinkFpm ?? 0)),
-            ("limit", Fpm(-(r.SinkLimitFpm ?? 1000)))),
+            ("limit", Fpm(-(r.SinkLimitFpm ?? StabilizedGate.SinkMaxFpm)))),
         _ => Loc.T("overlay.gate.fix.bank",
             ("bank", Math.Round(r.BankDeg ?? 0).ToString(System.Globalization.CultureInfo.InvariantCulture)),
-            ("max", 7.0.ToString(System.Globalization.CultureInfo.InvariantCulture))),
+            ("max", StabilizedGate.BankMaxDeg.ToString(System.Globalization.CultureInfo.InvariantCulture))),
     };
 
     /// <summary>A vertical speed as a whole figure, with a real minus sign for a descent.</summary>
@@ -161,7 +161,7 @@ public static class OverlayCards
         // Nearest 10: nobody holds a vertical speed to the foot.
         var mag = (int)(Math.Round(Math.Abs(vs) / 10) * 10);
         // Example: -1416 becomes −1420, and -4 rounds to 0 and shows without a sign.
-        return (vs < 0 && mag != 0 ? "−" : "") + mag.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        return (vs < 0 && mag != 0 ? Minus : "") + mag.ToString(System.Globalization.CultureInfo.InvariantCulture);
     }
 
     /// <summary>The tone for a PIREP grade letter; anything unrecognised is neutral.</summary>
@@ -187,7 +187,7 @@ public static class OverlayCards
         };
         // A landing rate of zero is read as no landing recorded, so that fact is left out;
         // otherwise it is shown as a descent whatever its sign.
-        if (p.LandingRateFpm != 0) facts.Add(Loc.T("overlay.summary.landing", ("fpm", "−" + Math.Abs(p.LandingRateFpm).ToString(System.Globalization.CultureInfo.InvariantCulture))));
+        if (p.LandingRateFpm != 0) facts.Add(Loc.T("overlay.summary.landing", ("fpm", Minus + Math.Abs(p.LandingRateFpm).ToString(System.Globalization.CultureInfo.InvariantCulture))));
 
         // A blank grade shows a dash but still gets GradeTone's Neutral.
         return new SummaryCard(

@@ -24,7 +24,7 @@ public sealed class PlateRenderer
         var glass = OverlayPalette.GlassFor(opacityLevel, blurAvailable: false);
         // The margin is also passed into PlateImage, so clients know how much transparent padding
         // surrounds the card.
-        double margin = 40;
+        double margin = OverlayWindow.ShadowDip;
 
         var overlay = new OverlayView { IsHitTestVisible = false };
         overlay.SetMaterial(glass);
