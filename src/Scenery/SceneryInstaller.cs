@@ -155,7 +155,7 @@ public sealed class SceneryInstaller {
             deferred = await SendFinalAsync(reporter, final);
         }
         // Отмена — норма, уведомление не нужно.
-        if (code != "cancelled")
+        if (code != SceneryError.Cancelled)
             _notifier.Show(Loc.T("scenery.toast.failTitle"),
                 Loc.T("scenery.toast.failBody",
                     ("what", Describe(job)), ("reason", Loc.T("scenery.err." + code))));
@@ -246,7 +246,7 @@ public sealed class SceneryInstaller {
         long? free = _freeBytes(targetDir);
         // Диск не измерим — не отказываем.
         if (free is { } n && n < need)
-            throw new SceneryInstallException("disk_full",
+            throw new SceneryInstallException(SceneryError.DiskFull,
                 $"свободно {Mb(n)}, нужно около {Mb(need)} в {targetDir}", null);
     }
 

@@ -96,7 +96,7 @@ public sealed class SceneryInventory
                         var nm=Path.GetFileName(d);
                         // Staging folders with this prefix hold packages that are still being
                         // installed and are left out of the scan.
-                        return nm!=null && nm.Length>0 && !nm.StartsWith(".cybedex-staging-",StringComparison.OrdinalIgnoreCase);
+                        return nm!=null && nm.Length>0 && !nm.StartsWith(SceneryInstaller.StagingPrefix,StringComparison.OrdinalIgnoreCase);
                     }).ToList();
                 // found becomes true for any root that exists, even an empty one. This lets
                 // "simulator present, no scenery" be told apart from "not found".

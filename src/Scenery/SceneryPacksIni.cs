@@ -96,9 +96,8 @@ public static class SceneryPacksIni
         if (lines.Count > 0 && lines[^1].Eol.Length == 0 && lines[^1].Text.Length == 0) lines.RemoveAt(lines.Count - 1);
 
         var airportPointer = -1; // куда встал последний аэропорт — следующего кладём за ним
-        foreach (var (fix, kind) in packs)
+        foreach (var (folder, kind) in packs)
         {
-            var folder = fix;
             // A match by folder, ignoring case, on an enabled or disabled line leaves that line
             // where it is and inserts nothing.
             var existingIndex = lines.FindIndex(l =>

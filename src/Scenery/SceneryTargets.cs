@@ -72,11 +72,11 @@ public sealed class SceneryTargets
         // Checked before any detection runs, so an unknown family fails even when simulators are
         // present.
         if (family is not ("msfs" or "xplane"))
-            throw new SceneryInstallException("unsupported_sim", $"симулятор «{sim}» трекер не ставит");
+            throw new SceneryInstallException(SceneryError.UnsupportedSim, $"симулятор «{sim}» трекер не ставит");
 
         var installs = Installs().Where(i => i.Family == family).ToList();
         if (installs.Count == 0)
-            throw new SceneryInstallException("no_sim_path",
+            throw new SceneryInstallException(SceneryError.NoSimPath,
                 family == "msfs" ? "папка Community не найдена" : "папка Custom Scenery не найдена");
 
         var pkg = PackageVersions(family, sim);
@@ -94,17 +94,17 @@ public sealed class SceneryTargets
             // An explicit id bypasses the Manual preference and ranking, but not the compatibility
             // check.
             var chosen = installs.FirstOrDefault(i => i.Id == installId)
-                ?? throw new SceneryInstallException("no_sim_path",
+                ?? throw new SceneryInstallException(SceneryError.NoSimPath,
                     $"установка {installId} не найдена");
             if (!Compatible(chosen, pkg))
-                throw new SceneryInstallException("sim_mismatch",
+                throw new SceneryInstallException(SceneryError.SimMismatch,
                     $"пакет не для {installId}");
             return chosen;
         }
 
         var ok = installs.Where(i => Compatible(i, pkg)).ToList();
         if (ok.Count == 0)
-            throw new SceneryInstallException("sim_mismatch",
+            throw new SceneryInstallException(SceneryError.SimMismatch,
                 $"нет подходящей версии: пакет {string.Join("/", pkg)}, " +
                 $"найдены {string.Join(", ", installs.Select(i => i.Id))}");
         // The first Manual entry in list order wins, even over an exact version match.
