@@ -189,7 +189,7 @@ public sealed class AppConfig
     public bool StartMinimized { get; set; } = false;
     public bool LaunchWithMsfs { get; set; } = false;
     public bool StartWithWindows { get; set; } = false;
-    public uint ScreenshotHotkeyModifiers { get; set; } = 0x0002 | 0x0004; // MOD_CONTROL | MOD_SHIFT
+    public uint ScreenshotHotkeyModifiers { get; set; } = Photos.GlobalScreenshotHotkey.MOD_CONTROL | Photos.GlobalScreenshotHotkey.MOD_SHIFT;
     public uint ScreenshotHotkeyKey { get; set; } = 0x7B; // VK_F12
     public string? ScreenshotOwnerId { get; set; }
     public string? ScreenshotOwnerKeyHash { get; set; }
