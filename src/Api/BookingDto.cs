@@ -34,10 +34,10 @@ public sealed partial class BookingDto
     [JsonPropertyName("activeSessionLastLon")] public double? ActiveSessionLastLon { get; set; }
     [JsonPropertyName("activeSessionSilentSec")] public double? ActiveSessionSilentSec { get; set; }
 
-    /// <summary>The most recent filed session without flight report (P0-3).</summary>
+    /// <summary>The most recent filed session without flight report.</summary>
     [JsonPropertyName("unfiledSession")] public UnfiledSessionDto? UnfiledSession { get; set; }
 
-    // SPEC payload client↔server: cargo/load/distance/ETE/callsign/pax/badWx/aircraft.
+    // Payload client↔server: cargo/load/distance/ETE/callsign/pax/badWx/aircraft.
     [JsonPropertyName("flyable")] public bool Flyable { get; set; } = true;
     [JsonPropertyName("paxBooked")] public int? PaxBooked { get; set; }
     [JsonPropertyName("cargoBookedKg")] public int? CargoBookedKg { get; set; }
@@ -228,7 +228,7 @@ public sealed class FlownCabinDto
 }
 
 /// <summary>A filed session that has not been described yet; the pilot can return to it within
-/// a DEVELOPERS-page window instead of losing the shift link (P0-3).</summary>
+/// a DEVELOPERS-page window instead of losing the shift link.</summary>
 public sealed class UnfiledSessionDto
 {
     [JsonPropertyName("id")] public string Id { get; set; } = "";
@@ -288,7 +288,7 @@ public sealed class SessionStateDto
     /// <summary>Violations already known server-side from the finalized summaryBlocks.</summary>
     [JsonPropertyName("violations")] public List<string>? Violations { get; set; }
 
-    /// <summary>SPEC-029 DEC-8: snap the final position to the nearest airport at track/close
+    /// <summary>Snap the final position to the nearest airport at track/close
     /// (zero base sync): the server sends the destination coords (we trust this server
     /// side data). Only for the landing zone (±40 nm from arrivalIcao).</summary>
     [JsonPropertyName("arrivalIcao")] public string? ArrivalIcao { get; set; }
@@ -297,7 +297,7 @@ public sealed class SessionStateDto
     [JsonPropertyName("arrivalLat")] public double? ArrivalLat { get; set; }
     [JsonPropertyName("arrivalLon")] public double? ArrivalLon { get; set; }
 
-    /// <summary>SPEC-029 DEC-12: the plan curve (the DEC-11 agreement with the server).</summary>
+    /// <summary>The plan curve (as agreed with the server).</summary>
     [JsonPropertyName("plannedCruiseAltFt")] public double? PlannedCruiseAltFt { get; set; }
     /// <summary>
     /// Each inner array is a profile point; the shape of each point is defined by the server
@@ -306,7 +306,7 @@ public sealed class SessionStateDto
     [JsonPropertyName("altProfile")] public List<double[]>? AltProfile { get; set; }
 }
 
-/// <summary>SPEC-010 §5: the suggestion of a booking inside route-detection. The server
+/// <summary>The suggestion of a booking inside route-detection. The server
 /// matches the detected route against the schedule of the last 14 days and suggests a shift.</summary>
 public sealed class SuggestBookingDto
 {
@@ -316,7 +316,7 @@ public sealed class SuggestBookingDto
     [JsonPropertyName("booking")] public SuggestedBooking? Booking { get; set; }
 }
 
-/// <summary>The main fields of the suggested booking (SPEC §5). The rest of the JSON (schedule,
+/// <summary>The main fields of the suggested booking. The rest of the JSON (schedule,
 /// pax, cargo) is ignored: only what the header badge needs.</summary>
 public sealed class SuggestedBooking
 {
