@@ -293,19 +293,19 @@ public sealed class StandInFlight
             if (!int.TryParse(dataref.AsSpan(b + 1, dataref.Length - b - 2), out i)) return null;
             name = dataref[..b];
         }
-        const double M = 0.3048;
+        const double MPerFt = 0.3048;
         bool engine = i < 2;
         return name switch
         {
             "sim/flightmodel/position/latitude" => Position.Lat,
             "sim/flightmodel/position/longitude" => Position.Lon,
-            "sim/flightmodel/position/elevation" => AltFt * M,
-            "sim/flightmodel/position/y_agl" => AglFt * M,
+            "sim/flightmodel/position/elevation" => AltFt * MPerFt,
+            "sim/flightmodel/position/y_agl" => AglFt * MPerFt,
             "sim/flightmodel/failures/onground_any" => OnGround ? 1 : 0,
             "sim/flightmodel/position/indicated_airspeed" => IasKt,
             "sim/flightmodel/position/groundspeed" => GsKt * 0.514444,
             "sim/flightmodel/position/vh_ind_fpm" => VsFpm,
-            "sim/flightmodel/position/local_vy" => VsFpm * M / 60,
+            "sim/flightmodel/position/local_vy" => VsFpm * MPerFt / 60,
             "sim/flightmodel/position/mag_psi" or "sim/flightmodel/position/psi" => HeadingTrue,
             "sim/flightmodel/position/theta" => PitchDeg,
             "sim/flightmodel/position/phi" => 0,

@@ -17,11 +17,8 @@ public class FlightRecorderTests
     public FlightRecorderTests() =>
         Environment.SetEnvironmentVariable("VAT_PROFILE_ROOT", Directory.CreateTempSubdirectory("vat-rec").FullName);
 
-    FlightRecorder Recorder(ApiClient api)
-    {
-        var recorder = new FlightRecorder(api) { TimestampForTest = () => (long)(_now * Stopwatch.Frequency) };
-        return recorder;
-    }
+    FlightRecorder Recorder(ApiClient api) =>
+        new(api) { TimestampForTest = () => (long)(_now * Stopwatch.Frequency) };
 
     void Fly(TestSimConnector sim, double from, double to)
     {
