@@ -323,8 +323,8 @@ public partial class MainViewModel : ObservableObject
 
     // ── Overlay ──────────────────────────────────────────────────────────────
 
-    public double OverlaySecondsMin => 5;
-    public double OverlaySecondsMax => 30;
+    public double OverlaySecondsMin => Overlay.LandingOverlay.MinTouchdownSec;
+    public double OverlaySecondsMax => Overlay.LandingOverlay.MaxTouchdownSec;
 
     public string OverlaySecondsText
         => Loc.T("settings.overlaySecondsValue", ("count", (int)OverlaySeconds));

@@ -250,12 +250,12 @@ public sealed class ScoreBar
         int score = Math.Clamp(s.Score, 0, 100);
         // Scores are clamped to 0–100 and scaled to 56pt with a 4pt floor; a score of 50 gives 28,
         // a score of 3 gives 4 rather than 2.
-        double height = Math.Max(4, Math.Round(score / 100.0 * 56));
+        double height = Math.Max(4, Math.Round(score / 100.0 * MainViewModel.ScoreChartHeight));
         string date = s.At.ToLocalTime().ToString("d MMM", Loc.Culture);
         string tip = string.IsNullOrEmpty(s.Grade)
             ? Loc.T("stats.barTip", ("date", date), ("score", score))
             : Loc.T("stats.barTipGrade", ("date", date), ("score", score), ("grade", s.Grade));
         // Below 60 is marked low.
-        return new ScoreBar { Height = height, IsLow = score < 60, Tip = tip };
+        return new ScoreBar { Height = height, IsLow = score < MainViewModel.LowScore, Tip = tip };
     }
 }

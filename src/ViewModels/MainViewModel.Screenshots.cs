@@ -724,7 +724,7 @@ public partial class MainViewModel : ObservableObject
 	/// An upload takes from one to four selected photos.
 	/// </summary>
 	internal static bool CanUploadScreenshots(bool ready, bool busy, int count) =>
-		ready && !busy && count is >= 1 and <= 4;
+		ready && !busy && count is >= 1 and <= Photos.ScreenshotStore.MaxDraftPhotos;
 
 	private void UpdateScreenshotCount()
 	{
