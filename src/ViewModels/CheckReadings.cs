@@ -137,8 +137,7 @@ public static class CheckReadings
                 return new(T(a.GearDown ? "cockpit.gearDown" : "cockpit.gearUp"), "", null, null, T("checks.limit.gearUp"),
                     T("check.obs.gearDownAt", ("agl", Int(a.AltitudeAglFt))), T("checks.ctx.agl"), Int(a.AltitudeAglFt), Ft);
             case "transponder_on":
-                var xMode = XpdrMode(c);
-                return new(xMode, "", null, null, T("checks.limit.xpdrOn"), T(c.XpdrOn == true ? "checks.obs.xpdrOn" : "check.obs.xpdrOff"));
+                return new(XpdrMode(c), "", null, null, T("checks.limit.xpdrOn"), T(c.XpdrOn == true ? "checks.obs.xpdrOn" : "check.obs.xpdrOff"));
             case "climb_speed_low":
             case "iapp_speed":
                 var alt = a.AltitudeBaroFt;

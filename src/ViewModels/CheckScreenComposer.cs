@@ -117,11 +117,11 @@ public static partial class CheckScreenComposer
     public static CheckScreenModel Compose(CheckScreenInput input)
     {
         CheckBoardView? board = input.Board;
-        CheckSnapshot? a = board?.Snapshot;
+        CheckSnapshot? snapshot = board?.Snapshot;
         // Only recording and monitoring sources count as live; any other source, or a board
         // without a snapshot, leaves the screen in its not-started layout, even though the board
         // snapshot may still feed cockpit readings and titles.
-        CheckSnapshot? live = input.Source is CheckSource.Recording or CheckSource.Monitoring && a is not null ? a : null;
+        CheckSnapshot? live = input.Source is CheckSource.Recording or CheckSource.Monitoring && snapshot is not null ? snapshot : null;
         var c = new Ctx(input, live, board);
         var counters = c.Counters();
         IReadOnlyList<StageModel> stages = c.Stages();
@@ -400,17 +400,16 @@ public static partial class CheckScreenComposer
             // The deadline is only reached for taxiin_config or taxiin_spoilers, whose readings
             // are assumed to exist here.
             CheckReading r = CheckReadings.Of(key, _s!)!;
-            // Despite the name this holds seconds; dividing by 60 gives the minutes in the
-            // caption, for example 120 s shows 2 minutes.
-            double minutes = _s!.Limits.AfterLandingGraceSeconds;
-            double now = CheckScreenComposer.LeftNow(left, _v!.SnapshotAt, _in.Now, _s.Paused || _lost);
+            // Dividing by 60 gives the minutes in the caption, for example 120 s shows 2 minutes.
+            double graceSeconds = _s!.Limits.AfterLandingGraceSeconds;
+            double leftNow = CheckScreenComposer.LeftNow(left, _v!.SnapshotAt, _in.Now, _s.Paused || _lost);
             return new(
                 BoardKind.Deadline, CheckIconKind.Clock, T("checks.status.clock"), Tone.Warning, "· " + StageName(CheckStage.TaxiIn),
                 Title(key), null, T("checks.board.now"), r.Value, r.Unit, Tone.Warning,
                 r.LimitCaption, r.LimitValue, r.LimitUnit,
                 null, null, null, null, null, null,
-                Clock(now), null, T("checks.board.untilDeadline", ("min", (int)(minutes / 60))),
-                minutes > 0 ? Math.Clamp(now / minutes, 0, 1) : null,
+                Clock(leftNow), null, T("checks.board.untilDeadline", ("min", (int)(graceSeconds / 60))),
+                graceSeconds > 0 ? Math.Clamp(leftNow / graceSeconds, 0, 1) : null,
                 null, null, null, false, null);
         }
 
@@ -438,12 +437,12 @@ public static partial class CheckScreenComposer
                 : cur?.stage == CheckStage.Approach
                     ? T("checks.calm.approach", ("count", group), ("general", generalTotal))
                 : T("checks.calm.inFlight", ("count", group), ("general", generalTotal));
-            var (na, nd) = Next(cur?.phase ?? _s!.Phase);
+            var (nextStage, nextDetail) = Next(cur?.phase ?? _s!.Phase);
             return new(
                 BoardKind.Calm, CheckIconKind.Judged, T("checks.board.judgedNow"), Tone.Accent, "· " + label,
                 T("checks.board.noDeviations"), status, null, null, null, Tone.Text,
                 null, null, null, null, null, null,
-                na is null ? null : T("checks.board.next"), na, nd,
+                nextStage is null ? null : T("checks.board.next"), nextStage, nextDetail,
                 null, null, null, null,
                 null, null, null, false, null);
         }
@@ -575,14 +574,14 @@ public static partial class CheckScreenComposer
             // Only the first skipped stage gets the longer explanation; the rest get the short
             // one.
             bool firstUnseen = true;
-            var unseenStages = new List<StageModel>();
+            var earlyStages = new List<StageModel>();
             foreach (CheckStage st in early)
             {
                 List<string> ks = KeysOf(st).Where(k => !borrowed.Contains(k)).ToList();
                 if (Unseen(st, borrowed))
                 {
                     // Этап пропущен: его проверки не наблюдались.
-                    unseenStages.Add(Stage(st.ToString(), StageKind.Unseen, StageName(st), false, false, null, false, null,
+                    earlyStages.Add(Stage(st.ToString(), StageKind.Unseen, StageName(st), false, false, null, false, null,
                         Checks(ks.Count) + " · " + T(firstUnseen ? "checks.stage.unseenFirst" : "checks.stage.unseen"), Array.Empty<CheckRowModel>()));
                     firstUnseen = false;
                     continue;
@@ -592,8 +591,7 @@ public static partial class CheckScreenComposer
                 // in its summary.
                 var (pass, remark) = PastSummary(ks, borrowed.Count(k => RuleEvaluator.StageOf(k) == st));
                 var rows = open ? ks.Select(k => Row(k, null)).ToList() : [];
-                var m = Stage(st.ToString(), StageKind.Past, StageName(st), true, open, pass, true, remark, null, rows);
-                unseenStages.Add(m);
+                earlyStages.Add(Stage(st.ToString(), StageKind.Past, StageName(st), true, open, pass, true, remark, null, rows));
             }
             // Много пройденных этапов сворачиваются в одну раскрываемую группу.
             if (seen.Count > 3 || _in.CompactHeight && seen.Count > 1)
@@ -602,12 +600,12 @@ public static partial class CheckScreenComposer
                 List<string> all = seen.SelectMany(st => KeysOf(st)).Where(k => !borrowed.Contains(k)).ToList();
                 var (pass, remark) = PastSummary(all, 0);
                 var group = Stage("past", StageKind.PastGroup, T("checks.stage.pastGroup", ("count", seen.Count)), true, open, pass, true, remark, null, Array.Empty<CheckRowModel>());
-                var unseenOnly = unseenStages.Where(m => m.Kind == StageKind.Unseen).ToList();
+                var unseenOnly = earlyStages.Where(m => m.Kind == StageKind.Unseen).ToList();
                 list.AddRange(unseenOnly);
                 list.Add(group);
-                if (open) list.AddRange(unseenStages.Where(m => m.Kind == StageKind.Past));
+                if (open) list.AddRange(earlyStages.Where(m => m.Kind == StageKind.Past));
             }
-            else list.AddRange(unseenStages);
+            else list.AddRange(earlyStages);
             if (cur is not null)
             {
                 List<string> nowKeys = NowGroupKeys();
@@ -700,7 +698,7 @@ public static partial class CheckScreenComposer
         // --- «Весь полёт» ------------------------------------------------------
 
         /// <summary>Рулёжные фары включены или их проверка уже пройдена.</summary>
-        private bool _taxiLightUsed() =>
+        private bool TaxiLightUsed() =>
             _s?.Cockpit.Taxi == true || _v?.Rows["taxi_lights"].Status == CheckStatus.Passed;
 
         /// <summary>Слово состояния строки.</summary>
@@ -751,10 +749,10 @@ public static partial class CheckScreenComposer
         /// </remarks>
         public string? WholeNarrowNote()
         {
-            // Despite its name this counts general checks not yet decided, pending or in warning.
-            int done = KeysOf(CheckStage.General).Count(k => StatusOf(k) is CheckStatus.Pending or CheckStatus.Warning);
+            // General checks not yet decided, pending or in warning.
+            int undecided = KeysOf(CheckStage.General).Count(k => StatusOf(k) is CheckStatus.Pending or CheckStatus.Warning);
             return !Final && Airborne
-                ? T("checks.whole.narrow", ("count", done))
+                ? T("checks.whole.narrow", ("count", undecided))
                 : WholeNote();
         }
 
@@ -774,7 +772,7 @@ public static partial class CheckScreenComposer
                     CheckReading? rdg = CheckReadings.Of(key, _s!);
                     if (rdg is not null) { value = rdg.Value; unit = rdg.Unit; }
                 }
-                (CheckIconKind icon, string? status2, Tone tone) = status switch
+                (CheckIconKind icon, string? statusText, Tone tone) = status switch
                 {
                     CheckStatus.Passed => (CheckIconKind.Passed, T("checks.status.passed"), Tone.Success),
                     CheckStatus.Failed => (CheckIconKind.Remark, T("checks.status.remark"), Tone.Error),
@@ -783,7 +781,7 @@ public static partial class CheckScreenComposer
                     _ when judgedWindow => (CheckIconKind.Judged, null, Tone.Accent),
                     _ => (CheckIconKind.Upcoming, T("checks.status.upcoming"), Tone.Secondary),
                 };
-                list.Add(new WholeRowModel(key, icon, title, status == CheckStatus.NotApplicable ? Tone.Text : Tone.Secondary, value, unit, status2, tone));
+                list.Add(new WholeRowModel(key, icon, title, status == CheckStatus.NotApplicable ? Tone.Text : Tone.Secondary, value, unit, statusText, tone));
             }
             return list;
         }
@@ -796,7 +794,7 @@ public static partial class CheckScreenComposer
         public IReadOnlyList<CockpitItemModel> Cockpit()
         {
             CockpitItemModel Lamp(string name, bool? on) => new(T(name),
-                on is null ? Uns() : T(on.Value ? "check.obs.on" : "check.obs.off"), on);
+                on is null ? NoData() : T(on.Value ? "check.obs.on" : "check.obs.off"), on);
 
             // Нет связи или снимка — в каждом пункте «нет данных».
             ValdaTec.Flight.CockpitView? cockpit = _lost || _anySnap is null ? null : _anySnap.Cockpit;
@@ -804,14 +802,14 @@ public static partial class CheckScreenComposer
                 return new[] { "checks.seen.nav", "checks.seen.beacon", "checks.seen.landing",
                         "checks.seen.taxi", "checks.seen.strobe", "checks.seen.flaps",
                         "checks.seen.gear", "checks.seen.spoilers", "checks.seen.xpdr" }
-                    .Select(k => new CockpitItemModel(T(k), Uns())).ToList();
+                    .Select(k => new CockpitItemModel(T(k), NoData())).ToList();
 
             var c = cockpit;
             // Around landing the spoiler item shows how far they are deployed, with 5 % or more
             // counting as extended; at other times it shows whether they are armed.
             CockpitItemModel spoilers = _anySnap!.Phase is Phase.Approach or Phase.TaxiIn or Phase.Rollout
                 ? new(T("checks.seen.spoilers"), T(c.SpoilersPct >= 5 ? "checks.seen.extended" : "check.obs.gearUp"), c.SpoilersPct >= 5)
-                : new(T("checks.seen.spoilers"), c.SpoilersArmed is null ? Uns() : T(c.SpoilersArmed.Value ? "cockpit.armed" : "cockpit.disarmed"), c.SpoilersArmed);
+                : new(T("checks.seen.spoilers"), c.SpoilersArmed is null ? NoData() : T(c.SpoilersArmed.Value ? "cockpit.armed" : "cockpit.disarmed"), c.SpoilersArmed);
 
             var hot = new HashSet<string>();
             // Every live check maps to its cockpit item, so an item is flagged whenever any mapped
@@ -874,7 +872,7 @@ public static partial class CheckScreenComposer
                         Title(dev) + " · " + note,
                         Seconds(DebounceNow(dev)) + " " + T("checks.unit.s"));
                 }
-                else if (_v!.LastRemarkKey is { } lk && _keys.Contains(lk) && _v.LastRemarkAt is { } lat && (_in.Now - lat).TotalSeconds < RemarkHoldSeconds)
+                else if (_v!.LastRemarkKey is { } lk && _keys.Contains(lk) && _v.LastRemarkAt is { } remarkAt && (_in.Now - remarkAt).TotalSeconds < RemarkHoldSeconds)
                 {
                     CheckRowInfo row = _v.Rows[lk];
                     strip = new StripModel(StripKind.Remark, T("checks.status.remark"),
@@ -922,6 +920,6 @@ public static partial class CheckScreenComposer
             return new StripModel(StripKind.Summary, T("checks.strip.word"), status + " " + second, null, false);
         }
 
-        internal static string Uns() => T("check.obs.noData");
+        internal static string NoData() => T("check.obs.noData");
     }
 }

@@ -344,7 +344,7 @@ public partial class MainViewModel
     }
 
     /// <summary>The check screen's input for one source, at the window's current size.</summary>
-    private CheckScreenInput ObserveByState(CheckSource src, CheckBoardView? view, CheckLimits limits, string? flight,
+    private CheckScreenInput BuildCheckInputForView(CheckSource src, CheckBoardView? view, CheckLimits limits, string? flight,
         DateTime? resumed, DateTime? lostAt, IReadOnlyCollection<string>? prior, bool awaiting, DateTime now,
         bool filed, string? type)
         => BuildCheckInput(now, Array.Empty<string>(), _viewH < 900, _viewW < 1180, src, view!, limits, flight,

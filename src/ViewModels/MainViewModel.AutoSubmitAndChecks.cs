@@ -70,10 +70,10 @@ public partial class MainViewModel : ObservableObject
             Remarks: Math.Max(a.Recorder?.ViolationsCount ?? 0, a.Preview?.ViolationsCount ?? 0));
         // Returns true only on the tick that files, and the countdown state is announced and drawn
         // before filing starts.
-        var firedOrStarted = _autoSubmit.Tick(DateTime.UtcNow, snap, AutoSubmitConfig());
+        var fired = _autoSubmit.Tick(DateTime.UtcNow, snap, AutoSubmitConfig());
         AnnounceAutoSubmit(a);
         ApplyAutoSubmit();
-        if (!firedOrStarted) return;
+        if (!fired) return;
         // The note uses the delay setting at the moment of filing, which is the value the
         // countdown was started with unless it was changed during the count.
         a.NoteDecision($"autosubmit: filed after {AutoSubmitSettings.SecondsAt(AutoSubmitDelayIndex)} s countdown");
@@ -84,14 +84,14 @@ public partial class MainViewModel : ObservableObject
     /// <summary>自動申請の段階が変わった時だけログへ足す。毎秒は足さない</summary>
     private void AnnounceAutoSubmit(AutoFlightController a)
     {
-        var now = _autoSubmit.Phase;
+        var phase = _autoSubmit.Phase;
         // Logs only when the phase changes. Without this check each one-second tick would write
         // the same line again.
-        if (now == _autoSubmitShown) return;
-        _autoSubmitShown = now;
+        if (phase == _autoSubmitShown) return;
+        _autoSubmitShown = phase;
         // Idle and any other phase get no log line; only the start of a count and a stop are
         // recorded.
-        switch (now)
+        switch (phase)
         {
             case AutoSubmitPhase.Counting:
                 a.NoteDecision($"autosubmit: countdown {_autoSubmit.SecondsLeft} s");
@@ -165,9 +165,9 @@ public partial class MainViewModel : ObservableObject
     {
         // The flag is set before the early return, so a second call never wires the handlers again
         // or starts a second timer.
-        var outerInit = _checksInit;
+        var alreadyInit = _checksInit;
         _checksInit = true;
-        if (outerInit) return;
+        if (alreadyInit) return;
         Checks.Changed = RefreshChecks;
         Checks.Connect = () => StartAutoCommand.Execute(null);
         var timer = new Avalonia.Threading.DispatcherTimer { Interval = ChecksTick };
@@ -308,13 +308,13 @@ public partial class MainViewModel : ObservableObject
         var rec = _auto?.Recorder;
         if (rec is not null)
         {
-            return ObserveByState(CheckSource.Recording, rec.Board.Read(), rec.Rules.Limits, FlightLine(), rec.ResumedAt, null, rec.PriorViolations, _auto!.State == AutoState.AwaitingSubmit, now, false, null)
+            return BuildCheckInputForView(CheckSource.Recording, rec.Board.Read(), rec.Rules.Limits, FlightLine(), rec.ResumedAt, null, rec.PriorViolations, _auto!.State == AutoState.AwaitingSubmit, now, false, null)
                 with { SubmitState = SubmitStateOf(_auto), SubmitError = _auto.SubmitError };
         }
 
         if (_lostView is { Snapshot: { } ls } && _lostAt is { } lost)
         {
-            return ObserveByState(CheckSource.Recording, _lostView, ls.Limits, _lostFlightLine,
+            return BuildCheckInputForView(CheckSource.Recording, _lostView, ls.Limits, _lostFlightLine,
                 default, lost, null, false, now, false, null);
         }
 
@@ -322,24 +322,24 @@ public partial class MainViewModel : ObservableObject
         // snapshot supplies the limits.
         if (_auto?.LastFiledChecks is { View: { Summary: not null, Snapshot: { } fs } } filed)
         {
-            return ObserveByState(CheckSource.Recording, filed.View, fs.Limits,
+            return BuildCheckInputForView(CheckSource.Recording, filed.View, fs.Limits,
                 FiledLine(filed), null, null, null,
                 false, now, true, null);
         }
 
         if (_monitor is { } mon && IsMonitoring)
         {
-            return ObserveByState(CheckSource.Monitoring, mon.Board.Read(), mon.Rules.Limits, null,
+            return BuildCheckInputForView(CheckSource.Monitoring, mon.Board.Read(), mon.Rules.Limits, null,
                 default, null, null, false, now, false, mon.Latest?.AircraftIcaoType ?? mon.Latest?.AircraftTitle);
         }
 
         if (_previewBoard is { } pv && _previewRules is { } pr && _simConnected)
         {
-            return ObserveByState(CheckSource.Preview, pv.Read(), pr.Limits, FlightLine(), default, null, null, false, now, false, null);
+            return BuildCheckInputForView(CheckSource.Preview, pv.Read(), pr.Limits, FlightLine(), default, null, null, false, now, false, null);
         }
 
         // 接続待ち
-        return ObserveByState(CheckSource.None, null, (_previewRules ?? DefaultRules).Limits, FlightLine(), default, null, null, false, now, false, null);
+        return BuildCheckInputForView(CheckSource.None, null, (_previewRules ?? DefaultRules).Limits, FlightLine(), default, null, null, false, now, false, null);
     }
 
     /// <summary>置き換える行の集合。候補段階は予約の方針から、記録中は社の宣言の写しから</summary>

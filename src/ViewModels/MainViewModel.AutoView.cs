@@ -107,7 +107,7 @@ public partial class MainViewModel : ObservableObject
             {
                 var remaining = Geo.DistanceKm(sim.Lat, sim.Lon, aLat, aLon);
                 // Kilometres to nautical miles, e.g. 100 km gives about 54 nm.
-                var nm = remaining * 0.539957;
+                var nm = remaining * ArrivalEstimate.NmPerKm;
                 DistText = nm.ToString("0");
                 // The ETA is null until the estimator can produce one; the text then shows a dash.
                 _etaUtc = _eta.Update(DateTime.UtcNow, nm, sim.GroundSpeedKt, sim.OnGround, sim.Paused);
@@ -130,13 +130,13 @@ public partial class MainViewModel : ObservableObject
 
             var recorder = _auto.Recorder;
             AltHist = recorder?.AltProfile ?? Array.Empty<double>();
-            if (_auto.Active is { ArrivalLat: { } l0, ArrivalLon: { } m0 }
+            if (_auto.Active is { ArrivalLat: { } arrLat, ArrivalLon: { } arrLon }
                 && AltHist.Count > 0)
             {
                 // оставшееся расстояние считается по прямой — дуга и ветер не учтены
-                var remaining = ArrivalEstimate.RemainingNm(sim.Lat, sim.Lon, l0, m0);
-                var trackDeg = AltHist[AltHist.Count - 1];
-                UpdateProfileForecast(remaining, trackDeg, recorder?.ArrivalElevationFt);
+                var remaining = ArrivalEstimate.RemainingNm(sim.Lat, sim.Lon, arrLat, arrLon);
+                var altFt = AltHist[AltHist.Count - 1];
+                UpdateProfileForecast(remaining, altFt, recorder?.ArrivalElevationFt);
             }
             else ClearProfileForecast();
             Push(_gsH, sim.GroundSpeedKt);

@@ -62,7 +62,7 @@ public partial class MainViewModel : ObservableObject
     {
         // The confirmation may come late: the shown attempt may have changed or another discard
         // may be running, and either case drops the request.
-        if (attempt is null || _shownHanging != attempt || _hangingBusy is not null) return;
+        if (attempt is null || _shownHanging != attempt || _hangingDiscarding is not null) return;
         if (SimLinked)
         {
             // Симулятор подключили, пока стояло подтверждение: ничего не убираем.
@@ -73,7 +73,7 @@ public partial class MainViewModel : ObservableObject
         if (IsHeldFlight(attempt)) { RefreshHanging(); return; }
         // Setting the busy marker before the redraw lets the banner show progress and blocks a
         // second confirmation until the finally block clears it.
-        _hangingBusy = attempt;
+        _hangingDiscarding = attempt;
         RefreshHanging();
         // Пока идёт отмена, супервизор не должен начать новый полёт.
         bool resumeSupervisor = IsAutoRunning;
@@ -100,7 +100,7 @@ public partial class MainViewModel : ObservableObject
         }
         finally
         {
-            _hangingBusy = null;
+            _hangingDiscarding = null;
             if (resumeSupervisor && !IsAutoRunning) StartAuto();
         }
         // Bookings are reloaded even after a failure, so the list and the banner match the server
@@ -384,25 +384,23 @@ public partial class MainViewModel : ObservableObject
         string depIcao, string arrIcao)
     {
         string word = Loc.T("home.kind.booking");
-        bool d = !string.IsNullOrWhiteSpace(depName), a = !string.IsNullOrWhiteSpace(arrName);
+        bool hasDep = !string.IsNullOrWhiteSpace(depName), hasArr = !string.IsNullOrWhiteSpace(arrName);
         // With neither airport name known, only the word is shown; with one name known, the other
         // side falls back to its ICAO code.
-        if (!d && !a) return word;
-        string d1 = d ? depName!.Trim() : depIcao, d2 = a ? arrName!.Trim() : arrIcao;
-        return $"{d1} → {d2} · {word}";
+        if (!hasDep && !hasArr) return word;
+        string origin = hasDep ? depName!.Trim() : depIcao, destination = hasArr ? arrName!.Trim() : arrIcao;
+        return $"{origin} → {destination} · {word}";
     }
 
     private void UpdateLandedPill()
     {
-        Nullable<DateTime> landedAt = _landedUtc;
-        if (!landedAt.HasValue) return;
-        DateTime landedUtc = landedAt.GetValueOrDefault();
-        (string pending, bool notice) = LandingPill.Make(
+        if (_landedUtc is not { } landedUtc) return;
+        (string text, bool notice) = LandingPill.Make(
             landedUtc.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture),
             _auto?.IsFree ?? false,
             _auto?.DivertedArrival ?? false,
             _auto?.Active?.ArrivalIcao, _previewActualIcao);
-        LandedText = pending;LandedDiverted = notice;
+        LandedText = text;LandedDiverted = notice;
     }
 
 
@@ -523,7 +521,7 @@ public partial class MainViewModel : ObservableObject
         string timeLine = minutes >= 60 ? Loc.T("home.trip.hm", ("h", minutes / 60), ("m", minutes % 60)) : Loc.T("units.min", ("count", minutes));
         // Kilometres to nautical miles: 1000 km × 0.539957 ≈ 540 nm. Zero or negative distance
         // leaves the trip length unset.
-        _tripNm = pv.DistanceKm > 0 ? (int)Math.Round(pv.DistanceKm * 0.539957) : null;
+        _tripNm = pv.DistanceKm > 0 ? (int)Math.Round(pv.DistanceKm * ArrivalEstimate.NmPerKm) : null;
         PreviewTrip = _tripNm is { } nm ? $"{timeLine} · {nm} nm" : timeLine;
         UpdateProfileLine();
     }

@@ -126,7 +126,7 @@ public partial class MainViewModel : ObservableObject
 
     private void RefreshHanging()
     {
-        FlightDiscard.Attempt? shown = _hangingBusy;
+        FlightDiscard.Attempt? shown = _hangingDiscarding;
         BookingDto? booking = shown is null ? null : Bookings.FirstOrDefault(b => b.Id == shown.BookingId);
         if (shown is null && IsAuthorized && !SimLinked)
         {

@@ -184,7 +184,7 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty] private bool _showHanging;
     private FlightDiscard.Attempt _shownHanging;
     private FlightDiscard.Attempt _armedHanging;
-    private FlightDiscard.Attempt _hangingBusy;
+    private FlightDiscard.Attempt _hangingDiscarding;
 
     private string _historyMessageKey;
     private string _historyPhotoMessageKey;
