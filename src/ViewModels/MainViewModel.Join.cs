@@ -2,8 +2,8 @@ using Avalonia.Threading;
 
 namespace ValdaTec.ViewModels;
 
-// The view model's members that its own lines call and that the first commit lacks: they join
-// the parts built for the program (auto mode, recorder, services) to the window.
+// The view model's members that its own lines call: they join the parts built for the program
+// (auto mode, recorder, services) to the window.
 public partial class MainViewModel
 {
     /// <summary>Runs <paramref name="action"/> on the UI thread (callers come from sim and network threads).</summary>
