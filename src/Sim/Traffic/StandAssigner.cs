@@ -61,8 +61,8 @@ public sealed class StandAssigner
         foreach (var it in items)
         {
             // An aircraft's own live position does not block its own spot.
-            var taken = new List<(double lat, double lon)>(blockers);
-            if (it.Live && it.OnGround == true) taken.Remove((it.Lat, it.Lon));
+            var taken = blockers;
+            if (it.Live && it.OnGround == true) { taken = new(blockers); taken.Remove((it.Lat, it.Lon)); }
             // Taxiing and rolling-out items book under their stand key, while stand items book
             // under their own id, so both keys must agree for a held spot to carry over.
             if (!it.OnStand)
