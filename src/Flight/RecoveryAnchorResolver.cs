@@ -3,10 +3,6 @@ using ValdaTec.Api;
 namespace ValdaTec.Flight;
 internal static class RecoveryAnchorResolver
 {
-    /// <summary>
-    /// An anchor older than this still resumes, but not silently.
-    /// </summary>
-    internal static readonly TimeSpan SilentResume = TimeSpan.FromHours(3);
     internal static readonly TimeSpan ResumeWindow = TimeSpan.FromHours(24);
 
     internal static RecoveryAnchorSelection.Selection Find(ApiClient api, string directory, string simulator, DateTime? utcNow = null)
