@@ -359,10 +359,11 @@ public sealed partial class FlightRecorder : IDisposable
                             throw new IOException("Provisional input could not be closed safely");
                         }
                     }
+                    // An account switch during activation would tie this flight to another user,
+                    // so activation fails instead: before approval, the decision turns it down.
+                    if (_api.AuthenticationGeneration != _sessionAuthenticationGeneration) throw new InvalidOperationException("Account changed during catch-up activation");
                     decision.TrySetResult(true);
                     await activation.WaitAsync(ct);
-                    // An account switch during activation would tie this flight to another user,
-                    // so activation fails instead.
                     if (_api.AuthenticationGeneration != _sessionAuthenticationGeneration) throw new InvalidOperationException("Account changed during catch-up activation");
                     if (activeStage._uploader is { } uploader) uploader.RecoveryStartedAt = activeStage._startedUtc;
                     // The unconfirmed flag is cleared only after every activation step has

@@ -171,4 +171,36 @@ public class FlightRecorderTests
         current.Dispose();
         resumed.Dispose();
     }
+    [Fact]
+    public async Task AccountSwitchedAsTheCaughtUpRecordingTakesOverLeavesTheImportUnactivated()
+    {
+        await using var server = await StandIn.StartAsync();
+        var api = new ApiClient();
+        api.Configure(server.BaseUrl, server.NewKey());
+        await api.GetMeAsync();
+        using var sim = new TestSimConnector();
+        var first = Recorder(api);
+        await first.StartAsync(MoscowToPulkovo, sim, ownsConnection: false);
+        Fly(sim, 0, 30);
+        await first.Uploader!.FlushAsync(true);
+        var journal = first.JournalForTest!.FilePath;
+        first.Dispose();
+        await RecoveryJournalWriter.WaitClosedAsync(journal, default);
+        await LandingInputSegments.WaitClosedAsync(journal, default);
+
+        _now = 0;
+        var resumed = Recorder(api);
+        var current = resumed;
+        resumed.ReplaceRecorder = (old, next, retire) => { current = next; retire(); api.Configure(server.BaseUrl, server.NewKey("Other Pilot")); return true; };
+        await resumed.StartFromConfirmedAnchorAsync(RecoveryAnchorResolver.Find(api, FlightBackup.Dir, sim.SimKey).Anchor!, sim);
+        resumed.ActivateCachedCapture();
+        Fly(sim, 30.5, 50);
+        await resumed.SendTelemetryTickAsync();
+
+        Assert.True(current.RecoveryIdentityUnconfirmed);
+        current.Dispose();
+        resumed.Dispose();
+        await RecoveryJournalWriter.WaitClosedAsync(journal, default);
+        Assert.DoesNotContain("importActivated", File.ReadAllText(journal));
+    }
 }
