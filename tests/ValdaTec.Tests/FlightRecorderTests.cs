@@ -121,6 +121,21 @@ public class FlightRecorderTests
         Assert.Empty(replayed.Skip(1));   // the replay read as often as the live stick, bar the Fill
     }
 
+    /// <summary>Records the booked flight into the climb, where the tracker goes down; returns the
+    /// session and its recovery journal once both the journal and the input segments are closed.</summary>
+    async Task<(string SessionId, string Journal)> CrashInTheClimbAsync(ApiClient api, TestSimConnector sim)
+    {
+        var first = Recorder(api);
+        await first.StartAsync(MoscowToPulkovo, sim, ownsConnection: false);
+        Fly(sim, 0, 30);
+        await first.Uploader!.FlushAsync(true);
+        var (sessionId, journal) = (first.SessionId!, first.JournalForTest!.FilePath);
+        first.Dispose();
+        await RecoveryJournalWriter.WaitClosedAsync(journal, default);
+        await LandingInputSegments.WaitClosedAsync(journal, default);
+        return (sessionId, journal);
+    }
+
     [Fact]
     public async Task RestartMidFlightResumesFromTheAnchorAndCatchesUpIntoTheSameSession()
     {
@@ -129,15 +144,7 @@ public class FlightRecorderTests
         api.Configure(server.BaseUrl, server.NewKey());
         await api.GetMeAsync();
         using var sim = new TestSimConnector();
-        var first = Recorder(api);
-        await first.StartAsync(MoscowToPulkovo, sim, ownsConnection: false);
-        Fly(sim, 0, 30);
-        await first.Uploader!.FlushAsync(true);
-        var sessionId = first.SessionId!;
-        var journal = first.JournalForTest!.FilePath;
-        first.Dispose();   // the tracker goes down in the climb
-        await RecoveryJournalWriter.WaitClosedAsync(journal, default);
-        await LandingInputSegments.WaitClosedAsync(journal, default);
+        var (sessionId, _) = await CrashInTheClimbAsync(api, sim);
 
         // Restarted, it resumes from the anchor on disk without asking the server first; four
         // hours later it still would, only not silently.
@@ -171,6 +178,7 @@ public class FlightRecorderTests
         current.Dispose();
         resumed.Dispose();
     }
+
     [Fact]
     public async Task AccountSwitchedAsTheCaughtUpRecordingTakesOverLeavesTheImportUnactivated()
     {
@@ -179,14 +187,7 @@ public class FlightRecorderTests
         api.Configure(server.BaseUrl, server.NewKey());
         await api.GetMeAsync();
         using var sim = new TestSimConnector();
-        var first = Recorder(api);
-        await first.StartAsync(MoscowToPulkovo, sim, ownsConnection: false);
-        Fly(sim, 0, 30);
-        await first.Uploader!.FlushAsync(true);
-        var journal = first.JournalForTest!.FilePath;
-        first.Dispose();
-        await RecoveryJournalWriter.WaitClosedAsync(journal, default);
-        await LandingInputSegments.WaitClosedAsync(journal, default);
+        var (_, journal) = await CrashInTheClimbAsync(api, sim);
 
         _now = 0;
         var resumed = Recorder(api);
